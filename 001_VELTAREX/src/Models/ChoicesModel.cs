@@ -1,0 +1,13 @@
+namespace VELTAREX.Models
+{
+    public class ChoicesModel
+    {
+        /// <summary>
+        /// Empty, with no members.
+        /// </summary>
+        public ChoicesModel()
+        {
+
+        }
+    }
+}

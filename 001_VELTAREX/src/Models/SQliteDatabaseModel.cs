@@ -1,0 +1,11 @@
+using SQLite;
+
+namespace VELTAREX.Models
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class SQliteDatabaseModel
+    {
+    }
+}
