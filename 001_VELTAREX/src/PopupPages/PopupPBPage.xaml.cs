@@ -12,6 +12,7 @@ namespace VELTAREX.PopupPages
         {
             InitializeComponent();
             ppTitle.Text = popupTitle;
+            ppText.Text = popupText;
             SaveButton.Text = acceptText;
             CancelButton.Text = cancelText;
             // Tapping outside must not dismiss the dialog.

@@ -1,5 +1,3 @@
-using VELTAREX.Pages.Main;
-using VELTAREX.Pages;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

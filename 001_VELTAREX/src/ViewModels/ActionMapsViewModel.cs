@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using VELTAREX.Interfaces;
 using VELTAREX.Messages;
 using VELTAREX.Models;
 using VELTAREX.Repositories;

@@ -82,7 +82,8 @@ namespace VELTAREX.ViewModels
                         if ((await _iActionPbRepository.Get<PbTacheModel>(pb => pb.IdTache == currenttache.Id_tache && pb.IsRealised == false)).Count > 0)
                         {
 
-                            await _iNavigationService.NavigateTo(new ActionPbsToSaveView());
+                            await _iNavigationService.NavigateTo(new ActionToSaveView());
+                            MessagingCenter.Send(new ViewsLoadedMessages(), "PbsToSaveViewLoaded");
                         }
                         else
                         {

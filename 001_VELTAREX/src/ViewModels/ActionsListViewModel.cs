@@ -378,7 +378,8 @@ namespace VELTAREX.ViewModels
                     if (pbTache.Count > 0)
                     {
                         isEscaladePbClic = false;
-                        await _iNavigationService.NavigateTo(new ActionPbsToSaveView());
+                        await _iNavigationService.NavigateTo(new ActionToSaveView());
+                        MessagingCenter.Send(new ViewsLoadedMessages(), "PbsToSaveViewLoaded");
                     }
                     else
                     {

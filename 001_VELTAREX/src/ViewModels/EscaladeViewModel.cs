@@ -1,4 +1,3 @@
-using VELTAREX.CustomElements;
 using VELTAREX.Helpers;
 using VELTAREX.Messages;
 using VELTAREX.Models;

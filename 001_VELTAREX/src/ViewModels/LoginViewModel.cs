@@ -1457,12 +1457,12 @@ namespace VELTAREX.ViewModels
             List<ActionPhotoModel> _ActionsPhotoToSync = await _iActionPhotoRepository.Get();
             List<ActionCommentModel> _ActionsCommentToSync = await _iActionCommentRepository.Get();
             List<ActionEscaladeModel> _ActionsEscaladeToSync = await _iActionEscaladeRepository.Get();
-            List<FichierMesureModel> _FichierMesureToSych = await _iFichierMesureRepository.Get(x => x.Statut == 1);
-            List<PbTacheDeviceModel> _pbDeviceToSync = await _iActionPbDeviceRepository.Get(x => x.Statut == 1 && x.IsSynchronized == false);
-            List<AppointmentSql> _CustomActionsToSync = await _iActionsRepository.Get(x => x.Statut_tache == 1 && x.IsSynchronized == false);
+            List<FichierMesureModel> _FichierMesureToSych = await _iFichierMesureRepository.Get<FichierMesureModel>(x => x.Statut == 1);
+            List<PbTacheDeviceModel> _pbDeviceToSync = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
+            List<AppointmentSql> _CustomActionsToSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == false);
             // These tasks are already synchronized. They are only used to ask the server whether
             // any of them was cancelled since.
-            List<AppointmentSql> _CustomActionsSync = await _iActionsRepository.Get(x => x.Statut_tache == 1 && x.IsSynchronized == true);
+            List<AppointmentSql> _CustomActionsSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == true);
             // This count adds escalations, comments, photos, plans, realized-but-unsynchronized
             // tasks and measurement files. PbTacheDeviceModel rows are left out of it. For
             // example, 2 photos, 1 comment and 1 task give 4. Each successful upload below
@@ -2121,7 +2121,7 @@ namespace VELTAREX.ViewModels
                     currenttacheid = action.Id_tache;
                     // Before the task is sent, its local problem rows are replaced by the server's
                     // current list. Each row in that list is marked realized.
-                    var listpbs = await _iActionPbRepository.Get(pb => pb.IdTache == action.Id_tache);
+                    var listpbs = await _iActionPbRepository.Get<PbTacheModel>(pb => pb.IdTache == action.Id_tache);
                     foreach (var pb in listpbs)
                     {
                         await _iActionPbRepository.Delete(pb);
@@ -2144,7 +2144,7 @@ namespace VELTAREX.ViewModels
                     var _Response = await _iVELTAREXService.SaveTacheAsync(TacheTravaux);
                     // Device problems still pending are pushed after each task is saved. The
                     // server's reply to the task is evaluated only after this.
-                    List<PbTacheDeviceModel> ListPbDevice = await _iActionPbDeviceRepository.Get(x => x.Statut == 1 && x.IsSynchronized == false);
+                    List<PbTacheDeviceModel> ListPbDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
                     if (ListPbDevice.Count > 0)
                     {
                         foreach (var pb in ListPbDevice)
@@ -3105,7 +3105,7 @@ namespace VELTAREX.ViewModels
             {
                 foreach (AppointmentSql tache in tachetodelete)
                 {
-                    var pbToDelete = await _iActionPbRepository.Get(x => x.IdTache == tache.Id_tache);
+                    var pbToDelete = await _iActionPbRepository.Get<PbTacheModel>(x => x.IdTache == tache.Id_tache);
                     if (pbToDelete != null && pbToDelete.Count > 0)
                     {
                         foreach (var pb in pbToDelete)
@@ -3251,8 +3251,8 @@ namespace VELTAREX.ViewModels
             {
                 foreach (AppointmentSql tache in tachetodelete)
                 {
-                    var pbToDelete = await _iActionPbRepository.Get(x => x.IdTache == tache.Id_tache);
-                    var pbdevicetodelete = await _iActionPbDeviceRepository.Get(x => x.IdTache == tache.Id_tache);
+                    var pbToDelete = await _iActionPbRepository.Get<PbTacheModel>(x => x.IdTache == tache.Id_tache);
+                    var pbdevicetodelete = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.IdTache == tache.Id_tache);
                     if (pbToDelete != null && pbToDelete.Count > 0)
                     {
                         foreach (var pb in pbToDelete)

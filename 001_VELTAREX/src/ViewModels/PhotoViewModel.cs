@@ -559,7 +559,7 @@ namespace VELTAREX.ViewModels
                         }
 
 
-                        MediaFile cameraFile = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
+                        Plugin.Media.Abstractions.MediaFile cameraFile = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
                         {
                             SaveToAlbum = false,
                             PhotoSize = PhotoSize.Small,

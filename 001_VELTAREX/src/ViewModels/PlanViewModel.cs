@@ -621,7 +621,7 @@ namespace VELTAREX.ViewModels
                     BaseViewModel.actionsToSyncPlan = await this._iActionPlanRepository.Get<ActionPlanModel>(null);
 
                     // The counter goes up once per saved photo. Two photos on one task add 2.
-                    BaseViewModel.ActionToSyncNumbers++;
+                    ActionToSyncNumbers++;
 
                 }
 

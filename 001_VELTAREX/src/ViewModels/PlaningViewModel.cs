@@ -15,6 +15,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using System.Windows.Input;
 using System.Collections.ObjectModel;
+using DeviceInfo = Xamarin.Essentials.DeviceInfo;
 
 namespace VELTAREX.ViewModels
 {

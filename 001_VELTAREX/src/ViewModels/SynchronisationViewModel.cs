@@ -2365,7 +2365,7 @@ namespace VELTAREX.ViewModels
         /// </summary>
         async Task DeleteRealizedTaches()
         {
-            var TachesList = (await _iActionsRepository.Get(x => x.IsSynchronized == true)).ToList();
+            var TachesList = (await _iActionsRepository.Get<AppointmentSql>(x => x.IsSynchronized == true)).ToList();
             if (TachesList != null)
             {
                 if (TachesList.Count > 0)

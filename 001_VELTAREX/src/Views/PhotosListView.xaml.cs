@@ -12,7 +12,6 @@ using Xamarin.Forms.Xaml;
 namespace VELTAREX.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Views\\PhotosListView.xaml")]
     public partial class PhotosListView : ContentPage
     {
         public PhotosListView(object data)
