@@ -17,10 +17,15 @@ namespace VELTAREX.Tests
 {
     static class Paths
     {
-        // tests/VELTAREX.Tests/bin/<Configuration>/net10.0 -> the same folder of another project.
+        // tests/VELTAREX.Tests/bin/<configuration>/net10.0 -> the same folder of another project.
         public static string Binary(string project, string dll)
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+            if (dir.Parent.Name == "VELTAREX.Tests")
+            {
+                // Built with --artifacts-path: <artifacts>/bin/<project>/<configuration>.
+                return Path.Combine(dir.Parent.Parent.FullName, project, dir.Name, dll);
+            }
             var tfm = dir.Name;
             var config = dir.Parent.Name;
             var root = dir.Parent.Parent.Parent.Parent.Parent.FullName;
