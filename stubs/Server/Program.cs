@@ -194,8 +194,9 @@ foreach (var s in saves)
 }
 
 // Documents: project documents (data "Documents", files in --files) and the uploaded photos and plans.
-api.MapGet("Photo/GetPhotos", (HttpRequest r) => { lock (gate) { return Json(new JArray(Rows("Photos").Where(p => I(p["Id_tache_trav"]) == QI(r, "id")))); } });
-api.MapGet("Plan/GetPlans", (HttpRequest r) => { lock (gate) { return Json(new JArray(Rows("Plans").Where(p => I(p["Id_tache_trav"]) == QI(r, "id")))); } });
+// A task with no photos (plans) answers null: the client reads null, not an empty list, as "none" (message 307).
+api.MapGet("Photo/GetPhotos", (HttpRequest r) => { lock (gate) { var l = new JArray(Rows("Photos").Where(p => I(p["Id_tache_trav"]) == QI(r, "id"))); return Json(l.Count == 0 ? null : l); } });
+api.MapGet("Plan/GetPlans", (HttpRequest r) => { lock (gate) { var l = new JArray(Rows("Plans").Where(p => I(p["Id_tache_trav"]) == QI(r, "id"))); return Json(l.Count == 0 ? null : l); } });
 api.MapGet("Document/GetDocs", (HttpRequest r) =>
 {
     lock (gate)
