@@ -1,9 +1,10 @@
-// Stands in for Xamarin.Forms.Maps' Map: the map view. It shows one button per pin (the pin's label), made from
-// ItemTemplate for each item of ItemsSource; tapping a button is tapping that pin's marker, which raises
-// Pin.Clicked.
+// Stands in for Xamarin.Forms.Maps' Map: the map view. It shows the region it was moved to (centre and radius),
+// then one button per pin (the pin's label), made from ItemTemplate for each item of ItemsSource; tapping a
+// button is tapping that pin's marker, which raises Pin.Clicked.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 
 namespace Xamarin.Forms.Maps
 {
@@ -13,6 +14,13 @@ namespace Xamarin.Forms.Maps
             typeof(IEnumerable), typeof(Map), null, propertyChanged: OnItemsSourceChanged);
 
         DataTemplate _itemTemplate;
+        readonly Label _region = new Label { IsVisible = false };
+        readonly StackLayout _markers = new StackLayout();
+
+        public Map()
+        {
+            Content = new StackLayout { Children = { _region, _markers } };
+        }
 
         public IEnumerable ItemsSource
         {
@@ -39,6 +47,9 @@ namespace Xamarin.Forms.Maps
         public void MoveToRegion(MapSpan mapSpan)
         {
             VisibleRegion = mapSpan;
+            _region.Text = string.Format(CultureInfo.InvariantCulture, "Centre {0:0.0000}, {1:0.0000} ({2:0.#} km)",
+                mapSpan.Center.Latitude, mapSpan.Center.Longitude, mapSpan.Radius.Meters / 1000);
+            _region.IsVisible = true;
         }
 
         static void OnItemsSourceChanged(BindableObject bindable, object oldValue, object newValue)
@@ -72,15 +83,14 @@ namespace Xamarin.Forms.Maps
                     Pins.Add(pin);
                 }
             }
-            var markers = new StackLayout();
+            _markers.Children.Clear();
             foreach (var pin in Pins)
             {
                 var marker = new Button();
                 marker.SetBinding(Button.TextProperty, new Binding(nameof(Pin.Label), source: pin));
                 marker.Clicked += (sender, e) => pin.SendMarkerClick();
-                markers.Children.Add(marker);
+                _markers.Children.Add(marker);
             }
-            Content = markers;
         }
     }
 }

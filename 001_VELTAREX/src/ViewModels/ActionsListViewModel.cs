@@ -231,6 +231,7 @@ namespace VELTAREX.ViewModels
                 // Tous.
                 FilterOptions = actionsToValidate.Select(e => e.Localite).Distinct().ToList();
                 FilterOptions.Add("Tous");
+                FilterOptions = new List<string>(FilterOptions);
                 // Actions and AllItems are two separate collections over the same task objects.
                 // Replacing the contents of Actions therefore leaves AllItems whole, but a colour
                 // set on a task shows up in both.
