@@ -93,7 +93,7 @@ namespace VELTAREX.ViewModels
         {
             // Turns the command off before any await, so the run cannot start a second time while
             // this one is still going.
-            await Task.Run(() => CanExecute = CanInitiateExecute(false, SyncActionPressedCommand));
+            await Task.Run(() => CanExecute = CanInitiateExecute(CanExecute = false, SyncActionPressedCommand));
 
             try
             {
@@ -361,7 +361,7 @@ namespace VELTAREX.ViewModels
                 // Runs on every exit, so errors logged during this run, including the ones from
                 // early returns, are sent in the same run.
                 await SychDeviceException();
-                await Task.Run(() => CanExecute = CanInitiateExecute(true, SyncActionPressedCommand));
+                await Task.Run(() => CanExecute = CanInitiateExecute(CanExecute = true, SyncActionPressedCommand));
             }
         }
 
@@ -2195,6 +2195,8 @@ namespace VELTAREX.ViewModels
         {
             await ClosePopups();
             await _iNavigationService.NavigateTo(new HomeView());
+            // The reload gave the tasks new rows: Home's lists are read again even when Home is already on top.
+            MessagingCenter.Send(new Messages.ViewsLoadedMessages(), "HomeViewLoaded");
         }
         #endregion
 
