@@ -38,23 +38,6 @@ namespace VELTAREX.Tests
         static string[] Calls(WebApi api) =>
             api.State()["AppelsUser"].Select(c => (string)c["loginuser"] + ":" + (int)c["choiceid"]).ToArray();
 
-        static string[] Errors(Phone phone)
-        {
-            using (var db = phone.Db())
-            {
-                return db.Table<DeviceExceptionModel>().ToList().Select(e => e.Code_ER).ToArray();
-            }
-        }
-
-        /// <summary>Ticks the check box printed just before the choice's label.</summary>
-        static void Choose(Phone phone, string choice)
-        {
-            phone.Send((phone.Number(choice) - 1).ToString());
-            phone.WaitFor("[x]");
-            phone.Tap("Confirmer");
-            phone.WaitFor("314 – Confirmez-vous votre choix ?");
-        }
-
         [Fact]
         public void ActivationStoresTheUserAndOpensHomeWithTheDownloadedTasks()
         {
@@ -96,14 +79,14 @@ namespace VELTAREX.Tests
                 var screen = phone.WaitFor("== popup PopupChoicePage ==", "312 –", "Remplacer l'ancien mobile", "Garder aussi l'ancien mobile");
                 Assert.Contains("Confirmer (disabled)", screen);
                 // Cancelling the confirmation leaves the login page with nothing stored.
-                Choose(phone, "Remplacer");
+                phone.Choose("Remplacer");
                 phone.Tap("Annuler");
                 phone.WaitFor("== LoginView ==");
                 Assert.Empty(phone.Db().Table<UserModel>().ToList());
 
                 phone.Tap("Activer");
                 phone.WaitFor("312 –");
-                Choose(phone, "Remplacer");
+                phone.Choose("Remplacer");
                 phone.Tap("Confirmer");
                 phone.WaitFor("== HomeView ==", "Tâches à réaliser : 1");
                 Assert.Equal(new[] { "bruno:0", "bruno:0", "bruno:1" }, Calls(api));
@@ -119,14 +102,14 @@ namespace VELTAREX.Tests
             {
                 Enter(phone, "chloe", api.Code);
                 phone.WaitFor("316 –", "Activer VELTAREX sur ce mobile", "Ne pas activer VELTAREX sur ce mobile");
-                Choose(phone, "Ne pas activer");
+                phone.Choose("Ne pas activer");
                 phone.Tap("Confirmer");
                 phone.WaitFor("== LoginView ==");
                 Assert.Empty(phone.Db().Table<UserModel>().ToList());
 
                 phone.Tap("Activer");
                 phone.WaitFor("316 –");
-                Choose(phone, "Activer VELTAREX sur ce mobile");
+                phone.Choose("Activer VELTAREX sur ce mobile");
                 phone.Tap("Confirmer");
                 phone.WaitFor("== HomeView ==", "Tâches à réaliser : 0");
                 Assert.Equal(new[] { "chloe:0", "chloe:6", "chloe:0", "chloe:5" }, Calls(api));
@@ -161,7 +144,7 @@ namespace VELTAREX.Tests
                 phone.Tap("Ok");
                 phone.WaitFor("== LoginView ==");
 
-                Assert.Equal(new[] { "0142", "0136", "0143", "0137" }, Errors(phone));
+                Assert.Equal(new[] { "0142", "0136", "0143", "0137" }, phone.Codes());
                 Assert.Empty(Calls(api));
                 Assert.Empty(phone.Db().Table<UserModel>().ToList());
             }
@@ -195,7 +178,7 @@ namespace VELTAREX.Tests
                 Enter(phone, "alice", api.Code);
                 phone.WaitFor("Echec envoi infos", "107 –");
 
-                Assert.Equal(new[] { "0136", "0136", "0135" }, Errors(phone));
+                Assert.Equal(new[] { "0136", "0136", "0135" }, phone.Codes());
                 Assert.Empty(phone.Db().Table<UserModel>().ToList());
             }
         }

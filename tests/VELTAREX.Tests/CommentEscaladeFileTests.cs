@@ -1,8 +1,6 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using VELTAREX.Models;
 using Xunit;
 
@@ -37,7 +35,7 @@ namespace VELTAREX.Tests
             using (var api = new WebApi(Data))
             using (var phone = new Phone(api))
             {
-                OpenCompletedTask(phone, api);
+                phone.OpenCompletedTask(api, "tech1", "Pose boîtier PB 2");
                 phone.Tap("comments.png");
                 phone.WaitFor("Type commentaire");
                 phone.Type("(1 PB |", "PB");
@@ -45,39 +43,39 @@ namespace VELTAREX.Tests
                 phone.Type("(1 PT-0000)", "PT-0000");
                 phone.Type("editor", "Boitier fissure");
                 phone.WaitFor("Boitier fissure");
-                Save(phone);
+                phone.Save();
                 phone.WaitFor("À synchroniser : 1");
 
-                OpenTask(phone);
+                phone.OpenCompletedTask("Pose boîtier PB 2");
                 phone.Tap("attention.png");
                 phone.WaitFor("Type escalade");
                 phone.Type("(1 PB |", "PA");
                 phone.WaitFor("Identifiant PA");
-                phone.Send(After(phone, "Identifiant PA", "editor") + " PA-77");
-                phone.Send(After(phone, "Commentaire", "editor") + " Acces bloque");
+                phone.Send(phone.After("Identifiant PA", "editor") + " PA-77");
+                phone.Send(phone.After("Commentaire", "editor") + " Acces bloque");
                 phone.WaitFor("PA-77", "Acces bloque");
-                Save(phone);
+                phone.Save();
                 phone.WaitFor("À synchroniser : 2");
 
-                OpenTask(phone);
+                phone.OpenCompletedTask("Pose boîtier PB 2");
                 phone.Tap("MesureIconDesabled.png");
                 phone.WaitFor("Fichier texte");
                 phone.Type("(1 PT-0000)", "PT-0000");
                 phone.WaitFor("= PT-0000");
-                phone.Send(After(phone, "Fichier texte", "tap"));
+                phone.Send(phone.After("Fichier texte", "tap"));
                 phone.WaitFor("113 - Clé USB non détectée");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
                 phone.Send("set PHONE_USB=KINGSTON");
                 phone.Send("set PHONE_CHOOSER=" + Path.Combine(usb, "mesure1.txt"));
-                phone.Send(After(phone, "Fichier texte", "tap"));
+                phone.Send(phone.After("Fichier texte", "tap"));
                 WaitCounts(phone, 0, 1);
                 phone.Send("set PHONE_CHOOSER=" + Path.Combine(usb, "trace1.sor") + ";" + Path.Combine(usb, "doc.pdf"));
-                phone.Send(After(phone, "Mesures optiques", "tap"));
+                phone.Send(phone.After("Mesures optiques", "tap"));
                 phone.WaitFor("117", "doc.pdf", "n’est pas un fichier sor");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 WaitCounts(phone, 1, 1);
-                Save(phone);
+                phone.Save();
                 phone.WaitFor("À synchroniser : 4");
 
                 using (var db = phone.Db())
@@ -108,38 +106,38 @@ namespace VELTAREX.Tests
             using (var api = new WebApi(Data))
             using (var phone = new Phone(api))
             {
-                OpenCompletedTask(phone, api);
+                phone.OpenCompletedTask(api, "tech1", "Pose boîtier PB 2");
                 phone.Tap("comments.png");
                 phone.WaitFor("Type commentaire");
                 phone.Tap("Enregistrer");
                 phone.WaitFor("106");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
                 // A PA comment needs its identifier.
                 phone.Type("(1 PB |", "PA");
                 phone.WaitFor("Identifiant PA");
-                phone.Send(After(phone, "Commentaire", "editor") + " Poteau penche");
+                phone.Send(phone.After("Commentaire", "editor") + " Poteau penche");
                 phone.WaitFor("Poteau penche");
                 phone.Tap("Enregistrer");
                 phone.WaitFor("106");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
-                phone.Send(After(phone, "Identifiant PA", "editor") + " PA-12");
+                phone.Send(phone.After("Identifiant PA", "editor") + " PA-12");
                 phone.WaitFor("PA-12");
                 phone.Send("set PHONE_REFUSE=Location");
                 phone.Tap("Enregistrer");
                 phone.WaitFor("108");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
                 phone.Send("set PHONE_REFUSE=");
                 phone.Send("set PHONE_GPS=off");
                 phone.Tap("Enregistrer");
                 phone.WaitFor("105");
                 phone.Tap("button Ok");
-                Save(phone, confirmOnly: true);
+                phone.Save(confirmOnly: true);
                 phone.WaitFor("À synchroniser : 1");
 
-                OpenTask(phone);
+                phone.OpenCompletedTask("Pose boîtier PB 2");
                 phone.Tap("comments.png");
                 phone.WaitFor("Type commentaire");
                 phone.Tap("button Annuler");
@@ -151,7 +149,7 @@ namespace VELTAREX.Tests
                 {
                     var comment = db.Table<ActionCommentModel>().Single();
                     Assert.Equal(("PA", "PA-12", "Poteau penche"), (comment.Type_comment, comment.id_Technique, comment.Comment));
-                    var codes = db.Table<DeviceExceptionModel>().ToList().Select(e => e.Code_ER).ToList();
+                    var codes = phone.Codes();
                     Assert.Equal(new[] { "0144", "0145", "0146", "0146" }, codes.OrderBy(c => c));
                     Assert.Equal(1, db.Table<AppointmentSql>().Single(t => t.Id_tache == 1000).ActionCommentaireCount);
                 }
@@ -177,16 +175,16 @@ namespace VELTAREX.Tests
                 phone.WaitFor("Type escalade");
                 phone.Type("(1 PB |", "Poteau");
                 phone.WaitFor("Identifiant technique");
-                phone.Send(After(phone, "Commentaire", "editor") + " Poteau casse");
+                phone.Send(phone.After("Commentaire", "editor") + " Poteau casse");
                 phone.WaitFor("Poteau casse");
                 phone.Tap("Enregistrer");
                 phone.WaitFor("106");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
                 // PB type: the PB picker is shown but may stay empty.
                 phone.Type("(1 PB |", "PB");
                 phone.WaitFor("(1 PT-0001 | 2 PT-0002)");
-                Save(phone);
+                phone.Save();
                 phone.WaitFor("== ActionsListView", "À synchroniser : 1");
 
                 phone.Tap("Raccordement PA 12");
@@ -217,43 +215,43 @@ namespace VELTAREX.Tests
             using (var api = new WebApi(Data))
             using (var phone = new Phone(api, null, "PHONE_USB=KEY"))
             {
-                OpenCompletedTask(phone, api);
+                phone.OpenCompletedTask(api, "tech1", "Pose boîtier PB 2");
                 phone.Tap("MesureIconDesabled.png");
                 phone.WaitFor("Fichier texte");
-                phone.Send(After(phone, "Fichier texte", "tap"));
+                phone.Send(phone.After("Fichier texte", "tap"));
                 phone.WaitFor("112");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
                 phone.Type("(1 PT-0000)", "PT-0000");
                 phone.WaitFor("= PT-0000");
                 phone.Send("set PHONE_REFUSE=Storage");
-                phone.Send(After(phone, "Fichier texte", "tap"));
+                phone.Send(phone.After("Fichier texte", "tap"));
                 phone.WaitFor("110");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
                 phone.Send("set PHONE_REFUSE=");
                 phone.Send("set PHONE_CHOOSER=" + Path.Combine(usb, "rapport.pdf"));
-                phone.Send(After(phone, "Fichier texte", "tap"));
+                phone.Send(phone.After("Fichier texte", "tap"));
                 phone.WaitFor("117", "rapport.pdf", "n’est pas un fichier texte");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 WaitCounts(phone, 0, 0);
                 phone.Tap("Enregistrer");
                 phone.WaitFor("106");
-                ClosePopup(phone);
+                phone.ClosePopup();
 
                 phone.Send("set PHONE_CHOOSER=" + Path.Combine(usb, "m1.txt"));
-                phone.Send(After(phone, "Fichier texte", "tap"));
+                phone.Send(phone.After("Fichier texte", "tap"));
                 WaitCounts(phone, 0, 1);
                 // The same file again: keep the selection (Annuler at 311), then it is already selected.
-                phone.Send(After(phone, "Fichier texte", "tap"));
+                phone.Send(phone.After("Fichier texte", "tap"));
                 phone.WaitFor("311");
                 phone.Tap("button Annuler");
                 phone.WaitFor("115", "m1.txt", "déjà sélectionné");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 WaitCounts(phone, 0, 1);
 
                 phone.Send("set PHONE_CHOOSER=" + Path.Combine(usb, "t1.sor"));
-                phone.Send(After(phone, "Mesures optiques", "tap"));
+                phone.Send(phone.After("Mesures optiques", "tap"));
                 WaitCounts(phone, 1, 1);
                 phone.Tap("button Annuler");
                 phone.WaitFor("302");
@@ -263,7 +261,7 @@ namespace VELTAREX.Tests
                 using (var db = phone.Db())
                 {
                     Assert.Empty(db.Table<FichierMesureModel>().ToList());
-                    var codes = db.Table<DeviceExceptionModel>().ToList().Select(e => e.Code_ER).ToList();
+                    var codes = phone.Codes();
                     Assert.Equal(new[] { "0111", "0113", "0135", "0146", "0149", "0152" }, codes.OrderBy(c => c));
                     Assert.Equal(0, db.Table<AppointmentSql>().Single(t => t.Id_tache == 1000).ActionFilesCount);
                 }
@@ -271,67 +269,11 @@ namespace VELTAREX.Tests
             }
         }
 
-        /// <summary>Activates, opens the completed tasks and the completed task's tabs.</summary>
-        private static void OpenCompletedTask(Phone phone, WebApi api)
-        {
-            phone.Activate(api, "tech1");
-            phone.Tap("Tâches réalisées");
-            OpenTask(phone);
-        }
-
-        /// <summary>From the completed list: opens the day's group when it is collapsed, then the task.</summary>
-        private static void OpenTask(Phone phone)
-        {
-            phone.WaitFor("== ActionsListSavedView");
-            Thread.Sleep(1000);
-            if (!phone.WaitFor("== ActionsListSavedView").Contains("Pose boîtier PB 2"))
-            {
-                phone.Tap("| ▼");
-            }
-            phone.WaitFor("Pose boîtier PB 2");
-            phone.Tap("Pose boîtier PB 2");
-            phone.WaitFor("== ActionSavedView ==", "Pose boîtier PB 2");
-        }
-
-        /// <summary>Enregistrer, then Confirmer at 301.</summary>
-        private static void Save(Phone phone, bool confirmOnly = false)
-        {
-            if (!confirmOnly)
-            {
-                phone.Tap("Enregistrer");
-            }
-            phone.WaitFor("301");
-            phone.Tap("button Confirmer");
-        }
-
-        private static void ClosePopup(Phone phone)
-        {
-            phone.Tap("button Ok");
-            phone.WaitFor("== ActionSavedView ==");
-        }
-
-        /// <summary>The number of the first element of the kind given after the line holding the text.</summary>
-        private static string After(Phone phone, string text, string kind)
-        {
-            var lines = phone.Screen.Split('\n');
-            var start = Array.FindIndex(lines, l => l.Contains(text));
-            var line = lines.Skip(start + 1).First(l => Regex.IsMatch(l, @"^\s*\d+\s+" + kind + " "));
-            return line.Trim().Split(' ')[0];
-        }
-
         /// <summary>Waits until the Fichier tab shows these counts (Mesures optiques, Fichier texte).</summary>
         private static void WaitCounts(Phone phone, int sor, int txt)
         {
             var pattern = @"Mesures optiques[\s\S]*?QuantityIcon\.png\s*\n\s*\d+ label\s+" + sor + @"\s*\n[\s\S]*?Fichier texte[\s\S]*?QuantityIcon\.png\s*\n\s*\d+ label\s+" + txt + @"\s*\n";
-            var until = DateTime.Now.AddSeconds(20);
-            while (!Regex.IsMatch(phone.Screen.Contains("== popup") ? "" : phone.Screen, pattern))
-            {
-                if (DateTime.Now > until)
-                {
-                    throw new Exception($"Counts {sor}/{txt} not shown\n--- screen ---\n" + phone.Screen);
-                }
-                Thread.Sleep(100);
-            }
+            phone.WaitUntil(() => Regex.IsMatch(phone.Screen.Contains("== popup") ? "" : phone.Screen, pattern), $"Counts {sor}/{txt} not shown");
         }
     }
 }

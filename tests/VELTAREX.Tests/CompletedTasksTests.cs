@@ -27,10 +27,6 @@ namespace VELTAREX.Tests
         ""Id_user_device"": 9, ""Localite"": ""Lille"", ""Type_tache"": 1 },
       ""PbTaches"": [ { ""Id"": 9001, ""IdTache"": 900, ""IPON_PT"": ""PT-90"", ""IsRealised"": true, ""Ordre"": 1 } ] }";
 
-        // An 8x8 JPEG: the picture the phone's camera takes.
-        private static readonly byte[] Jpeg = Convert.FromBase64String(
-            "/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDABALDA4MChAODQ4SERATGCgaGBYWGDEjJR0oOjM9PDkzODdASFxOQERXRTc4UG1RV19iZ2hnPk1xeXBkeFxlZ2P/2wBDARESEhgVGC8aGi9jQjhCY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2P/wAARCAAIAAgDASIAAhEBAxEB/8QAFQABAQAAAAAAAAAAAAAAAAAAAAX/xAAUEAEAAAAAAAAAAAAAAAAAAAAA/8QAFQEBAQAAAAAAAAAAAAAAAAAABAX/xAAUEQEAAAAAAAAAAAAAAAAAAAAA/9oADAMBAAIRAxEAPwCWApgv/9k=");
-
         /// <summary>The count shown by the badge beside the first icon of that name on the screen.</summary>
         private static string Badge(string screen, string icon)
         {
@@ -57,7 +53,7 @@ namespace VELTAREX.Tests
             using (var api = new WebApi(Data.Replace("#DONE#", Done)))
             {
                 var camera = Path.Combine(api.Folder, "camera.jpg");
-                File.WriteAllBytes(camera, Jpeg);
+                File.WriteAllBytes(camera, Phone.Jpeg);
                 using (var phone = new Phone(api, null, "PHONE_CAMERA=" + camera))
                 {
                     phone.Activate(api, "tech9");

@@ -33,17 +33,11 @@ namespace VELTAREX.Tests
   ]
 }";
 
-        // An 8x8 JPEG, as the photo form stores it.
-        private static readonly byte[] Jpeg = Convert.FromBase64String(
-            "/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDABALDA4MChAODQ4SERATGCgaGBYWGDEjJR0oOjM9PDkzODdASFxOQERXRTc4UG1RV19iZ2hnPk1xeXBkeFxlZ2P/2wBDARESEhgVGC8aGi9jQjhCY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2P/wAARCAAIAAgDASIAAhEBAxEB/8QAFQABAQAAAAAAAAAAAAAAAAAAAAX/xAAUEAEAAAAAAAAAAAAAAAAAAAAA/8QAFQEBAQAAAAAAAAAAAAAAAAAABAX/xAAUEQEAAAAAAAAAAAAAAAAAAAAA/9oADAMBAAIRAxEAPwCWApgv/9k=");
-
-        private static string Pictures(Phone phone) => Path.Combine(phone.Storage, "Android", "data", "com.veltarex.droid", "files", "Pictures");
-
         /// <summary>Stores a photo (or plan) taken on the task as the photo and plan forms do: the row, the file and the task's count.</summary>
         private static void Take(Phone phone, int tache, string name, bool plan = false)
         {
-            Directory.CreateDirectory(Pictures(phone));
-            File.WriteAllBytes(Path.Combine(Pictures(phone), name), Jpeg);
+            Directory.CreateDirectory(phone.Files("Pictures"));
+            File.WriteAllBytes(Path.Combine(phone.Files("Pictures"), name), Phone.Jpeg);
             using (var db = phone.Db())
             {
                 if (plan)
@@ -72,20 +66,7 @@ namespace VELTAREX.Tests
         {
             phone.WaitFor(message);
             phone.Tap("Ok");
-            var until = DateTime.Now.AddSeconds(20);
-            while (phone.Screen.StartsWith("== popup"))
-            {
-                Assert.True(DateTime.Now < until, "popup not closed:\n" + phone.Screen);
-                System.Threading.Thread.Sleep(100);
-            }
-        }
-
-        private static string[] Codes(Phone phone)
-        {
-            using (var db = phone.Db())
-            {
-                return db.Table<DeviceExceptionModel>().ToList().Select(e => e.Code_ER).ToArray();
-            }
+            phone.WaitUntil(() => !phone.Screen.StartsWith("== popup"), "popup not closed");
         }
 
         [Fact]
@@ -144,9 +125,9 @@ namespace VELTAREX.Tests
                     Assert.Equal(new[] { "20250301_100005_PHO.jpg" }, db.Table<ActionPhotoModel>().ToList().Select(p => p.Nom_photo).ToArray());
                     Assert.Equal(1, db.ExecuteScalar<int>("SELECT ActionPhotoCount FROM actions WHERE Id_tache = ?", 701));
                 }
-                Assert.False(File.Exists(Path.Combine(Pictures(phone), "20250301_100000_PHO.jpg")));
-                Assert.True(File.Exists(Path.Combine(Pictures(phone), "20250301_100005_PHO.jpg")));
-                Assert.Contains("0201", Codes(phone));
+                Assert.False(File.Exists(Path.Combine(phone.Files("Pictures"), "20250301_100000_PHO.jpg")));
+                Assert.True(File.Exists(Path.Combine(phone.Files("Pictures"), "20250301_100005_PHO.jpg")));
+                Assert.Contains("0201", phone.Codes());
             }
         }
 
@@ -193,7 +174,7 @@ namespace VELTAREX.Tests
                 phone.Tap("photogris24.png");
                 Ok(phone, "110");
 
-                var codes = Codes(phone);
+                var codes = phone.Codes();
                 Assert.Contains("0134", codes);
                 Assert.Contains("0142", codes);
                 Assert.Contains("0124", codes);
@@ -260,18 +241,13 @@ namespace VELTAREX.Tests
                     Assert.Equal(0, db.ExecuteScalar<int>("SELECT ActionPlanCount FROM actions WHERE Id_tache = ?", 701));
                     Assert.Equal(1, db.ExecuteScalar<int>("SELECT ActionPhotoCount FROM actions WHERE Id_tache = ?", 701));
                 }
-                Assert.False(File.Exists(Path.Combine(Pictures(phone), "20250301_110000_PLA.jpg")));
+                Assert.False(File.Exists(Path.Combine(phone.Files("Pictures"), "20250301_110000_PLA.jpg")));
             }
         }
 
         private static void WaitUnticked(Phone phone)
         {
-            var until = DateTime.Now.AddSeconds(20);
-            while (phone.Screen.Contains("[x]") || !phone.Screen.Contains("== PhotosListView =="))
-            {
-                Assert.True(DateTime.Now < until, "still ticked:\n" + phone.Screen);
-                System.Threading.Thread.Sleep(100);
-            }
+            phone.WaitUntil(() => !phone.Screen.Contains("[x]") && phone.Screen.Contains("== PhotosListView =="), "still ticked");
         }
     }
 }

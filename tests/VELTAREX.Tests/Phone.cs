@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SQLite;
+using VELTAREX.Models;
 using VELTAREX.Utils;
 
 namespace VELTAREX.Tests
@@ -92,6 +93,14 @@ namespace VELTAREX.Tests
             }
         }
 
+        /// <summary>Changes the stand-in's state as the test says.</summary>
+        public void Change(Action<JObject> change)
+        {
+            var state = State();
+            change(state);
+            SetState(state);
+        }
+
         private static void Assert(bool ok, string message)
         {
             if (!ok) throw new Exception(message);
@@ -159,17 +168,23 @@ namespace VELTAREX.Tests
         /// <summary>Waits until the screen shows every text given, and returns it.</summary>
         public string WaitFor(params string[] texts)
         {
-            var until = DateTime.Now.AddSeconds(40);
-            while (DateTime.Now < until)
+            var screen = "";
+            WaitUntil(() => texts.All((screen = Screen).Contains), "Not shown: " + string.Join(" | ", texts), 40);
+            return screen;
+        }
+
+        /// <summary>Waits until done, for the seconds given, else fails with the text and the output.</summary>
+        public void WaitUntil(Func<bool> done, string failure, int seconds = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!done())
             {
-                var screen = Screen;
-                if (texts.All(t => screen.Contains(t)))
+                if (DateTime.Now > until)
                 {
-                    return screen;
+                    throw new Exception(failure + "\n--- output ---\n" + Output);
                 }
                 Thread.Sleep(100);
             }
-            throw new Exception("Not shown: " + string.Join(" | ", texts) + "\n--- output ---\n" + Output);
         }
 
         public void Send(string line)
@@ -200,6 +215,27 @@ namespace VELTAREX.Tests
             return new SQLiteConnection(file);
         }
 
+        /// <summary>The number of the first element of the kind given after the line holding the text.</summary>
+        public string After(string text, string kind)
+        {
+            var lines = Screen.Split('\n');
+            var start = Array.FindIndex(lines, l => l.Contains(text));
+            var line = lines.Skip(start + 1).First(l => Regex.IsMatch(l, @"^\s*\d+\s+" + kind + " "));
+            return line.Trim().Split(' ')[0];
+        }
+
+        /// <summary>The folder of the app's files named (Pictures, MesureFiles).</summary>
+        public string Files(string folder) => Path.Combine(Storage, "Android", "data", "com.veltarex.droid", "files", folder);
+
+        /// <summary>The error codes the app logged in device_exception, in order.</summary>
+        public string[] Codes()
+        {
+            using (var db = Db())
+            {
+                return db.Table<DeviceExceptionModel>().ToList().Select(e => e.Code_ER).ToArray();
+            }
+        }
+
         /// <summary>Activates the phone: login and the web API's code, then the success message's OK.</summary>
         public void Activate(WebApi api, string login)
         {
@@ -212,6 +248,59 @@ namespace VELTAREX.Tests
             Tap("Ok");
             WaitFor("Tâches à réaliser");
         }
+
+        /// <summary>Ticks the check box printed just before the choice's label.</summary>
+        public void Choose(string choice)
+        {
+            Send((Number(choice) - 1).ToString());
+            WaitFor("[x]");
+            Tap("Confirmer");
+            WaitFor("314 – Confirmez-vous votre choix ?");
+        }
+
+        /// <summary>Activates, opens the completed tasks, then the task as below.</summary>
+        public void OpenCompletedTask(WebApi api, string login, string title, string shown = null)
+        {
+            Activate(api, login);
+            Tap("Tâches réalisées");
+            OpenCompletedTask(title, shown);
+        }
+
+        /// <summary>From the completed list: opens the day's group when it is collapsed, then the task, whose tabs show the text (or title).</summary>
+        public void OpenCompletedTask(string title, string shown = null)
+        {
+            WaitFor("== ActionsListSavedView");
+            Thread.Sleep(1000);
+            if (!WaitFor("== ActionsListSavedView").Contains(title))
+            {
+                Tap("| ▼");
+            }
+            WaitFor(title);
+            Tap(title);
+            WaitFor("== ActionSavedView ==", shown ?? title);
+        }
+
+        /// <summary>Enregistrer (unless already tapped), then Confirmer at 301.</summary>
+        public void Save(bool confirmOnly = false)
+        {
+            if (!confirmOnly)
+            {
+                Tap("Enregistrer");
+            }
+            WaitFor("301 – Confirmez-vous l’enregistrement ?");
+            Tap("button Confirmer");
+        }
+
+        /// <summary>The popup's Ok, back to the task's tabs.</summary>
+        public void ClosePopup()
+        {
+            Tap("button Ok");
+            WaitFor("== ActionSavedView ==");
+        }
+
+        /// <summary>An 8x8 JPEG: the picture the phone's camera takes, as the photo form stores it.</summary>
+        public static readonly byte[] Jpeg = Convert.FromBase64String(
+            "/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDABALDA4MChAODQ4SERATGCgaGBYWGDEjJR0oOjM9PDkzODdASFxOQERXRTc4UG1RV19iZ2hnPk1xeXBkeFxlZ2P/2wBDARESEhgVGC8aGi9jQjhCY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2NjY2P/wAARCAAIAAgDASIAAhEBAxEB/8QAFQABAQAAAAAAAAAAAAAAAAAAAAX/xAAUEAEAAAAAAAAAAAAAAAAAAAAA/8QAFQEBAQAAAAAAAAAAAAAAAAAABAX/xAAUEQEAAAAAAAAAAAAAAAAAAAAA/9oADAMBAAIRAxEAPwCWApgv/9k=");
 
         public void Dispose()
         {

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -35,7 +34,7 @@ namespace VELTAREX.Tests
             using (var api = new WebApi(Data))
             using (var phone = new Phone(api, null, "PHONE_CAMERA=" + Camera(2400, 1600), Gps))
             {
-                OpenCompletedTask(phone, api);
+                phone.OpenCompletedTask(api, "tech1", "Pose boîtier PB 2", "Type photo");
                 phone.WaitFor("Type photo");
                 phone.Type("(1 PB |", "PB");
                 phone.WaitFor("(1 PT-0000)");
@@ -43,7 +42,7 @@ namespace VELTAREX.Tests
                 phone.WaitFor("= PB-TERRAIN-1", "cancel.png");
                 AddPb(phone, "PB-TERRAIN-1");
                 phone.WaitFor("125 – ID PB déjà existant");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 AddPb(phone, "PB-TERRAIN-2");
                 phone.WaitFor("(1 PT-0000 | 2 PB-TERRAIN-1 | 3 PB-TERRAIN-2)");
                 phone.Tap("cancel.png");
@@ -58,10 +57,10 @@ namespace VELTAREX.Tests
                 TakePhoto(phone, 2);
                 phone.Tap("Enregistrer");
                 phone.WaitFor("106 – Les informations sont incomplètes.");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 phone.Type("editor", "Boitier pose");
                 phone.WaitFor("Boitier pose");
-                Save(phone);
+                phone.Save();
                 phone.WaitFor("== ActionsListSavedView", "À synchroniser : 2");
 
                 var files = Directory.GetFiles(phone.Storage, "*_PHO.jpg", SearchOption.AllDirectories);
@@ -87,23 +86,23 @@ namespace VELTAREX.Tests
             using (var api = new WebApi(Data))
             using (var phone = new Phone(api, null, "PHONE_CAMERA=" + Camera(1500, 2250), Gps))
             {
-                OpenCompletedTask(phone, api);
+                phone.OpenCompletedTask(api, "tech1", "Pose boîtier PB 2", "Type photo");
                 FillPlan(phone, "PA-77");
                 phone.Send("set PHONE_REFUSE=Location");
                 phone.Tap("Enregistrer");
                 phone.WaitFor("108-VELTAREX Device n'a pas le droit d'accéder au GPS");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 phone.Send("set PHONE_REFUSE=");
-                Save(phone);
+                phone.Save();
                 phone.WaitFor("== ActionsListSavedView", "À synchroniser : 1");
 
-                OpenTask(phone);
+                phone.OpenCompletedTask("Pose boîtier PB 2", "Type photo");
                 FillPlan(phone, "PA-78");
                 phone.Send("set PHONE_GPS=off");
                 phone.Tap("Enregistrer");
                 phone.WaitFor("105 – VELTAREX ne peut pas accéder à votre position GPS.");
                 phone.Tap("button Ok");
-                Save(phone, confirmOnly: true);
+                phone.Save(confirmOnly: true);
                 phone.WaitFor("== ActionsListSavedView", "À synchroniser : 2");
 
                 var files = Directory.GetFiles(phone.Storage, "*_PLA.jpg", SearchOption.AllDirectories);
@@ -118,7 +117,7 @@ namespace VELTAREX.Tests
                         (p.Type_plan, p.Comment, p.Id_tache_trav, p.Latitude, p.Longitude)));
                     Assert.Equal(2, db.Table<AppointmentSql>().Single(t => t.Id_tache == 1000).ActionPlanCount);
                     Assert.Empty(db.Table<ActionPhotoModel>().ToList());
-                    var codes = db.Table<DeviceExceptionModel>().Select(e => e.Code_ER).ToList();
+                    var codes = phone.Codes();
                     Assert.Contains("0144", codes); // 108
                     Assert.Contains("0145", codes); // 105
                 }
@@ -143,11 +142,11 @@ namespace VELTAREX.Tests
 
                 phone.Tap("PHOTOICON.png");
                 phone.WaitFor("109-VELTAREX Device n'a pas le droit d'accéder au Caméra");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 phone.Send("set PHONE_REFUSE=Storage");
                 phone.Tap("PHOTOICON.png");
                 phone.WaitFor("110-VELTAREX Device n'a pas le droit d'accéder au Stockage");
-                ClosePopup(phone);
+                phone.ClosePopup();
                 phone.Send("set PHONE_REFUSE=");
                 phone.Tap("PHOTOICON.png");
                 phone.WaitFor("211 - Un problème est survenu à l'enregistrement de la photo");
@@ -166,7 +165,7 @@ namespace VELTAREX.Tests
                 phone.WaitFor("== ActionSavedView ==", "Type photo");
                 Thread.Sleep(1100);
                 FillPhoto(phone);
-                Save(phone);
+                phone.Save();
                 phone.WaitFor("== ActionsListView", "À synchroniser : 1");
 
                 var file = Directory.GetFiles(phone.Storage, "*_PHO.jpg", SearchOption.AllDirectories).Single();
@@ -175,7 +174,7 @@ namespace VELTAREX.Tests
                     var photo = db.Table<ActionPhotoModel>().Single();
                     Assert.Equal((Path.GetFileName(file), "PT-0001", 1001), (photo.Nom_photo, photo.PB, photo.Id_tache_trav));
                     Assert.Empty(db.Table<LibellePhotoModel>().ToList());
-                    var codes = db.Table<DeviceExceptionModel>().Select(e => e.Code_ER).ToList();
+                    var codes = phone.Codes();
                     Assert.True(new[] { "0148", "0135", "0129" }.All(codes.Contains)); // 109, 110, 211
                 }
             }
@@ -209,27 +208,6 @@ namespace VELTAREX.Tests
 
         private static double Degrees(Rational[] dms) => dms[0].ToDouble() + dms[1].ToDouble() / 60 + dms[2].ToDouble() / 3600;
 
-        private static void OpenCompletedTask(Phone phone, WebApi api)
-        {
-            phone.Activate(api, "tech1");
-            phone.Tap("Tâches réalisées");
-            OpenTask(phone);
-        }
-
-        /// <summary>From the completed list: opens the day's group when it is collapsed, then the task.</summary>
-        private static void OpenTask(Phone phone)
-        {
-            phone.WaitFor("== ActionsListSavedView");
-            Thread.Sleep(1000);
-            if (!phone.WaitFor("== ActionsListSavedView").Contains("Pose boîtier PB 2"))
-            {
-                phone.Tap("| ▼");
-            }
-            phone.WaitFor("Pose boîtier PB 2");
-            phone.Tap("Pose boîtier PB 2");
-            phone.WaitFor("== ActionSavedView ==", "Type photo");
-        }
-
         private static void AddPb(Phone phone, string pb)
         {
             phone.Tap("AddEnabled.png");
@@ -242,12 +220,7 @@ namespace VELTAREX.Tests
         private static void TakePhoto(Phone phone, int count)
         {
             phone.Tap("PHOTOICON.png");
-            var until = DateTime.Now.AddSeconds(30);
-            while (Regex.Matches(phone.Screen, @"image  \(picture\)").Count != count || phone.Screen.Contains("== popup"))
-            {
-                Assert.True(DateTime.Now < until, "Thumbnails not shown\n" + phone.Output);
-                Thread.Sleep(100);
-            }
+            phone.WaitUntil(() => Regex.Matches(phone.Screen, @"image  \(picture\)").Count == count && !phone.Screen.Contains("== popup"), "Thumbnails not shown", 30);
         }
 
         /// <summary>The plan tab with type PA, its identifier, a comment and one picture.</summary>
@@ -257,8 +230,8 @@ namespace VELTAREX.Tests
             phone.WaitFor("Type plan");
             phone.Type("(1 PB |", "PA");
             phone.WaitFor("Identifiant PA");
-            phone.Send(After(phone, "Identifiant PA", "editor") + " " + id);
-            phone.Send(After(phone, "Commentaire", "editor") + " Plan " + id);
+            phone.Send(phone.After("Identifiant PA", "editor") + " " + id);
+            phone.Send(phone.After("Commentaire", "editor") + " Plan " + id);
             phone.WaitFor("] " + id, "] Plan " + id);
             TakePhoto(phone, 1);
         }
@@ -271,29 +244,6 @@ namespace VELTAREX.Tests
             phone.Type("editor", "Chambre ouverte");
             phone.WaitFor("= PT-0001", "Chambre ouverte");
             TakePhoto(phone, 1);
-        }
-
-        private static void Save(Phone phone, bool confirmOnly = false)
-        {
-            if (!confirmOnly)
-            {
-                phone.Tap("Enregistrer");
-            }
-            phone.WaitFor("301 – Confirmez-vous l’enregistrement ?");
-            phone.Tap("button Confirmer");
-        }
-
-        private static void ClosePopup(Phone phone)
-        {
-            phone.Tap("button Ok");
-            phone.WaitFor("== ActionSavedView ==");
-        }
-
-        private static string After(Phone phone, string text, string kind)
-        {
-            var lines = phone.Screen.Split('\n');
-            var start = Array.FindIndex(lines, l => l.Contains(text));
-            return lines.Skip(start + 1).First(l => Regex.IsMatch(l, @"^\s*\d+ " + kind)).Trim().Split(' ')[0];
         }
     }
 }

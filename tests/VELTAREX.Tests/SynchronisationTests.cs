@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using VELTAREX.Models;
 using Xunit;
@@ -24,15 +23,13 @@ namespace VELTAREX.Tests
       ""PbTaches"": [ { ""Id"": 7000, ""IdTache"": 2000, ""IPON_PT"": ""PT-C1"", ""IsRealised"": true, ""Ordre"": 1 } ] }
   ] }";
 
-        static string Files(Phone phone, string folder) => Path.Combine(phone.Storage, "Android/data/com.veltarex.droid/files", folder);
-
         // A row queued as the forms store it (Statut 1) and, when named, its file in Pictures or MesureFiles.
         static void Queue(Phone phone, object row, string folder = null, string file = null)
         {
             if (file != null)
             {
-                Directory.CreateDirectory(Files(phone, folder));
-                File.WriteAllText(Path.Combine(Files(phone, folder), file), folder + " " + file);
+                Directory.CreateDirectory(phone.Files(folder));
+                File.WriteAllText(Path.Combine(phone.Files(folder), file), folder + " " + file);
             }
             using (var db = phone.Db())
             {
@@ -47,12 +44,7 @@ namespace VELTAREX.Tests
         // Taps Synchroniser once the last run has turned it back on.
         static void Sync(Phone phone)
         {
-            var until = DateTime.Now.AddSeconds(20);
-            while (!phone.Screen.Contains("button Synchroniser") || phone.Screen.Contains("Synchroniser (disabled)"))
-            {
-                if (DateTime.Now > until) throw new Exception("Synchroniser not enabled\n" + phone.Output);
-                Thread.Sleep(200);
-            }
+            phone.WaitUntil(() => phone.Screen.Contains("button Synchroniser") && !phone.Screen.Contains("Synchroniser (disabled)"), "Synchroniser not enabled");
             phone.Tap("button Synchroniser");
         }
 
@@ -101,7 +93,7 @@ namespace VELTAREX.Tests
                     var tache = db.Table<AppointmentSql>().Single(t => t.Id_tache == 2001);
                     Assert.True(tache.IsSynchronized && tache.Statut_tache == 1);
                 }
-                Assert.Empty(Directory.GetFiles(Files(phone, "Pictures")).Concat(Directory.GetFiles(Files(phone, "MesureFiles"))));
+                Assert.Empty(Directory.GetFiles(phone.Files("Pictures")).Concat(Directory.GetFiles(phone.Files("MesureFiles"))));
             }
         }
 
@@ -132,13 +124,6 @@ namespace VELTAREX.Tests
             }
         }
 
-        static void Change(WebApi api, Action<JObject> change)
-        {
-            var state = api.State();
-            change(state);
-            api.SetState(state);
-        }
-
         [Fact]
         public void ConflictsAreShownOnePerPopupThenTheListsAreReloaded()
         {
@@ -147,7 +132,7 @@ namespace VELTAREX.Tests
             {
                 phone.Activate(api, "tech1");
                 // Meanwhile on the server: A was realised by someone else, B was cancelled.
-                Change(api, s =>
+                api.Change(s =>
                 {
                     Tache(s, 2001)["Statut_tache"] = 1;
                     s["Taches"].First(e => (int)e["Tache"]["Id_tache"] == 2001)["Conflit"] = 1;
@@ -183,7 +168,7 @@ namespace VELTAREX.Tests
             {
                 phone.Activate(api, "tech1");
                 phone.WaitFor("Tâches à réaliser : 2");
-                Change(api, s => Tache(s, 2002)["Date_annulation"] = DateTime.Now);
+                api.Change(s => Tache(s, 2002)["Date_annulation"] = DateTime.Now);
 
                 Sync(phone);
                 phone.WaitFor("217 – La tâche Tirage B a été annulée");
@@ -219,13 +204,13 @@ namespace VELTAREX.Tests
                 phone.WaitFor("== HomeView ==");
                 phone.Send("set PHONE_NETWORK=on");
 
-                Change(api, s => s["Version"]["Hors_Ligne"] = true);
+                api.Change(s => s["Version"]["Hors_Ligne"] = true);
                 Sync(phone);
                 phone.WaitFor("114 – Suite à une intervention en cours");
                 phone.Tap("Ok");
                 phone.WaitFor("== HomeView ==");
 
-                Change(api, s => { s["Version"]["Hors_Ligne"] = false; s["Version"]["Version"] = "2.0"; });
+                api.Change(s => { s["Version"]["Hors_Ligne"] = false; s["Version"]["Version"] = "2.0"; });
                 Sync(phone);
                 phone.WaitFor("208");
                 phone.Tap("Ok");
@@ -282,7 +267,7 @@ namespace VELTAREX.Tests
 
                 // A photo for the synchronised task C, cancelled since on the server.
                 phone.WaitFor("== HomeView ==");
-                Change(api, s => Tache(s, 2000)["Date_annulation"] = DateTime.Now);
+                api.Change(s => Tache(s, 2000)["Date_annulation"] = DateTime.Now);
                 Queue(phone, Photo(2000, "20250101_100005_PHO.jpg"), "Pictures", "20250101_100005_PHO.jpg");
                 Sync(phone);
                 phone.WaitFor("216 – La tâche Pose C a été annulée. Vos documents ont bien été enregistrés");
