@@ -309,25 +309,24 @@ namespace VELTAREX.ViewModels
 
         public async Task ClosePopups()
         {
-            await Device.InvokeOnMainThreadAsync(async () =>
-            {
-                if (PopupNavigation.Instance.PopupStack.Count > 0)
-                {
-                    await PopupNavigation.Instance.PopAllAsync();
-                }
-            });
+            await Device.InvokeOnMainThreadAsync(PopAll);
         }
 
         private async Task ShowPopupPage(Func<PopupPage> createPage)
         {
             await Device.InvokeOnMainThreadAsync(async () =>
             {
-                if (PopupNavigation.Instance.PopupStack.Count > 0)
-                {
-                    await PopupNavigation.Instance.PopAllAsync();
-                }
+                await PopAll();
                 await PopupNavigation.Instance.PushAsync(createPage());
             });
+        }
+
+        private static async Task PopAll()
+        {
+            if (PopupNavigation.Instance.PopupStack.Count > 0)
+            {
+                await PopupNavigation.Instance.PopAllAsync();
+            }
         }
 
         #endregion
