@@ -1,4 +1,4 @@
-// Stands in for Mono.Android's Android.Content (Context, Intent, ClipData, ContentResolver), Android.Net.Uri, Android.OS and Android.Util.
+// Stands in for Mono.Android's Android.Content (Context, Intent, ClipData, ContentResolver), Android.Hardware.Usb, Android.Net.Uri, Android.OS and Android.Util.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,6 +8,7 @@ namespace Android.Content
     public class Context
     {
         public const string ActivityService = "activity";
+        public const string UsbService = "usb";
 
         public string PackageName => Phone.ManifestAttribute("package");
 
@@ -15,7 +16,7 @@ namespace Android.Content
 
         public Res.Resources Resources { get; } = new Res.Resources();
 
-        public object GetSystemService(string name) => name == ActivityService ? new Android.App.ActivityManager() : null;
+        public object GetSystemService(string name) => name == ActivityService ? new Android.App.ActivityManager() : name == UsbService ? new Android.Hardware.Usb.UsbManager() : null;
     }
 
     public class ContentResolver
@@ -112,6 +113,39 @@ namespace Android.Content.Res
     public class Resources
     {
         public Android.Util.DisplayMetrics DisplayMetrics { get; } = new Android.Util.DisplayMetrics();
+    }
+}
+
+namespace Android.Hardware.Usb
+{
+    public class UsbManager
+    {
+        internal UsbManager()
+        {
+        }
+
+        /// <summary>The attached USB devices by name: the phone's PHONE_USB key, if any.</summary>
+        public IDictionary<string, UsbDevice> DeviceList
+        {
+            get
+            {
+                var name = Phone.Setting("PHONE_USB");
+                var devices = new Dictionary<string, UsbDevice>();
+                if (!string.IsNullOrEmpty(name))
+                    devices[name] = new UsbDevice(name);
+                return devices;
+            }
+        }
+    }
+
+    public class UsbDevice
+    {
+        internal UsbDevice(string deviceName)
+        {
+            DeviceName = deviceName;
+        }
+
+        public string DeviceName { get; }
     }
 }
 

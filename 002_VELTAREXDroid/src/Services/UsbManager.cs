@@ -1,3 +1,4 @@
+using System.Linq;
 using VELTAREX.Services;
 
 [assembly: Xamarin.Forms.Dependency(typeof(VELTAREX.Droid.Services.UsbManager))]
@@ -7,12 +8,12 @@ namespace VELTAREX.Droid.Services
     public class UsbManager : IUsbManager
     {
         /// <summary>
-        /// The name of the attached USB key (the phone's PHONE_USB), or null when none is attached.
+        /// The name of the first USB device Android's USB service sees attached, or null when none is.
         /// </summary>
         public string IsdetectedUSB()
         {
-            var name = System.Environment.GetEnvironmentVariable("PHONE_USB");
-            return string.IsNullOrEmpty(name) ? null : name;
+            var usb = (Android.Hardware.Usb.UsbManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.UsbService);
+            return usb.DeviceList.Values.FirstOrDefault()?.DeviceName;
         }
     }
 }
