@@ -164,8 +164,8 @@ namespace VELTAREX.Droid.Services
                     await fileOutputStream.WriteAsync(data);
                 }
                 // EXIF dates use colons in the date part, for example "2024:03:05 14:07:09", and
-                // local time.
-                var dateFormat = (DateTime.Now).ToString("yyyy:MM:dd HH:mm:ss");
+                // local time, whatever the phone's culture.
+                var dateFormat = (DateTime.Now).ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
                 try
                 {
                     using (var newFile = new ExifInterface(filePath))

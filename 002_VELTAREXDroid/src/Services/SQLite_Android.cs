@@ -16,9 +16,9 @@ namespace VELTAREX.Droid.Services
             
             if (!File.Exists(path))
             {
-                // Creates an empty file when the database does not exist yet. The stream is never
-                // disposed.
+                // Creates an empty file when the database does not exist yet, and closes it.
                 var s = new FileStream(path, FileMode.OpenOrCreate);
+                s.Dispose();
             }
 
             var conn = new SQLiteAsyncConnection(path);
