@@ -38,11 +38,20 @@ namespace VELTAREX.Tests
                 phone.OpenCompletedTask(api, "tech1", "Pose boîtier PB 2");
                 phone.Tap("comments.png");
                 phone.WaitFor("Type commentaire");
+                // An identifier typed under PA is dropped when the type becomes PB, which needs its PB.
+                phone.Type("(1 PB |", "PA");
+                phone.WaitFor("Identifiant PA");
+                phone.Send(phone.After("Identifiant PA", "editor") + " PA-5");
+                phone.WaitFor("PA-5");
                 phone.Type("(1 PB |", "PB");
                 phone.WaitFor("(1 PT-0000)");
-                phone.Type("(1 PT-0000)", "PT-0000");
                 phone.Type("editor", "Boitier fissure");
                 phone.WaitFor("Boitier fissure");
+                phone.Tap("Enregistrer");
+                phone.WaitFor("106");
+                phone.ClosePopup();
+                phone.Type("(1 PT-0000)", "PT-0000");
+                phone.WaitFor("= PT-0000");
                 phone.Save();
                 phone.WaitFor("À synchroniser : 1");
 
@@ -81,7 +90,7 @@ namespace VELTAREX.Tests
                 using (var db = phone.Db())
                 {
                     var comment = db.Table<ActionCommentModel>().Single();
-                    Assert.Equal(("PB", "PT-0000", "Boitier fissure", 1000), (comment.Type_comment, comment.PB, comment.Comment, comment.Id_tache_trav));
+                    Assert.Equal(("PB", "PT-0000", "Boitier fissure", 1000, ""), (comment.Type_comment, comment.PB, comment.Comment, comment.Id_tache_trav, comment.id_Technique ?? ""));
                     Assert.Equal("48.8566", comment.Latitude);
                     var escalade = db.Table<ActionEscaladeModel>().Single();
                     Assert.Equal(("PA", "PA-77", "Acces bloque", 1000), (escalade.Type_escalade, escalade.id_Technique, escalade.Comment, escalade.Id_tache_trav));
@@ -97,6 +106,31 @@ namespace VELTAREX.Tests
                     var task = db.Table<AppointmentSql>().Single(t => t.Id_tache == 1000);
                     Assert.Equal((1, 1, 2), (task.ActionCommentaireCount, task.ActionEscaladeCount, task.ActionFilesCount));
                 }
+
+                // PT-0000 now has its files; a field PB picked after it has none.
+                phone.OpenCompletedTask("Pose boîtier PB 2");
+                phone.Tap("MesureIconDesabled.png");
+                phone.WaitFor("Fichier texte");
+                foreach (var pb in new[] { "PB-X", "PB-Y" })
+                {
+                    phone.Tap("AddEnabled.png");
+                    phone.WaitFor("== popup PopupPBPage", "Saisir PB");
+                    phone.Type("editor", pb);
+                    phone.WaitFor("editor [] " + pb);
+                    phone.Tap("button Confirmer");
+                    phone.WaitFor("= " + pb);
+                }
+                phone.Type("(1 PT-0000", "PT-0000");
+                WaitCounts(phone, 1, 1);
+                phone.Tap("cancel.png");
+                phone.WaitFor("== popup PopupPbDevicePage", "PB-X");
+                phone.Tap("PB-X");
+                phone.WaitFor("(1 PT-0000 | 2 PB-Y)");
+                phone.Type("(1 PT-0000", "PB-Y");
+                phone.WaitFor("= PB-Y");
+                WaitCounts(phone, 0, 0);
+                phone.Tap("Enregistrer");
+                phone.WaitFor("106");
             }
         }
 
@@ -211,6 +245,7 @@ namespace VELTAREX.Tests
             var usb = Paths.NewFolder();
             File.WriteAllText(Path.Combine(usb, "rapport.pdf"), "%PDF-1.4");
             File.WriteAllText(Path.Combine(usb, "m1.txt"), "mesure");
+            File.WriteAllText(Path.Combine(usb, "m2.txt"), "mesure 2");
             File.WriteAllBytes(Path.Combine(usb, "t1.sor"), new byte[] { 1, 2, 3 });
             using (var api = new WebApi(Data))
             using (var phone = new Phone(api, null, "PHONE_USB=KEY"))
@@ -249,10 +284,26 @@ namespace VELTAREX.Tests
                 phone.WaitFor("115", "m1.txt", "déjà sélectionné");
                 phone.ClosePopup();
                 WaitCounts(phone, 0, 1);
+                // Kept, then another file: only that one is added.
+                phone.Send("set PHONE_CHOOSER=" + Path.Combine(usb, "m2.txt"));
+                phone.Send(phone.After("Fichier texte", "tap"));
+                phone.WaitFor("311");
+                phone.Tap("button Annuler");
+                WaitCounts(phone, 0, 2);
 
                 phone.Send("set PHONE_CHOOSER=" + Path.Combine(usb, "t1.sor"));
                 phone.Send(phone.After("Mesures optiques", "tap"));
-                WaitCounts(phone, 1, 1);
+                WaitCounts(phone, 1, 2);
+                phone.Send(phone.After("Mesures optiques", "tap"));
+                phone.WaitFor("311");
+                phone.Tap("button Annuler");
+                phone.WaitFor("115", "t1.sor");
+                phone.ClosePopup();
+                WaitCounts(phone, 1, 2);
+                using (var db = phone.Db())
+                {
+                    Assert.Equal(new[] { "m1.txt", "m2.txt", "t1.sor" }, db.Table<FichierMesureModel>().ToList().Select(f => f.Libelle_fichier).OrderBy(n => n));
+                }
                 phone.Tap("button Annuler");
                 phone.WaitFor("302");
                 phone.Tap("button Confirmer");
@@ -262,7 +313,7 @@ namespace VELTAREX.Tests
                 {
                     Assert.Empty(db.Table<FichierMesureModel>().ToList());
                     var codes = phone.Codes();
-                    Assert.Equal(new[] { "0111", "0113", "0135", "0146", "0149", "0152" }, codes.OrderBy(c => c));
+                    Assert.Equal(new[] { "0111", "0111", "0113", "0135", "0146", "0149", "0152", "0152", "0152" }, codes.OrderBy(c => c));
                     Assert.Equal(0, db.Table<AppointmentSql>().Single(t => t.Id_tache == 1000).ActionFilesCount);
                 }
                 Assert.Empty(Directory.GetFiles(phone.Storage, "*_MES.*", SearchOption.AllDirectories));

@@ -180,6 +180,65 @@ namespace VELTAREX.Tests
             }
         }
 
+        [Fact]
+        public void TypePbNeedsAPb_APictureThatCannotBeWrittenStopsTheSaveAt211()
+        {
+            using (var api = new WebApi(Data))
+            using (var phone = new Phone(api, null, "PHONE_CAMERA=" + Camera(2400, 1600), Gps))
+            {
+                phone.OpenCompletedTask(api, "tech1", "Pose boîtier PB 2", "Type photo");
+                phone.Type("(1 PB |", "PB");
+                phone.WaitFor("(1 PT-0000)");
+                phone.Type("editor", "Boitier pose");
+                phone.WaitFor("Boitier pose");
+                TakePhoto(phone, 1);
+                SaveWithoutPbThenWithAnUnwritablePictureFolder(phone, 0);
+                phone.WaitFor("== ActionsListSavedView", "À synchroniser : 1");
+
+                phone.OpenCompletedTask("Pose boîtier PB 2", "Type photo");
+                phone.Tap("agenda.png");
+                phone.WaitFor("Type plan");
+                phone.Type("(1 PB |", "PB");
+                phone.WaitFor("(1 PT-0000)");
+                phone.Send(phone.After("Commentaire", "editor") + " Plan PB");
+                phone.WaitFor("] Plan PB");
+                TakePhoto(phone, 1);
+                SaveWithoutPbThenWithAnUnwritablePictureFolder(phone, 1);
+                phone.WaitFor("== ActionsListSavedView", "À synchroniser : 2");
+
+                using (var db = phone.Db())
+                {
+                    Assert.Equal("PT-0000", db.Table<ActionPhotoModel>().Single().PB);
+                    Assert.Equal("PT-0000", db.Table<ActionPlanModel>().Single().PB);
+                }
+            }
+        }
+
+        /// <summary>Enregistrer gives 106 with no PB; with the PB, a file in the way of the Pictures folder gives 211 and nothing more is kept; then the save goes through.</summary>
+        private static void SaveWithoutPbThenWithAnUnwritablePictureFolder(Phone phone, int saved)
+        {
+            phone.Tap("Enregistrer");
+            phone.WaitFor("106 – Les informations sont incomplètes.");
+            phone.ClosePopup();
+            phone.Type("(1 PT-0000)", "PT-0000");
+            phone.WaitFor("= PT-0000");
+            var pictures = phone.Files("Pictures");
+            Directory.CreateDirectory(pictures);
+            Directory.Move(pictures, pictures + ".aside");
+            File.WriteAllText(pictures, "");
+            phone.Save();
+            phone.WaitFor("211 - Un problème est survenu à l'enregistrement de la photo");
+            phone.Tap("button Annuler");
+            phone.WaitFor("== ActionSavedView ==");
+            using (var db = phone.Db())
+            {
+                Assert.Equal(saved, db.Table<ActionPhotoModel>().Count() + db.Table<ActionPlanModel>().Count());
+            }
+            File.Delete(pictures);
+            Directory.Move(pictures + ".aside", pictures);
+            phone.Save();
+        }
+
         private static string Camera(int width, int height)
         {
             var path = Path.Combine(Paths.NewFolder(), "camera.jpg");

@@ -9,8 +9,8 @@ namespace VELTAREX.Tests
     /// <summary>Issue 11: the home page counters, the schedule and a task picked on it (jobs J4, J5, J6).</summary>
     public class ScheduleTests
     {
-        // Tasks of this week (S+N is Monday + N days): 2102 runs over three days, 2103's only PB is already
-        // realised, 2100 is done (loaded as synchronised, so neither to do nor on the schedule).
+        // Tasks of this week (S+N is Monday + N days): 2102 runs over three days, 2104 from an evening to the next
+        // one, 2103's only PB is already realised, 2100 is done (loaded as synchronised, so neither to do nor on the schedule).
         private const string Data = @"{
   ""Users"": [ { ""Id_user"": 21, ""Login"": ""tech21"", ""Nom"": ""Roux"", ""Prenom"": ""Marc"", ""Statut"": 1, ""MsgId"": 1 } ],
   ""Taches"": [
@@ -24,6 +24,9 @@ namespace VELTAREX.Tests
     { ""Tache"": { ""Id_tache"": 2103, ""Id_tache_parent"": 210, ""Title"": ""Soudure PM 21"", ""StartDate"": ""S+3 13:00"", ""EndDate"": ""S+3 15:00"",
         ""Statut_tache"": 0, ""Id_user_device"": 21, ""Localite"": ""Rennes"" },
       ""PbTaches"": [ { ""Id"": 21031, ""IdTache"": 2103, ""IPON_PT"": ""PT-214"", ""IsRealised"": true, ""Ordre"": 1 } ] },
+    { ""Tache"": { ""Id_tache"": 2104, ""Id_tache_parent"": 210, ""Title"": ""Astreinte 21"", ""StartDate"": ""S+4 18:00"", ""EndDate"": ""S+5 19:00"",
+        ""Statut_tache"": 0, ""Id_user_device"": 21, ""Localite"": ""Rennes"" },
+      ""PbTaches"": [ { ""Id"": 21041, ""IdTache"": 2104, ""IPON_PT"": ""PT-215"", ""IsRealised"": false, ""Ordre"": 1 } ] },
     { ""Tache"": { ""Id_tache"": 2100, ""Id_tache_parent"": 210, ""Title"": ""Mesure PM 21"", ""StartDate"": ""S+0 08:00"", ""EndDate"": ""S+0 10:00"",
         ""Statut_tache"": 1, ""Id_user_device"": 21, ""Localite"": ""Rennes"", ""DateRealisation"": ""S+0 10:00"" },
       ""PbTaches"": [ { ""Id"": 21001, ""IdTache"": 2100, ""IPON_PT"": ""PT-210"", ""IsRealised"": true, ""Ordre"": 1 } ] }
@@ -50,7 +53,7 @@ namespace VELTAREX.Tests
             using (var phone = new Phone(api))
             {
                 phone.Activate(api, "tech21");
-                phone.WaitFor("== HomeView ==", "Tâches à réaliser : 3", "À synchroniser : 0");
+                phone.WaitFor("== HomeView ==", "Tâches à réaliser : 4", "À synchroniser : 0");
 
                 // Work recorded meanwhile: one item of each kind, a measurement file not confirmed, the done task unsent.
                 using (var db = phone.Db())
@@ -65,7 +68,7 @@ namespace VELTAREX.Tests
                 }
                 // Back shows the login page, which leads to the home page again: it counts anew.
                 phone.Send("back");
-                phone.WaitFor("== HomeView ==", "Tâches à réaliser : 3", "À synchroniser : 6");
+                phone.WaitFor("== HomeView ==", "Tâches à réaliser : 4", "À synchroniser : 6");
 
                 phone.Tap("Planning");
                 var screen = phone.WaitFor("== PlaningView ==", Week(Monday), "Soudure PM 21");
@@ -74,6 +77,9 @@ namespace VELTAREX.Tests
                 Assert.Equal(new[] { "10:00-16:59 Tirage ZT 21" }, Day(screen, Monday.AddDays(2)));
                 Assert.Equal(new[] { "08:00-16:59 Tirage ZT 21", "13:00-15:00 Soudure PM 21" }, Day(screen, Monday.AddDays(3)));
                 Assert.Equal(new[] { "08:00-12:00 Tirage ZT 21" }, Day(screen, Monday.AddDays(4)));
+                // Only the working hours between its two evenings.
+                Assert.Equal(new[] { "08:00-16:59 Astreinte 21" }, Day(screen, Monday.AddDays(5)));
+                Assert.Empty(Day(screen, Monday.AddDays(6)));
                 Assert.DoesNotContain("Mesure PM 21", screen);
 
                 // Any day of a task opens that task.

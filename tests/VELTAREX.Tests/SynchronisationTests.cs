@@ -261,8 +261,25 @@ namespace VELTAREX.Tests
                 Assert.Equal(new[] { "0110", "20250101_100003123_MES.sor" }, new[] { (string)prob["Type_erreur"], (string)prob["Nom_fichier"] });
                 using (var db = phone.Db())
                 {
-                    Assert.Equal(0, db.Table<FichierMesureModel>().Count());
+                    Assert.Equal(0, db.Table<FichierMesureModel>().Count() + db.Table<ProbMesureModel>().Count());
                 }
+                phone.Tap("Ok");
+
+                // A plan picture the web API refuses (its name is taken by a folder there) stays queued, reported as 0102.
+                phone.WaitFor("== HomeView ==");
+                var refused = Path.Combine(api.Folder, "files", "device", "20250101_100006_PLA.jpg");
+                Directory.CreateDirectory(refused);
+                Queue(phone, new ActionPlanModel { Statut = 1, Date_plan = DateTime.Now, Id_tache_trav = 2001, Id_resp_plan = 1, Type_plan = "Plan", Nom_photo_plan = "20250101_100006_PLA.jpg" }, "Pictures", "20250101_100006_PLA.jpg");
+                Sync(phone);
+                phone.WaitFor("213 – 1 photos ont une anomalie.");
+                prob = api.State()["ProbPhotos"].Last;
+                Assert.Equal(new[] { "0102", "20250101_100006_PLA.jpg" }, new[] { (string)prob["Type_erreur"], (string)prob["Nom_photo"] });
+                Assert.Empty(api.State()["Plans"]);
+                using (var db = phone.Db())
+                {
+                    Assert.Equal(1, db.Table<ActionPlanModel>().Count());
+                }
+                Directory.Delete(refused);
                 phone.Tap("Ok");
 
                 // A photo for the synchronised task C, cancelled since on the server.

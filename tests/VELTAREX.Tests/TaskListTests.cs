@@ -112,6 +112,9 @@ namespace VELTAREX.Tests
     { ""Tache"": { ""Id_tache"": 3201, ""Id_tache_parent"": 320, ""Title"": ""Pose PB 32"", ""StartDate"": ""J+0 08:00"", ""EndDate"": ""J+0 12:00"",
         ""Statut_tache"": 0, ""Id_user_device"": 32, ""Localite"": ""Brest"", ""Adresse"": ""5 rue de Siam"", ""CodeInsee"": """" },
       ""PbTaches"": [ { ""Id"": 32011, ""IdTache"": 3201, ""IPON_PT"": ""PT-321"", ""IsRealised"": false, ""Ordre"": 1 } ] },
+    { ""Tache"": { ""Id_tache"": 3203, ""Id_tache_parent"": 320, ""Title"": ""Soudure PM 32"", ""StartDate"": ""J+0 13:00"", ""EndDate"": ""J+0 15:00"",
+        ""Statut_tache"": 0, ""Id_user_device"": 32, ""Localite"": ""Brest"", ""Adresse"": ""1 impasse Inconnue"", ""CodeInsee"": ""29019"" },
+      ""PbTaches"": [ { ""Id"": 32031, ""IdTache"": 3203, ""IPON_PT"": ""PT-323"", ""IsRealised"": false, ""Ordre"": 1 } ] },
     { ""Tache"": { ""Id_tache"": 3202, ""Id_tache_parent"": 320, ""Title"": ""Tirage ZT 32"", ""StartDate"": ""J+1 08:00"", ""EndDate"": ""J+1 12:00"",
         ""Statut_tache"": 0, ""Id_user_device"": 32, ""Localite"": ""Quimper"", ""Adresse"": ""2 rue Kereon"", ""CodeInsee"": ""29232"" },
       ""PbTaches"": [ { ""Id"": 32021, ""IdTache"": 3202, ""IPON_PT"": ""PT-322"", ""IsRealised"": false, ""Ordre"": 1 } ] } ]
@@ -137,7 +140,7 @@ namespace VELTAREX.Tests
                 phone.Tap("Ok");
                 phone.WaitFor("== ActionsListView ==");
 
-                // The task without INSEE code is left off the map once the warning is read.
+                // The task without INSEE code is left off the map once the warning is read, and so is the one the geocoder can't place.
                 phone.Send("set PHONE_NETWORK=on");
                 phone.Tap("pin.png");
                 phone.WaitFor("Non identification position", "121 – Au moins une tache avec une position non identifiée.");
@@ -145,6 +148,7 @@ namespace VELTAREX.Tests
                 phone.Tap("Ok");
                 var screen = phone.WaitFor("== ActionMapsView ==", "Centre 47.9960, -4.1020 (100 km)", "button Tirage ZT 32");
                 Assert.DoesNotContain("Pose PB 32", screen);
+                Assert.DoesNotContain("Soudure PM 32", screen);
             }
         }
     }

@@ -31,7 +31,7 @@ namespace VELTAREX.Models
             set
             {
                 pbTacheDevice = value;
-                OnPropertyChanged("pbTacheDevice");
+                OnPropertyChanged("PbTacheDevice");
             }
         }
         public bool IsPbTacheDevice

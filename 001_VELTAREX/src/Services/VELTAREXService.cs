@@ -631,8 +631,7 @@ namespace VELTAREX.Services
         }
 
         /// <summary>
-        /// Unlike UploadPhoto there is no EnsureSuccessStatusCode, so an error status returns the
-        /// server's body as if it were a result.
+        /// As in UploadPhoto, an error status throws UploadPhotoException.
         /// </summary>
         public async Task<string> UploadPhotoPlan(byte[] file, string filename, string curentcleActiv)
         {
@@ -650,6 +649,8 @@ namespace VELTAREX.Services
                 var httpClient2 = new HttpClient();
 
                 var response = await httpClient2.PostAsync(url, multiContent);
+
+                response.EnsureSuccessStatusCode();
 
                 var responseString = await response.Content.ReadAsStringAsync();
 
@@ -799,8 +800,8 @@ namespace VELTAREX.Services
             try
             {
                 // GetDocs is a format string: {0} is the value, {1} the unit, {2} the user id and
-                // {3} the escaped key. value and unit go in without escaping.
-                var url = string.Format(Config.Instance.GetDocs, value, unit, iduser,EscapeQueryValue(cleactivation));
+                // {3} the key, each escaped.
+                var url = string.Format(Config.Instance.GetDocs, EscapeQueryValue(value), EscapeQueryValue(unit), iduser,EscapeQueryValue(cleactivation));
 
                 var response = await _httpClient.GetAsync(url);
 

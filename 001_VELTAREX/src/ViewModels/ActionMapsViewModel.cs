@@ -162,6 +162,12 @@ namespace VELTAREX.ViewModels
                     // Geocoding runs one address at a time, so total time grows with the number of
                     // tasks.
                     var positions = await geocoder.GetPositionsForAddressAsync(address);
+                    // An address the geocoder cannot place gets no pin.
+                    if (!positions.Any())
+                    {
+                        await ClosePopups();
+                        continue;
+                    }
 
                     Locations.Add(new Location()
                     {

@@ -102,8 +102,8 @@ namespace VELTAREX.ViewModels
 
         /// <summary>
         /// IsValideForm runs before FillPickerPb, and FillPickerPb is not awaited. So the validity
-        /// check here uses the visibility flags of the previous type. It runs again when
-        /// SelectedTypePB or idTechnique change afterwards.
+        /// check here uses the visibility flags of the previous type. It runs again at the end of
+        /// FillPickerPb, and when SelectedTypePB or idTechnique change afterwards.
         /// </summary>
         public string SelectedTypeComment
         {
@@ -613,7 +613,7 @@ namespace VELTAREX.ViewModels
                         return true;
                     }
                 }
-                else
+                else if (!IsVisiblePickerPB)
                 {
                     if (!string.IsNullOrEmpty(SelectedTypeComment)
                         && !string.IsNullOrEmpty(DetailComment))
@@ -676,6 +676,7 @@ namespace VELTAREX.ViewModels
                     }
 
                     IsVisibleIdTechnique = false;
+                    idTechnique = string.Empty;
                     // Set last so the picker is always visible for "PB", whatever happened above.
                     IsVisiblePickerPB = true;
                 }
@@ -698,9 +699,7 @@ namespace VELTAREX.ViewModels
                         SelectedTypePB = string.Empty;
                     }
                 }
-
-
-
+                IsValideForm();
             }
             catch (Exception)
             {
@@ -753,7 +752,7 @@ namespace VELTAREX.ViewModels
 
         private async Task AddPB()
         {
-            await ShowPopupPB(AppResources.msg302, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)), new Command(async () => await CancelAddPb()));
+            await ShowPopupPB(string.Empty, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)), new Command(async () => await CancelAddPb()));
         }
 
         /// <summary>

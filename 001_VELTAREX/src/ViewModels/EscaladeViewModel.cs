@@ -67,8 +67,7 @@ namespace VELTAREX.ViewModels
                 _SelectedTypeEscalade = value;
                 OnPropertyChanged("SelectedTypeEscalade");
                 // Validation runs before FillPickerPb, so it sees the previous picker visibility
-                // flags. The result can stay stale until another field changes, since FillPickerPb
-                // runs asynchronously and is not awaited here.
+                // flags; FillPickerPb validates again once it has set them.
                 IsValideForm();
                 // This is fire-and-forget: the returned Task is discarded, so the setter returns
                 // before the PB list or the identifier field has been loaded.
@@ -700,6 +699,7 @@ namespace VELTAREX.ViewModels
                     }
 
                     IsVisibleIdTechnique = false;
+                    idTechnique = string.Empty;
                     // This is set last, so the picker is shown whenever the type is "PB", whatever
                     // the checks above did.
                     IsVisiblePickerPB = true;
@@ -719,7 +719,7 @@ namespace VELTAREX.ViewModels
                     IsVisibleRemoveBtn = false;
                     SelectedTypePB = string.Empty;
                 }
-
+                IsValideForm();
             }
             catch (Exception ex)
             {
@@ -776,7 +776,7 @@ namespace VELTAREX.ViewModels
 
         async Task AddPB()
         {
-            await ShowPopupPB(AppResources.msg302, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)),
+            await ShowPopupPB(string.Empty, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)),
                           new Command(async () => await CancelAddPb()));
         }
 

@@ -721,8 +721,8 @@ namespace VELTAREX.ViewModels
         private async Task ALLSelectTxtFiles()
         {
             await ClosePopups();
-            // Here the new pick is joined to the previous pending selection (Newfilestxttosave),
-            // so the list already holds files that have rows and would insert them a second time.
+            // Here the new pick is joined to the previous pending selection (Newfilestxttosave);
+            // SaveALLFilestxt inserts rows only for the files that are not in that selection.
             var (existFiles, filestxtToSave, notSupportedExtensionFiles) = await AllSelectedTxtFiles();
             if (notSupportedExtensionFiles.Count() >= 1)
             {
@@ -980,7 +980,8 @@ namespace VELTAREX.ViewModels
             try
             {
                 // This replaces the remembered txt selection; Accepted later confirms only files
-                // in these lists.
+                // in these lists. Files of the previous selection already have their rows.
+                var filesWithRows = Newfilestxttosave ?? Enumerable.Empty<MediaFile>();
                 Newfilestxttosave = listoffiles;
                 var Query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 1 AND Type_fichier = 'txt'";
                 List<FichierMesureModel> listoffilesSaved = (await _iFichierMesureRepository.ExecuteQuery(Query)).ToList();
@@ -996,9 +997,9 @@ namespace VELTAREX.ViewModels
                     TxtNumbers = listoffiles.Count();
                 }
 
-                // A row is inserted per file with Statut 0 and is only confirmed by Accepted; the
-                // popups are closed on every loop.
-                foreach (MediaFile file in listoffiles)
+                // A row is inserted per new file with Statut 0 and is only confirmed by Accepted;
+                // the popups are closed on every loop.
+                foreach (MediaFile file in listoffiles.Except(filesWithRows))
                 {
                     IsEnabledPb = false;
                     fichiermesure = new FichierMesureModel()
@@ -1017,6 +1018,8 @@ namespace VELTAREX.ViewModels
                     IsValideForm();
                     await ClosePopups();
                 }
+                // Also when every file already had its row.
+                await ClosePopups();
             }
             catch (Exception e)
             {
@@ -1029,6 +1032,7 @@ namespace VELTAREX.ViewModels
             try
             {
 
+                var filesWithRows = Newfilessortosave ?? Enumerable.Empty<MediaFile>();
                 Newfilessortosave = listoffiles;
                 // The confirmed rows counted here are typed 'sor' only, so confirmed '.msor' files
                 // are left out of SorNumbers, unlike GetFile.
@@ -1042,7 +1046,7 @@ namespace VELTAREX.ViewModels
                 {
                     SorNumbers = listoffiles.Count();
                 }
-                foreach (MediaFile file in listoffiles)
+                foreach (MediaFile file in listoffiles.Except(filesWithRows))
                 {
                     IsEnabledPb = false;
                     fichiermesure = new FichierMesureModel()
@@ -1060,6 +1064,8 @@ namespace VELTAREX.ViewModels
                     IsValideForm();
                     await ClosePopups();
                 }
+                // Also when every file already had its row.
+                await ClosePopups();
             }
             catch (Exception e)
             {
@@ -1205,18 +1211,11 @@ namespace VELTAREX.ViewModels
                 var filedevice = (await _iFichierMesureRepository.ExecuteQuery(query)).ToList();
                 var filestxt = filedevice.Where(x => x.Type_fichier == "txt").ToList();
                 var filessor = filedevice.Where(x => x.Type_fichier == "sor" || x.Type_fichier == "msor").ToList();
-                // Counts are only overwritten when files exist, so switching to a point with no
-                // confirmed files keeps the previous point's numbers.
-                if (filestxt.Count > 0)
-                {
-                    TxtNumbers = filestxt.Count;
-                    IsEnabledPb = false;
-                }
-                if (filessor.Count > 0)
-                {
-                    SorNumbers = filessor.Count;
-                    IsEnabledPb = false;
-                }
+                // Counts are set for every point, so a point with no confirmed files shows 0 and
+                // leaves the picker enabled.
+                TxtNumbers = filestxt.Count;
+                SorNumbers = filessor.Count;
+                IsEnabledPb = filestxt.Count == 0 && filessor.Count == 0;
                 IsValideForm();
 
             }
@@ -1304,7 +1303,7 @@ namespace VELTAREX.ViewModels
         {
             if (IsEnabledPb)
             {
-                await ShowPopupPB(AppResources.msg302, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)), new Command(async () => await CancelAddPb()));
+                await ShowPopupPB(string.Empty, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)), new Command(async () => await CancelAddPb()));
             }
 
         }

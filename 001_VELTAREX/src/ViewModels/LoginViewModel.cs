@@ -729,8 +729,8 @@ namespace VELTAREX.ViewModels
 
 
         /// <summary>
-        /// The last checked entry in ListChoices wins. The method has no handling for a list with
-        /// no checked entry.
+        /// The last checked entry in ListChoices wins. With no checked entry it gives -1, which the
+        /// callers ignore.
         /// </summary>
         private int GetChoiceId()
         {
@@ -743,7 +743,7 @@ namespace VELTAREX.ViewModels
                 }
             }
 
-            return actionChoise.ChoiceId;
+            return actionChoise != null ? actionChoise.ChoiceId : -1;
         }
 
         /// <summary>
@@ -923,16 +923,16 @@ namespace VELTAREX.ViewModels
             if (CurrentUser != null )
             {
                 // A user with status 1 has its status refreshed from the server by key first. The
-                // change is logged as action "0201", with 1 as the status before. If that log
-                // fails, startup stops here, on the login view.
+                // change is logged as action "0201", with 1 as the status before. If the refresh
+                // or that log fails, startup stops here, on the login view.
                 if(CurrentUser.Statut == 1)
                 {
                     Config.Instance.SetUrl(CurrentUser.Password);
-                    var user = await _iVELTAREXService.GetUserByCle(CurrentUser.Cle_activation);
-                    CurrentUser.Statut = user.Statut;
-                    await _iUserRepository.Update(CurrentUser);
                     try
                     {
+                        var user = await _iVELTAREXService.GetUserByCle(CurrentUser.Cle_activation);
+                        CurrentUser.Statut = user.Statut;
+                        await _iUserRepository.Update(CurrentUser);
                         var laction = new HistoriqueModel
                         {
                             Id_user = CurrentUser.Id_user,
@@ -2435,9 +2435,7 @@ namespace VELTAREX.ViewModels
                     case 3:
                         device.Libelle = "Action refusée";
                         device.Explication = "Tâche en conflit";
-                        // This stored message keeps the literal {0}, because it is not passed
-                        // through string.Format. The popup text does fill in the task name.
-                        device.Message = "207 – La tâche {0} a été interrompue. Un conflit est déclaré.";
+                        device.Message = string.Format("207 – La tâche {0} a été interrompue. Un conflit est déclaré.", tacheConfli.TacheName);
                         device.Id_tache_trav = tacheConfli.Idtache;
                         device.Code_ER = "0151";
                         await _iDeviceExceptionRepository.Insert(device);
@@ -2814,14 +2812,17 @@ namespace VELTAREX.ViewModels
                     else
                     {
                         // Queued measurement files named in the reported problems are removed,
-                        // because their local file is missing. The problem rows themselves are not
-                        // deleted here.
+                        // because their local file is missing, then the reported problem's rows.
                         var mesuretoincrement = (await _iFichierMesureRepository.Get()).Where(tp => mesureErreurtel.Any(pp => pp.Nom_fichier.Equals(tp.Nom_fichier)));
                         if (mesuretoincrement != null)
                             foreach (var mesure in mesuretoincrement)
                             {
                                 await _iFichierMesureRepository.Delete(mesure);
                             }
+                        foreach (ProbMesureModel reported in await _iProbMesureRepository.Get<ProbMesureModel>(p => p.Nom_fichier == item.Nom_fichier && p.Type_erreur == item.Type_erreur))
+                        {
+                            await _iProbMesureRepository.Delete(reported);
+                        }
 
                     }
                 }

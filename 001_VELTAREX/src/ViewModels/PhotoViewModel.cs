@@ -433,10 +433,11 @@ namespace VELTAREX.ViewModels
                     // outnumber ResizeFile, or the index throws and the catch logs code 0129.
                     var savephotos =
                     await DependencyService.Get<IFileManager>().SaveFileAsync(ResizeFile[i], phototoget[i].Libelle_photo, longitude, latitude, altitude);
-                    // A failed file save only opens a confirm popup; the loop keeps going and
-                    // still inserts the ActionPhotoModel row for this name.
+                    // A failed file save opens a confirm popup and stops the save, so no
+                    // ActionPhotoModel row is inserted for this name.
                     if (!savephotos) {
                         await ShowConfirmPopup("211 - Un problème est survenu à l'enregistrement de la photo. Voulez vous prendre une nouvelle photo ?", "Echec enregistrement photo", "Confirmer", "Annuler", new Command(async () => await AcceptedSave()), new Command(async () => await ClosePopups()));
+                        return;
                     }
 
                     // For an escalation the PB is cleared on the libelle row only; the
@@ -788,7 +789,7 @@ namespace VELTAREX.ViewModels
         private bool IsValideForm()
         {
             // In PB mode a PB must be chosen; this branch is checked first, so a filled PB passes
-            // even if the technical-id field is also shown.
+            // even if the technical-id field is also shown. Without a PB, PB mode is invalid.
             if (IsVisiblePickerPB == true &&
                 !string.IsNullOrEmpty(SelectedTypePhoto) &&
                 !string.IsNullOrEmpty(SelectedTypePB) &&
@@ -813,7 +814,7 @@ namespace VELTAREX.ViewModels
                     return true;
                 }
             }
-            else
+            else if (!IsVisiblePickerPB)
             {
                 if (!string.IsNullOrEmpty(SelectedTypePhoto) &&
                 PhotoImagePhoto != null &&
@@ -863,6 +864,7 @@ namespace VELTAREX.ViewModels
                     // The picker is made visible after the lists are filled, so the null checks
                     // above have no lasting effect.
                     IsVisibleIdTechnique = false;
+                    idTechnique = string.Empty;
                     IsVisiblePickerPB = true;
 
                 }
@@ -884,7 +886,7 @@ namespace VELTAREX.ViewModels
                     IsVisibleRemoveBtn = false;
                     SelectedTypePB = string.Empty;
                 }
-
+                IsValideForm();
             }
             catch (Exception)
             {
@@ -1083,7 +1085,7 @@ namespace VELTAREX.ViewModels
 
         private async Task AddPB()
         {
-            await ShowPopupPB(AppResources.msg302, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)), new Command(async () => await CancelAddPb()));
+            await ShowPopupPB(string.Empty, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)), new Command(async () => await CancelAddPb()));
         }
         private async Task AcceptedPB(string PBTosave)
         {

@@ -585,7 +585,7 @@ namespace VELTAREX.ViewModels
                         await ShowConfirmPopup("211 - Un problème est survenu à l'enregistrement de la photo. Voulez vous prendre une nouvelle photo ?", "Echec enregistrement photo", "Confirmer", "Annuler",
                                                new Command(async () => await AcceptedSave()),
                                                new Command(async () => await ClosePopups()));
-
+                        return;
                     }
 
                     ActionPlanModel actionplan = new ActionPlanModel()
@@ -750,6 +750,7 @@ namespace VELTAREX.ViewModels
                                 await ShowConfirmPopup("211 - Un problème est survenu à l'enregistrement de la photo. Voulez vous prendre une nouvelle photo ?", "Echec enregistrement photo", "Confirmer", "Annuler",
                                                new Command(async () => await Camera()),
                                                new Command(async () => await ClosePopups()));
+                                cameraFile.Dispose();
                                 return;
                             }
 
@@ -952,9 +953,8 @@ namespace VELTAREX.ViewModels
         /// <returns></returns>
         private bool IsValideForm()
         {
-            // When the PB picker is shown and no distribution point is picked, this falls through
-            // to the identifier checks below. Those skip the PB requirement, so the PB case does
-            // not require a selected point on its own.
+            // When the PB picker is shown, a distribution point must be picked; the checks below
+            // are for the other types.
             if (IsVisiblePickerPB && !string.IsNullOrEmpty(SelectedTypePlan) && BaseViewModel.PhotoImagePhoto != null &&
                 ResizeFile != null && !string.IsNullOrEmpty(DetailPlan) && !string.IsNullOrEmpty(SelectedTypePB))
             {
@@ -971,7 +971,7 @@ namespace VELTAREX.ViewModels
                     return true;
                 }
             }
-            else
+            else if (!IsVisiblePickerPB)
             {
                 if (!string.IsNullOrEmpty(SelectedTypePlan) && BaseViewModel.PhotoImagePhoto != null &&
                     ResizeFile != null && !string.IsNullOrEmpty(DetailPlan))
@@ -1056,6 +1056,7 @@ namespace VELTAREX.ViewModels
                     IsVisibleRemoveBtn = false;
                     SelectedTypePB = string.Empty;
                 }
+                IsValideForm();
             }
             catch (Exception ex)
             {
@@ -1117,7 +1118,7 @@ namespace VELTAREX.ViewModels
 
         private async Task AddPB()
         {
-            await ShowPopupPB(AppResources.msg302, "Saisir PB", "Confirmer", "Annuler",
+            await ShowPopupPB(string.Empty, "Saisir PB", "Confirmer", "Annuler",
                            new Command(async () => await AcceptedPB(PBToAdd)),
                            new Command(async () => await CancelAddPb()));
         }

@@ -161,18 +161,23 @@ namespace VELTAREX.ViewModels
                         // The slice is added at the top of the loop only while that day's end is
                         // still before the task end. The last slice is added inside the if, once
                         // the next day's end goes past the task end, and that also ends the loop.
+                        // A slice that would end before it starts (a task starting after 16:59,
+                        // or ending at 17:00 or later on its last day) is not added.
                         while (resultCompare < 0)
                         {
-                            listTachesToAdd
-                                .Add(CreateNewAppointment(oldAppointment, startDate,
-                                MinTwoDate(endDate, endDateTache)));
+                            if (startDate < endDate)
+                            {
+                                listTachesToAdd
+                                    .Add(CreateNewAppointment(oldAppointment, startDate,
+                                    MinTwoDate(endDate, endDateTache)));
+                            }
 
                             // Moving to the next day resets the time to 08:00 first, so EndOfDay
                             // is then taken for that same calendar day.
                             startDate = StartOfDay(startDate.AddDays(1));
                             endDate = EndOfDay(startDate);
                             resultCompare = DateTime.Compare(endDate, endDateTache);
-                            if (resultCompare > 0)
+                            if (resultCompare > 0 && startDate < endDateTache)
                             {
                                 listTachesToAdd.Add(CreateNewAppointment(oldAppointment, startDate,
                                 MinTwoDate(endDate, endDateTache)));

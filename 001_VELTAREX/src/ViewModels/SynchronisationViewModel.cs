@@ -1516,7 +1516,7 @@ namespace VELTAREX.ViewModels
                     case 3:
                         historique.Libelle = "Action refusée";
                         historique.Explication = "Tâche en conflit";
-                        historique.Message = "207 – La tâche {0} a été interrompue. Un conflit est déclaré.";
+                        historique.Message = string.Format("207 – La tâche {0} a été interrompue. Un conflit est déclaré.", tacheConfli.TacheName);
                         historique.Id_tache_trav = tacheConfli.Idtache;
                         historique.Code_ER = "0151";
                         await _iDeviceExceptionRepository.Insert(historique);
@@ -1818,8 +1818,8 @@ namespace VELTAREX.ViewModels
         }
 
         /// <summary>
-        /// On success, deletes the measurement file records named in the list. The problem rows
-        /// themselves are not deleted here.
+        /// On success, deletes the measurement file records named in the list, then the reported
+        /// problem's rows (one per run that found the file missing).
         /// </summary>
         async Task SynchTelMesureErreur(List<ProbMesureModel> mesureErreurtel)
         {
@@ -1858,6 +1858,10 @@ namespace VELTAREX.ViewModels
                             {
                                 await _iFichierMesureRepository.Delete(fileErreur);
                             }
+                        }
+                        foreach (ProbMesureModel reported in await _iProbMesureRepository.Get<ProbMesureModel>(p => p.Nom_fichier == item.Nom_fichier && p.Type_erreur == item.Type_erreur))
+                        {
+                            await _iProbMesureRepository.Delete(reported);
                         }
                     }
                 }
