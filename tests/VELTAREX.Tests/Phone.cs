@@ -193,14 +193,11 @@ namespace VELTAREX.Tests
             _process.StandardInput.Flush();
         }
 
-        /// <summary>The number of the element of the current screen whose line holds the text.</summary>
+        /// <summary>The number of the element of the current screen whose line holds the text, once it is printed.</summary>
         public int Number(string text)
         {
-            var line = Screen.Split('\n').FirstOrDefault(l => Regex.IsMatch(l, @"^\s*\d+ ") && l.Contains(text));
-            if (line == null)
-            {
-                throw new Exception("No element with: " + text + "\n--- screen ---\n" + Screen);
-            }
+            string line = null;
+            WaitUntil(() => (line = Screen.Split('\n').FirstOrDefault(l => Regex.IsMatch(l, @"^\s*\d+ ") && l.Contains(text))) != null, "No element with: " + text);
             return int.Parse(line.Trim().Split(' ')[0]);
         }
 
