@@ -113,11 +113,7 @@ namespace VELTAREX.Tests
                 phone.WaitFor("Fichier texte");
                 foreach (var pb in new[] { "PB-X", "PB-Y" })
                 {
-                    phone.Tap("AddEnabled.png");
-                    phone.WaitFor("== popup PopupPBPage", "Saisir PB");
-                    phone.Type("editor", pb);
-                    phone.WaitFor("editor [] " + pb);
-                    phone.Tap("button Confirmer");
+                    phone.AddPb(pb);
                     phone.WaitFor("= " + pb);
                 }
                 phone.Type("(1 PT-0000", "PT-0000");

@@ -288,6 +288,16 @@ namespace VELTAREX.Tests
             Tap("button Confirmer");
         }
 
+        /// <summary>The form's first add-PB button, the PB typed in its popup, then Confirmer.</summary>
+        public void AddPb(string pb)
+        {
+            Tap("AddEnabled.png");
+            WaitFor("== popup PopupPBPage", "Saisir PB");
+            Type("editor", pb);
+            WaitFor("editor [] " + pb);
+            Tap("button Confirmer");
+        }
+
         /// <summary>The popup's Ok, back to the task's tabs.</summary>
         public void ClosePopup()
         {

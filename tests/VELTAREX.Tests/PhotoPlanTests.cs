@@ -38,12 +38,12 @@ namespace VELTAREX.Tests
                 phone.WaitFor("Type photo");
                 phone.Type("(1 PB |", "PB");
                 phone.WaitFor("(1 PT-0000)");
-                AddPb(phone, "PB-TERRAIN-1");
+                phone.AddPb("PB-TERRAIN-1");
                 phone.WaitFor("= PB-TERRAIN-1", "cancel.png");
-                AddPb(phone, "PB-TERRAIN-1");
+                phone.AddPb("PB-TERRAIN-1");
                 phone.WaitFor("125 – ID PB déjà existant");
                 phone.ClosePopup();
-                AddPb(phone, "PB-TERRAIN-2");
+                phone.AddPb("PB-TERRAIN-2");
                 phone.WaitFor("(1 PT-0000 | 2 PB-TERRAIN-1 | 3 PB-TERRAIN-2)");
                 phone.Tap("cancel.png");
                 phone.WaitFor("== popup PopupPbDevicePage", "PB-TERRAIN-1", "PB-TERRAIN-2");
@@ -266,15 +266,6 @@ namespace VELTAREX.Tests
         }
 
         private static double Degrees(Rational[] dms) => dms[0].ToDouble() + dms[1].ToDouble() / 60 + dms[2].ToDouble() / 3600;
-
-        private static void AddPb(Phone phone, string pb)
-        {
-            phone.Tap("AddEnabled.png");
-            phone.WaitFor("== popup PopupPBPage", "Saisir PB");
-            phone.Type("editor", pb);
-            phone.WaitFor("editor [] " + pb);
-            phone.Tap("button Confirmer");
-        }
 
         private static void TakePhoto(Phone phone, int count)
         {
