@@ -7,7 +7,7 @@ namespace VELTAREX.Services
     /// </summary>
     public interface IFileManager
     {
-        Task<bool> GetDeviceInformation();
+        Task<bool> IsLowMemory();
         string getFileType(string filename);
         bool IsFileExist(string fileName);
         bool IsFileMesureExist(string fileName);

@@ -24,9 +24,9 @@ namespace VELTAREX.Droid.Services
         public void DeleteFilename(string fileName)
         {
             var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/Pictures/";
-            var PicturesDir = global::Android.OS.Environment
+            var picturesDir = global::Android.OS.Environment
                                   .GetExternalStoragePublicDirectory(directoryName).Path;
-            var filePath = Path.Combine(PicturesDir, fileName);
+            var filePath = Path.Combine(picturesDir, fileName);
             if (File.Exists(filePath))
             {
                 File.Delete(filePath);
@@ -36,9 +36,9 @@ namespace VELTAREX.Droid.Services
         public void DeleteFileMesurename(string fileName)
         {
             var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/MesureFiles/";
-            var PicturesDir = global::Android.OS.Environment
+            var mesureFilesDir = global::Android.OS.Environment
                                   .GetExternalStoragePublicDirectory(directoryName).Path;
-            var filePath = Path.Combine(PicturesDir, fileName);
+            var filePath = Path.Combine(mesureFilesDir, fileName);
             if (File.Exists(filePath))
             {
                 File.Delete(filePath);
@@ -69,18 +69,18 @@ namespace VELTAREX.Droid.Services
         public bool IsFileExist(string fileName)
         {
             var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/Pictures/";
-            var PicturesDir = global::Android.OS.Environment
+            var picturesDir = global::Android.OS.Environment
                                   .GetExternalStoragePublicDirectory(directoryName).Path;
-            var filePath = Path.Combine(PicturesDir, fileName);
+            var filePath = Path.Combine(picturesDir, fileName);
             return File.Exists(filePath);
         }
 
         public bool IsFileMesureExist(string fileName)
         {
             var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/MesureFiles/";
-            var PicturesDir = global::Android.OS.Environment
+            var mesureFilesDir = global::Android.OS.Environment
                                   .GetExternalStoragePublicDirectory(directoryName).Path;
-            var filePath = Path.Combine(PicturesDir, fileName);
+            var filePath = Path.Combine(mesureFilesDir, fileName);
             return File.Exists(filePath);
         }
 
@@ -91,14 +91,13 @@ namespace VELTAREX.Droid.Services
         public byte[] ReadFileStream(string fileName)
         {
             var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/Pictures/";
-            var PicturesDir = global::Android.OS.Environment
+            var picturesDir = global::Android.OS.Environment
                                   .GetExternalStoragePublicDirectory(directoryName).Path;
-            var filePath = Path.Combine(PicturesDir, fileName);
+            var filePath = Path.Combine(picturesDir, fileName);
 
             if (File.Exists(filePath))
             {
-                var result = System.IO.File.ReadAllBytes(filePath);
-                return result;
+                return File.ReadAllBytes(filePath);
             }
             else
             {
@@ -112,9 +111,9 @@ namespace VELTAREX.Droid.Services
         public string ReadFilePath(string fileName)
         {
             var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/Pictures/";
-            var PicturesDir = global::Android.OS.Environment
+            var picturesDir = global::Android.OS.Environment
                                   .GetExternalStoragePublicDirectory(directoryName).Path;
-            var filePath = Path.Combine(PicturesDir, fileName);
+            var filePath = Path.Combine(picturesDir, fileName);
 
             if (File.Exists(filePath))
             {
@@ -129,13 +128,12 @@ namespace VELTAREX.Droid.Services
         public byte[] ReadFileMesureStream(string fileName)
         {
             var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/MesureFiles/";
-            var PicturesDir = global::Android.OS.Environment
+            var mesureFilesDir = global::Android.OS.Environment
                                   .GetExternalStoragePublicDirectory(directoryName).Path;
-            var filePath = Path.Combine(PicturesDir, fileName);
+            var filePath = Path.Combine(mesureFilesDir, fileName);
             if (File.Exists(filePath))
             {
-                var result = System.IO.File.ReadAllBytes(filePath);
-                return result;
+                return File.ReadAllBytes(filePath);
             }
             else
             {
@@ -152,10 +150,10 @@ namespace VELTAREX.Droid.Services
             try
             {
                 var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/Pictures/";
-                var PicturesDir = global::Android.OS.Environment
+                var picturesDir = global::Android.OS.Environment
                                       .GetExternalStoragePublicDirectory(directoryName).Path;
-                System.IO.Directory.CreateDirectory(PicturesDir);
-                var filePath = Path.Combine(PicturesDir, fileName);
+                System.IO.Directory.CreateDirectory(picturesDir);
+                var filePath = Path.Combine(picturesDir, fileName);
 
                 using (var fileOutputStream = new FileOutputStream(filePath))
                 {
@@ -165,7 +163,7 @@ namespace VELTAREX.Droid.Services
                 }
                 // EXIF dates use colons in the date part, for example "2024:03:05 14:07:09", and
                 // local time, whatever the phone's culture.
-                var dateFormat = (DateTime.Now).ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
+                var dateFormat = DateTime.Now.ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
                 try
                 {
                     using (var newFile = new ExifInterface(filePath))
@@ -185,21 +183,21 @@ namespace VELTAREX.Droid.Services
                 // returns false.
                 if (latitude != null && longitude != null && altitude != null)
                 {
-                    double latitudedouble = Double.Parse(latitude, CultureInfo.InvariantCulture);
-                    double LongitudeDouble = Double.Parse(longitude, CultureInfo.InvariantCulture);
+                    double latitudeDouble = Double.Parse(latitude, CultureInfo.InvariantCulture);
+                    double longitudeDouble = Double.Parse(longitude, CultureInfo.InvariantCulture);
                     double altitudeDouble = Double.Parse(altitude, CultureInfo.InvariantCulture);
                     try
                     {
                         using (var newFile = new ExifInterface(filePath))
                         {
-                            newFile.SetAttribute(ExifInterface.TagGpsLatitude, Dec2Dms(latitudedouble));
-                            newFile.SetAttribute(ExifInterface.TagGpsLongitude, Dec2Dms(LongitudeDouble));
+                            newFile.SetAttribute(ExifInterface.TagGpsLatitude, Dec2Dms(latitudeDouble));
+                            newFile.SetAttribute(ExifInterface.TagGpsLongitude, Dec2Dms(longitudeDouble));
                             newFile.SetAttribute(ExifInterface.TagGpsAltitude, ConvertAlt(altitudeDouble));
 
                             // Exactly zero counts as south or west, because the test is strictly
                             // greater than zero.
-                            newFile.SetAttribute(ExifInterface.TagGpsLatitudeRef, latitudedouble > 0 ? "N" : "S");
-                            newFile.SetAttribute(ExifInterface.TagGpsLongitudeRef, LongitudeDouble > 0 ? "E" : "W");
+                            newFile.SetAttribute(ExifInterface.TagGpsLatitudeRef, latitudeDouble > 0 ? "N" : "S");
+                            newFile.SetAttribute(ExifInterface.TagGpsLongitudeRef, longitudeDouble > 0 ? "E" : "W");
                             // In EXIF, altitude reference "1" means below sea level. The magnitude
                             // itself is stored unsigned.
                             if (altitudeDouble < 0)
@@ -260,10 +258,10 @@ namespace VELTAREX.Droid.Services
             try
             {
                 var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/Pictures/";
-                var PicturesDir = global::Android.OS.Environment
+                var picturesDir = global::Android.OS.Environment
                                       .GetExternalStoragePublicDirectory(directoryName).Path;
-                System.IO.Directory.CreateDirectory(PicturesDir);
-                var filePath = Path.Combine(PicturesDir, name);
+                System.IO.Directory.CreateDirectory(picturesDir);
+                var filePath = Path.Combine(picturesDir, name);
 
                 using (var fileOutputStream = new FileOutputStream(filePath))
                 {
@@ -284,13 +282,7 @@ namespace VELTAREX.Droid.Services
         /// </summary>
         public string getFileType(string filename)
         {
-            String type = MimeTypeMap.GetFileExtensionFromUrl(filename);
-            if (type != null)
-            {
-                return type;
-            }
-
-            return null;
+            return MimeTypeMap.GetFileExtensionFromUrl(filename);
         }
 
         public async Task<bool> SaveFileMesureAsync(byte[] data, string fileName)
@@ -298,10 +290,10 @@ namespace VELTAREX.Droid.Services
             try
             {
                 var directoryName = $@"/Android/data/{Android.App.Application.Context.PackageName}/files/MesureFiles/";
-                var PicturesDir = global::Android.OS.Environment
+                var mesureFilesDir = global::Android.OS.Environment
                                       .GetExternalStoragePublicDirectory(directoryName).Path;
-                System.IO.Directory.CreateDirectory(PicturesDir);
-                var filePath = Path.Combine(PicturesDir, fileName);
+                System.IO.Directory.CreateDirectory(mesureFilesDir);
+                var filePath = Path.Combine(mesureFilesDir, fileName);
 
                 using (var fileOutputStream = new FileOutputStream(filePath))
                 {
@@ -317,10 +309,10 @@ namespace VELTAREX.Droid.Services
         }
 
         /// <summary>
-        /// Reports whether the system is in a low-memory state, despite the method name. It runs
-        /// synchronously even though it returns a Task.
+        /// Reports whether the system is in a low-memory state. It runs synchronously even though it
+        /// returns a Task.
         /// </summary>
-        public async Task<bool> GetDeviceInformation()
+        public async Task<bool> IsLowMemory()
         {
             var actManager = (Android.App.ActivityManager)Xamarin.Forms.Forms.Context.GetSystemService(Android.Content.Context.ActivityService);
             var memInfo = new Android.App.ActivityManager.MemoryInfo();
