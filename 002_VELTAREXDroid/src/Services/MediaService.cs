@@ -33,26 +33,24 @@ namespace VELTAREX.Droid.Services
         /// </summary>
         private byte[] CreateImage(Bitmap bitmap, float width, float height)
         {
-            float largeMax = 0;
-            float smallMax = 0;
+            float scaledHeight = 0;
+            float scaledWidth = 0;
             var bitmapHeight = bitmap.Height;
             var bitmapWidth = bitmap.Width;
             if (bitmapHeight > bitmapWidth)
             {
-                largeMax = height;
+                scaledHeight = height;
                 float ratioY = bitmapHeight / height;
-                smallMax = bitmapWidth / ratioY;
+                scaledWidth = bitmapWidth / ratioY;
 
             }
             else
             {
-                smallMax = width;
-                float ratiox = bitmapWidth / width;
-                largeMax = bitmapHeight / ratiox;
+                scaledWidth = width;
+                float ratioX = bitmapWidth / width;
+                scaledHeight = bitmapHeight / ratioX;
             }
-            // The first size argument is the width, so here smallMax holds the width and largeMax
-            // the height.
-            Bitmap resizedBitmap = Bitmap.CreateScaledBitmap(bitmap, (int)smallMax, (int)largeMax, true);
+            Bitmap resizedBitmap = Bitmap.CreateScaledBitmap(bitmap, (int)scaledWidth, (int)scaledHeight, true);
             using (var resizedBitmapStream = new MemoryStream())
             {
                 // JPEG at quality 92. The bytes are copied out before the bitmaps are recycled.
