@@ -20,11 +20,6 @@ namespace VELTAREX.Droid
 {
     public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
-        /// <summary>
-        /// Request code of the file pickers (MultiMediaPickerService).
-        /// </summary>
-        private const int MultiPickerResultCode = 9793;
-
         public static MainActivity Instance { get; private set; }
 
         public TaskCompletionSource<IList<MediaFile>> mediaPickedTcs { get; set; }
@@ -46,7 +41,7 @@ namespace VELTAREX.Droid
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
-            if (requestCode != MultiPickerResultCode || mediaPickedTcs == null)
+            if (requestCode != MultiMediaPickerService.MultiPickerResultCode || mediaPickedTcs == null)
             {
                 return;
             }

@@ -13,15 +13,12 @@ namespace VELTAREX.Droid.Helpers
         /// </summary>
         public static byte[] Getfile(Stream stream)
         {
-
-            byte[] allBytes;
             try
             {
                 using (var binReader = new BinaryReader(stream))
                 {
-                    allBytes = binReader.ReadBytes((int)stream.Length);
+                    return binReader.ReadBytes((int)stream.Length);
                 }
-                return allBytes;
             }
             catch (Exception)
             {

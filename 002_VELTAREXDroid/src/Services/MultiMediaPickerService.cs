@@ -14,17 +14,15 @@ namespace VELTAREX.Droid.Services
         /// The same request code is used for both pickers. MainActivity completes the shared
         /// completion source when the result comes back.
         /// </summary>
-        private int MultiPickerResultCode = 9793;
+        internal const int MultiPickerResultCode = 9793;
         public async Task<IList<MediaFile>> PickTxtFilesAsync()
         {
-            IList<MediaFile> result = await PickMediaAsync("text/plain", "Sélectionner fichiers", MultiPickerResultCode);
-            return result;
+            return await PickMediaAsync("text/plain", "Sélectionner fichiers", MultiPickerResultCode);
         }
 
         public async Task<IList<MediaFile>> PickSorFilesAsync()
         {
-            IList<MediaFile> result = await PickMediaAsync("application/octet-stream", "Sélectionner fichiers", MultiPickerResultCode);
-            return result;
+            return await PickMediaAsync("application/octet-stream", "Sélectionner fichiers", MultiPickerResultCode);
         }
 
         private async Task<IList<MediaFile>> PickMediaAsync(string type, string title, int resultCode)
@@ -32,15 +30,14 @@ namespace VELTAREX.Droid.Services
             try
             {                
                 // Opens a chooser that allows multiple selection of the given MIME type.
-                var imageIntent = new Intent(Intent.ActionGetContent);
-                imageIntent.SetType(type);
-                imageIntent.PutExtra(Intent.ExtraAllowMultiple, true);                
-                CrossCurrentActivity.Current.Activity.StartActivityForResult(Intent.CreateChooser(imageIntent, title), resultCode);
+                var pickIntent = new Intent(Intent.ActionGetContent);
+                pickIntent.SetType(type);
+                pickIntent.PutExtra(Intent.ExtraAllowMultiple, true);                
+                CrossCurrentActivity.Current.Activity.StartActivityForResult(Intent.CreateChooser(pickIntent, title), resultCode);
                 // The completion source is replaced on every call. A pick that overlaps an earlier
                 // one leaves the earlier task waiting forever.
                 MainActivity.Instance.mediaPickedTcs = new TaskCompletionSource<IList<MediaFile>>();
-                IList<MediaFile> result = await MainActivity.Instance.mediaPickedTcs.Task;
-                return result;
+                return await MainActivity.Instance.mediaPickedTcs.Task;
             }
             catch (Exception e)
             {

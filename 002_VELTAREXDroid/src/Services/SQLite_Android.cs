@@ -21,8 +21,7 @@ namespace VELTAREX.Droid.Services
                 s.Dispose();
             }
 
-            var conn = new SQLiteAsyncConnection(path);
-            return conn;
+            return new SQLiteAsyncConnection(path);
         }
     }
 }
