@@ -2314,13 +2314,11 @@ namespace VELTAREX.ViewModels
             {
                 // The open tasks are downloaded, and each one is inserted through a clone. A null
                 // answer inserts nothing and is returned as null.
-                var Actiontravaux = await _iVELTAREXService.GetActionPbByUserId(currentuserid, curentcleActiv);
-                List<TacheTravauxModel> ActionsTravaux = new List<TacheTravauxModel>();
-                ActionsTravaux = Actiontravaux;
+                var ActionsTravaux = await _iVELTAREXService.GetActionPbByUserId(currentuserid, curentcleActiv);
 
                 if (ActionsTravaux != null)
                 {
-                    foreach (var item in Actiontravaux)
+                    foreach (var item in ActionsTravaux)
                     {
                         await UpdateTaches((TacheTravauxModel)item.Clone());
                     }
