@@ -66,7 +66,7 @@ namespace VELTAREX.ViewModels
         }
 
         public ICommand LoginCommand { get; private set; }
-        private Boolean CanExecute = true;
+        private Boolean canExecute = true;
 
         #endregion
 
@@ -118,7 +118,7 @@ namespace VELTAREX.ViewModels
                 await InitLoginViewModel();
             });
 
-            ConfirmPressedCommand = new Command(async () => await ConfirmChoicePopupA(null, null), () => CanExecute);
+            ConfirmPressedCommand = new Command(async () => await ConfirmChoicePopupA(null, null), () => canExecute);
 
 
         }
@@ -1453,21 +1453,21 @@ namespace VELTAREX.ViewModels
             await ShowLoadingPopup(AppResources.msg402);
 
 
-            List<ActionPlanModel> _ActionsPlanToSync = await _iActionPlanRepository.Get();
-            List<ActionPhotoModel> _ActionsPhotoToSync = await _iActionPhotoRepository.Get();
-            List<ActionCommentModel> _ActionsCommentToSync = await _iActionCommentRepository.Get();
-            List<ActionEscaladeModel> _ActionsEscaladeToSync = await _iActionEscaladeRepository.Get();
-            List<FichierMesureModel> _FichierMesureToSych = await _iFichierMesureRepository.Get<FichierMesureModel>(x => x.Statut == 1);
-            List<PbTacheDeviceModel> _pbDeviceToSync = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
-            List<AppointmentSql> _CustomActionsToSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == false);
+            List<ActionPlanModel> actionsPlanToSync = await _iActionPlanRepository.Get();
+            List<ActionPhotoModel> actionsPhotoToSync = await _iActionPhotoRepository.Get();
+            List<ActionCommentModel> actionsCommentToSync = await _iActionCommentRepository.Get();
+            List<ActionEscaladeModel> actionsEscaladeToSync = await _iActionEscaladeRepository.Get();
+            List<FichierMesureModel> fichierMesureToSych = await _iFichierMesureRepository.Get<FichierMesureModel>(x => x.Statut == 1);
+            List<PbTacheDeviceModel> pbDeviceToSync = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
+            List<AppointmentSql> customActionsToSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == false);
             // These tasks are already synchronized. They are only used to ask the server whether
             // any of them was cancelled since.
-            List<AppointmentSql> _CustomActionsSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == true);
+            List<AppointmentSql> customActionsSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == true);
             // This count adds escalations, comments, photos, plans, realized-but-unsynchronized
             // tasks and measurement files. PbTacheDeviceModel rows are left out of it. For
             // example, 2 photos, 1 comment and 1 task give 4. Each successful upload below
             // subtracts one.
-            ActionToSyncNumbers = _ActionsEscaladeToSync.Count + _ActionsCommentToSync.Count + _ActionsPhotoToSync.Count + _ActionsPlanToSync.Count + _CustomActionsToSync.Count + _FichierMesureToSych.Count;
+            ActionToSyncNumbers = actionsEscaladeToSync.Count + actionsCommentToSync.Count + actionsPhotoToSync.Count + actionsPlanToSync.Count + customActionsToSync.Count + fichierMesureToSych.Count;
             // When nothing is pending, no synchronization history is posted. The flow only checks
             // for tasks cancelled on the server side.
             if (ActionToSyncNumbers == 0)
@@ -1485,20 +1485,20 @@ namespace VELTAREX.ViewModels
                 // The synchronization history entry is posted before any item is uploaded. It is
                 // posted even if every upload later fails.
                 await _iVELTAREXService.PostHistoSynchro(histo);
-                await SyncAllActions(_ActionsPlanToSync, _ActionsPhotoToSync, _ActionsCommentToSync, _ActionsEscaladeToSync, _pbDeviceToSync, _FichierMesureToSych);
+                await SyncAllActions(actionsPlanToSync, actionsPhotoToSync, actionsCommentToSync, actionsEscaladeToSync, pbDeviceToSync, fichierMesureToSych);
                 // ActionToSyncNumbers is read again after the uploads. Zero means everything was
                 // sent, so only cancellations remain to check, against the tasks already
                 // synchronized. Otherwise the unsynchronized tasks themselves are sent and checked
                 // for conflicts.
                 if (ActionToSyncNumbers == 0)
-                    await CheckAnnul(_CustomActionsSync);
+                    await CheckAnnul(customActionsSync);
                 else
-                    await CheckConflits(_CustomActionsToSync);
+                    await CheckConflits(customActionsToSync);
             }
         }
 
 
-        private async Task SyncAllActions(List<ActionPlanModel> _actionsPlanToSync, List<ActionPhotoModel> _actionsPhotoToSync, List<ActionCommentModel> _actionsCommentToSync, List<ActionEscaladeModel> _actionsEscaladeToSync, List<PbTacheDeviceModel> _pbDeviceToSync, List<FichierMesureModel> _FichierMesureToSych)
+        private async Task SyncAllActions(List<ActionPlanModel> actionsPlanToSync, List<ActionPhotoModel> actionsPhotoToSync, List<ActionCommentModel> actionsCommentToSync, List<ActionEscaladeModel> actionsEscaladeToSync, List<PbTacheDeviceModel> pbDeviceToSync, List<FichierMesureModel> fichierMesureToSych)
         {
             // Items are sent in a fixed order: comments, escalations, device problems, measurement
             // files, photos, then plans. A failure inside one upload method is caught there and
@@ -1506,7 +1506,7 @@ namespace VELTAREX.ViewModels
             // the loop.
             try
             {
-                foreach (var item in _actionsCommentToSync)
+                foreach (var item in actionsCommentToSync)
                 {
                     // The activation key is set on the stored item before it is cloned. The
                     // uploaded copy therefore carries the key of the current session.
@@ -1514,7 +1514,7 @@ namespace VELTAREX.ViewModels
                     await UploadCommentTask((ActionCommentModel)item.Clone());
                 }
 
-                foreach (var item in _actionsEscaladeToSync)
+                foreach (var item in actionsEscaladeToSync)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadEscaladeTask((ActionEscaladeModel)item.Clone());
@@ -1522,26 +1522,26 @@ namespace VELTAREX.ViewModels
 
                 // Device problem rows are marked IsSynchronized rather than deleted. They are not
                 // counted in ActionToSyncNumbers.
-                foreach (var item in _pbDeviceToSync)
+                foreach (var item in pbDeviceToSync)
                 {
                     await UploadPB((PbTacheDeviceModel)item.Clone());
                 }
 
 
-                foreach (var item in _FichierMesureToSych)
+                foreach (var item in fichierMesureToSych)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadFileAndAction((FichierMesureModel)item.Clone());
                 }
 
 
-                foreach (var item in _actionsPhotoToSync)
+                foreach (var item in actionsPhotoToSync)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadPhotoAndAction((ActionPhotoModel)item.Clone());
                 }
 
-                foreach (var item in _actionsPlanToSync)
+                foreach (var item in actionsPlanToSync)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadPhotoAndActionPlan((ActionPlanModel)item.Clone());
@@ -2126,37 +2126,37 @@ namespace VELTAREX.ViewModels
                     {
                         await _iActionPbRepository.Delete(pb);
                     }
-                    var _ListPbs = await _iVELTAREXService.GetPbByIdTaches(action.Id_tache);
-                    foreach (var item in _ListPbs)
+                    var listPbsServeur = await _iVELTAREXService.GetPbByIdTaches(action.Id_tache);
+                    foreach (var item in listPbsServeur)
                     {
                         item.IsRealised = true;
                         await _iActionPbRepository.InsertOrUpdate(item);
                     }
                     action.DateSynchro = DateTime.Now;
                     action.curentcleActiv = curentcleActiv;
-                    TacheTravauxModel TacheTravaux = new TacheTravauxModel
+                    TacheTravauxModel tacheTravaux = new TacheTravauxModel
                     {
                         Tache = action,
-                        PbTaches = _ListPbs
+                        PbTaches = listPbsServeur
                     };
 
 
-                    var _Response = await _iVELTAREXService.SaveTacheAsync(TacheTravaux);
+                    var response = await _iVELTAREXService.SaveTacheAsync(tacheTravaux);
                     // Device problems still pending are pushed after each task is saved. The
                     // server's reply to the task is evaluated only after this.
-                    List<PbTacheDeviceModel> ListPbDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
-                    if (ListPbDevice.Count > 0)
+                    List<PbTacheDeviceModel> listPbDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
+                    if (listPbDevice.Count > 0)
                     {
-                        foreach (var pb in ListPbDevice)
+                        foreach (var pb in listPbDevice)
                         {
                             await UploadPB((PbTacheDeviceModel)pb.Clone());
                         }
                     }
 
-                    if (_Response.StatusCode == HttpStatusCode.OK)
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
 
-                        var responseServiceapi = _Response.Data as PostActionResponse;
+                        var responseServiceapi = response.Data as PostActionResponse;
                         // Server statuses 1 to 4 each mark a conflict that must be shown to the
                         // user. Any other status is stored on the task without a message.
                         if (responseServiceapi.Statut == 1 || responseServiceapi.Statut == 2 || responseServiceapi.Statut == 3 || responseServiceapi.Statut == 4)
@@ -2264,10 +2264,10 @@ namespace VELTAREX.ViewModels
                 foreach (var tache in tacheSync)
                 {
 
-                    var _Response = await _iVELTAREXService.CheckIfTacheAnnulee(tache.Id_tache);
-                    if (_Response.StatusCode == HttpStatusCode.OK)
+                    var response = await _iVELTAREXService.CheckIfTacheAnnulee(tache.Id_tache);
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        var responseServiceapi = _Response.Data as PostActionResponse;
+                        var responseServiceapi = response.Data as PostActionResponse;
                         // In the cancellation check, only status 4 counts as a cancelled task.
                         if (responseServiceapi.Statut == 4)
                         {
@@ -2314,18 +2314,18 @@ namespace VELTAREX.ViewModels
             {
                 // The open tasks are downloaded, and each one is inserted through a clone. A null
                 // answer inserts nothing and is returned as null.
-                var ActionsTravaux = await _iVELTAREXService.GetActionPbByUserId(currentuserid, curentcleActiv);
+                var actionsTravaux = await _iVELTAREXService.GetActionPbByUserId(currentuserid, curentcleActiv);
 
-                if (ActionsTravaux != null)
+                if (actionsTravaux != null)
                 {
-                    foreach (var item in ActionsTravaux)
+                    foreach (var item in actionsTravaux)
                     {
                         await UpdateTaches((TacheTravauxModel)item.Clone());
                     }
                 }
 
 
-                return ActionsTravaux;
+                return actionsTravaux;
 
 
             }
@@ -2711,13 +2711,13 @@ namespace VELTAREX.ViewModels
         {
             try
             {
-                List<DeviceExceptionModel> _DeviceException = await _iDeviceExceptionRepository.Get();
-                if (_DeviceException.Count > 0)
+                List<DeviceExceptionModel> deviceExceptions = await _iDeviceExceptionRepository.Get();
+                if (deviceExceptions.Count > 0)
                 {
                     // Each stored exception is deleted only after the server accepts it. The first
                     // refusal adds a new exception row and stops the loop, so nothing is lost and
                     // the new row is sent on a later run.
-                    foreach (var item in _DeviceException)
+                    foreach (var item in deviceExceptions)
                     {
                         item.Date_synchro = DateTime.Now;
                         if (!await _iVELTAREXService.SaveExceptionDevice(item))
@@ -2910,7 +2910,7 @@ namespace VELTAREX.ViewModels
             }
         }
 
-        private async Task UpdateTableActionsAfterSync(bool IsAfterAsyncAction)
+        private async Task UpdateTableActionsAfterSync(bool isAfterAsyncAction)
         {
             // The order here matters. The purge of stale and unsynchronized tasks runs first, then
             // the realized tasks are reloaded, then the user status is refreshed, and only then
@@ -2922,10 +2922,10 @@ namespace VELTAREX.ViewModels
             var newactionsTravaux = await UpdateTableActions();
 
 
-            // IsAfterAsyncAction is true when this is reached after local items were uploaded or
+            // isAfterAsyncAction is true when this is reached after local items were uploaded or
             // checked. It is false when reached from CheckAnnulAfterSync or ShowMsgAnnulation. The
             // false path shows message 202 instead of navigating to the home page.
-            if (IsAfterAsyncAction)
+            if (isAfterAsyncAction)
             {
                 if (newactionsTravaux != null)
                 {
@@ -3020,9 +3020,9 @@ namespace VELTAREX.ViewModels
         private async Task CheckAnnulAfterSync()
         {
             listActionsAnnulees = new List<AppointmentSql>();
-            var Actions = await _iActionsRepository.Get();
+            var actions = await _iActionsRepository.Get();
 
-            if (Actions != null && Actions.Count > 0)
+            if (actions != null && actions.Count > 0)
             {
                 try
                 {
@@ -3033,7 +3033,7 @@ namespace VELTAREX.ViewModels
                     {
                         foreach (var action in result)
                         {
-                            foreach (var oldaction in Actions)
+                            foreach (var oldaction in actions)
                             {
                                 if (oldaction.Id_tache == action.Id_tache)
                                 {
