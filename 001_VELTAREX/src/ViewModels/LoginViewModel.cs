@@ -1809,10 +1809,10 @@ namespace VELTAREX.ViewModels
             try
             {
                 string nametodelete = item.Nom_fichier;
-                byte[] photo = DependencyService.Get<IFileManager>().ReadFileMesureStream(item.Nom_fichier);
-                if (photo != null)
+                byte[] fichier = DependencyService.Get<IFileManager>().ReadFileMesureStream(item.Nom_fichier);
+                if (fichier != null)
                 {
-                    var nomfichier = await _iVELTAREXService.UploadFile(photo, item.Nom_fichier, item.curentcleActiv, item.Type_fichier);
+                    var nomfichier = await _iVELTAREXService.UploadFile(fichier, item.Nom_fichier, item.curentcleActiv, item.Type_fichier);
                     if (!string.IsNullOrEmpty(nomfichier))
                     {
                         nomfichier = nomfichier.Replace("\"", "");
@@ -2575,17 +2575,17 @@ namespace VELTAREX.ViewModels
                         // name appears in the list is deleted locally. The same holds for plans
                         // below. These files do not exist on the device, so they cannot be
                         // uploaded.
-                        var phototoincrement = (await _iActionPhotoRepository.Get()).Where(tp => photoErreurtel.Any(pp => pp.Nom_photo.Equals(tp.Nom_photo)));
-                        if (phototoincrement != null)
-                            foreach (var photo in phototoincrement)
+                        var phototodelete = (await _iActionPhotoRepository.Get()).Where(tp => photoErreurtel.Any(pp => pp.Nom_photo.Equals(tp.Nom_photo)));
+                        if (phototodelete != null)
+                            foreach (var photo in phototodelete)
                             {
                                 await _iActionPhotoRepository.Delete(photo);
                             }
 
-                        var plantoincrement = (await _iActionPlanRepository.Get()).Where(tp => photoErreurtel.Any(pp => pp.Nom_photo.Equals(tp.Nom_photo_plan)));
-                        if (plantoincrement != null)
+                        var plantodelete = (await _iActionPlanRepository.Get()).Where(tp => photoErreurtel.Any(pp => pp.Nom_photo.Equals(tp.Nom_photo_plan)));
+                        if (plantodelete != null)
                         {
-                            foreach (var plan in plantoincrement)
+                            foreach (var plan in plantodelete)
                             {
                                 await _iActionPlanRepository.Delete(plan);
                             }
@@ -2811,9 +2811,9 @@ namespace VELTAREX.ViewModels
                     {
                         // Queued measurement files named in the reported problems are removed,
                         // because their local file is missing, then the reported problem's rows.
-                        var mesuretoincrement = (await _iFichierMesureRepository.Get()).Where(tp => mesureErreurtel.Any(pp => pp.Nom_fichier.Equals(tp.Nom_fichier)));
-                        if (mesuretoincrement != null)
-                            foreach (var mesure in mesuretoincrement)
+                        var mesuretodelete = (await _iFichierMesureRepository.Get()).Where(tp => mesureErreurtel.Any(pp => pp.Nom_fichier.Equals(tp.Nom_fichier)));
+                        if (mesuretodelete != null)
+                            foreach (var mesure in mesuretodelete)
                             {
                                 await _iFichierMesureRepository.Delete(mesure);
                             }
