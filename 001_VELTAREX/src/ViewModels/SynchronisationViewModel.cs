@@ -32,7 +32,7 @@ namespace VELTAREX.ViewModels
         /// Read by the command's can-execute delegate, so a second tap is refused while a run is in
         /// progress.
         /// </summary>
-        bool CanExecute = true;
+        bool canExecute = true;
         readonly string TAG = "SynchronisationViewModel";
         IList<Task> tasks = new List<Task>();
         /// <summary>
@@ -80,9 +80,9 @@ namespace VELTAREX.ViewModels
             _islogin = true;
             IsDrawerEnabled = true;
 
-            // The can-execute delegate reads CanExecute, so SyncActionPressed can turn the button
+            // The can-execute delegate reads canExecute, so SyncActionPressed can turn the button
             // off for the length of a run.
-            SyncActionPressedCommand = new Command(async () => await SyncActionPressed(), () => CanExecute);
+            SyncActionPressedCommand = new Command(async () => await SyncActionPressed(), () => canExecute);
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace VELTAREX.ViewModels
         {
             // Turns the command off before any await, so the run cannot start a second time while
             // this one is still going.
-            await Task.Run(() => CanExecute = CanInitiateExecute(CanExecute = false, SyncActionPressedCommand));
+            await Task.Run(() => canExecute = CanInitiateExecute(canExecute = false, SyncActionPressedCommand));
 
             try
             {
@@ -361,7 +361,7 @@ namespace VELTAREX.ViewModels
                 // Runs on every exit, so errors logged during this run, including the ones from
                 // early returns, are sent in the same run.
                 await SychDeviceException();
-                await Task.Run(() => CanExecute = CanInitiateExecute(CanExecute = true, SyncActionPressedCommand));
+                await Task.Run(() => canExecute = CanInitiateExecute(canExecute = true, SyncActionPressedCommand));
             }
         }
 
