@@ -583,18 +583,18 @@ namespace VELTAREX.ViewModels
         async Task SynchroTaches()
         {
             await ShowLoadingPopup(AppResources.msg402);
-            List<ActionPlanModel> _ActionsPlanToSync = await _iActionPlanRepository.Get<ActionPlanModel>();
-            List<ActionPhotoModel> _ActionsPhotoToSync = await _iActionPhotoRepository.Get<ActionPhotoModel>();
-            List<ActionCommentModel> _ActionsCommentToSync = await _iActionCommentRepository.Get<ActionCommentModel>();
-            List<ActionEscaladeModel> _ActionsEscaladeToSync = await _iActionEscaladeRepository.Get<ActionEscaladeModel>();
-            List<FichierMesureModel> _FichierMesureToSych = await _iFichierMesureRepository.Get<FichierMesureModel>(x => x.Statut == 1);
-            List<PbTacheDeviceModel> _pbDeviceToSync = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
-            List<AppointmentSql> _CustomActionsToSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == false);
-            List<AppointmentSql> _CustomActionsSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == true);
+            List<ActionPlanModel> actionsPlanToSync = await _iActionPlanRepository.Get<ActionPlanModel>();
+            List<ActionPhotoModel> actionsPhotoToSync = await _iActionPhotoRepository.Get<ActionPhotoModel>();
+            List<ActionCommentModel> actionsCommentToSync = await _iActionCommentRepository.Get<ActionCommentModel>();
+            List<ActionEscaladeModel> actionsEscaladeToSync = await _iActionEscaladeRepository.Get<ActionEscaladeModel>();
+            List<FichierMesureModel> fichierMesureToSych = await _iFichierMesureRepository.Get<FichierMesureModel>(x => x.Statut == 1);
+            List<PbTacheDeviceModel> pbDeviceToSync = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
+            List<AppointmentSql> customActionsToSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == false);
+            List<AppointmentSql> customActionsSync = await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1 && x.IsSynchronized == true);
             // Counts one for each pending escalation, comment, photo, plan, measurement file and
             // unsynchronised task. For example, 2 comments + 3 photos + 1 task gives 6. Each
             // successful upload takes one off.
-            ActionToSyncNumbers = _ActionsEscaladeToSync.Count + _ActionsCommentToSync.Count + _ActionsPhotoToSync.Count + _ActionsPlanToSync.Count + _CustomActionsToSync.Count + _FichierMesureToSych.Count;
+            ActionToSyncNumbers = actionsEscaladeToSync.Count + actionsCommentToSync.Count + actionsPhotoToSync.Count + actionsPlanToSync.Count + customActionsToSync.Count + fichierMesureToSych.Count;
             // With nothing to send, only the cancellations of local tasks are checked, and then
             // the task list is reloaded.
             if (ActionToSyncNumbers == 0)
@@ -615,18 +615,18 @@ namespace VELTAREX.ViewModels
                     // below stops the run and nothing is uploaded.
                     await _iVELTAREXService.PostHistoSynchro(sync);
 
-                    await SyncAllActions(_ActionsPlanToSync, _ActionsPhotoToSync, _ActionsCommentToSync, _ActionsEscaladeToSync, _pbDeviceToSync, _FichierMesureToSych);
+                    await SyncAllActions(actionsPlanToSync, actionsPhotoToSync, actionsCommentToSync, actionsEscaladeToSync, pbDeviceToSync, fichierMesureToSych);
                     // SyncAllActions never takes the unsynchronised tasks off the counter. Zero
                     // here therefore means there were no such tasks and every file and form went
                     // up. Those tasks are sent later in CheckConflits.
                     if (ActionToSyncNumbers == 0)
                     {
-                        await CheckAnnul(_CustomActionsSync);
+                        await CheckAnnul(customActionsSync);
 
                     }
                     else
                     {
-                        await CheckConflits(_CustomActionsToSync);
+                        await CheckConflits(customActionsToSync);
                     }
                 }
                 catch (Exception e)
@@ -657,12 +657,12 @@ namespace VELTAREX.ViewModels
         /// plans. Each Upload method catches its own failures, so one failed item does not stop the
         /// loop. The catch here covers failures outside those methods, such as Clone.
         /// </summary>
-        async Task SyncAllActions(List<ActionPlanModel> _actionsPlanToSync, List<ActionPhotoModel> _actionsPhotoToSync, List<ActionCommentModel> _actionsCommentToSync, List<ActionEscaladeModel> _actionsEscaladeToSync, List<PbTacheDeviceModel> _pbDeviceToSync, List<FichierMesureModel> _FichierMesureToSych)
+        async Task SyncAllActions(List<ActionPlanModel> actionsPlanToSync, List<ActionPhotoModel> actionsPhotoToSync, List<ActionCommentModel> actionsCommentToSync, List<ActionEscaladeModel> actionsEscaladeToSync, List<PbTacheDeviceModel> pbDeviceToSync, List<FichierMesureModel> fichierMesureToSych)
         {
             try
             {
 
-                foreach (ActionCommentModel item in _actionsCommentToSync)
+                foreach (ActionCommentModel item in actionsCommentToSync)
                 {
                     // The key is set on the stored item before Clone, so the copy that is sent
                     // carries it. The Upload methods delete the copy's record after the server
@@ -670,27 +670,27 @@ namespace VELTAREX.ViewModels
                     item.curentcleActiv = curentcleActiv;
                     await UploadCommentTask((ActionCommentModel)item.Clone());
                 }
-                foreach (ActionEscaladeModel item in _actionsEscaladeToSync)
+                foreach (ActionEscaladeModel item in actionsEscaladeToSync)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadEscaladeTask((ActionEscaladeModel)item.Clone());
                 }
-                foreach (PbTacheDeviceModel item in _pbDeviceToSync)
+                foreach (PbTacheDeviceModel item in pbDeviceToSync)
                 {
                     await UploadPB((PbTacheDeviceModel)item.Clone());
                 }
-                foreach (FichierMesureModel item in _FichierMesureToSych)
+                foreach (FichierMesureModel item in fichierMesureToSych)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadFileAndAction((FichierMesureModel)item.Clone());
                 }
-                foreach (ActionPhotoModel item in _actionsPhotoToSync)
+                foreach (ActionPhotoModel item in actionsPhotoToSync)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadPhotoAndAction((ActionPhotoModel)item.Clone());
                 }
 
-                foreach (ActionPlanModel item in _actionsPlanToSync)
+                foreach (ActionPlanModel item in actionsPlanToSync)
                 {
                     item.curentcleActiv = curentcleActiv;
                     await UploadPhotoAndActionPlan((ActionPlanModel)item.Clone());
@@ -765,8 +765,8 @@ namespace VELTAREX.ViewModels
         {
             try
             {
-                var IsTaskUploaded = await _iVELTAREXService.SaveTacheComment(item);
-                if (IsTaskUploaded)
+                var isTaskUploaded = await _iVELTAREXService.SaveTacheComment(item);
+                if (isTaskUploaded)
                 {
                     await _iActionCommentRepository.Delete(item);
                     ActionToSyncNumbers--;
@@ -801,8 +801,8 @@ namespace VELTAREX.ViewModels
         {
             try
             {
-                var IsTaskUploaded = await _iVELTAREXService.SaveTacheEscalade(item);
-                if (IsTaskUploaded)
+                var isTaskUploaded = await _iVELTAREXService.SaveTacheEscalade(item);
+                if (isTaskUploaded)
                 {
                     await _iActionEscaladeRepository.Delete(item);
                     ActionToSyncNumbers--;
@@ -1339,9 +1339,9 @@ namespace VELTAREX.ViewModels
                     {
                         await _iActionPbRepository.Delete(pbtp);
                     }
-                    List<PbTacheModel> _ListPbs = await _iVELTAREXService.GetPbByIdTaches(action.Id_tache);
+                    List<PbTacheModel> listPbs = await _iVELTAREXService.GetPbByIdTaches(action.Id_tache);
 
-                    foreach (var item in _ListPbs)
+                    foreach (var item in listPbs)
                     {
                         item.IsRealised = true;
                         await _iActionPbRepository.InsertOrUpdate(item);
@@ -1350,8 +1350,8 @@ namespace VELTAREX.ViewModels
                     action.DateSynchro = DateTime.Now;
                     action.curentcleActiv = curentcleActiv;
 
-                    TacheTravauxModel tache = new TacheTravauxModel { Tache = action, PbTaches = _ListPbs };
-                    ResponseServiceApi _Response = await _iVELTAREXService.SaveTacheAsync(tache);
+                    TacheTravauxModel tache = new TacheTravauxModel { Tache = action, PbTaches = listPbs };
+                    ResponseServiceApi response = await _iVELTAREXService.SaveTacheAsync(tache);
                     // Device problems are uploaded after each task, so any pending ones go up once
                     // that task has been sent.
                     List<PbTacheDeviceModel> pbDeviceToSync = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.Statut == 1 && x.IsSynchronized == false);
@@ -1362,9 +1362,9 @@ namespace VELTAREX.ViewModels
                             await UploadPB((PbTacheDeviceModel)item.Clone());
                         }
                     }
-                    if (_Response.StatusCode == HttpStatusCode.OK)
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        var resultatapi = _Response.Data as PostActionResponse;
+                        var resultatapi = response.Data as PostActionResponse;
                         if (resultatapi.Statut == 1 || resultatapi.Statut == 2 || resultatapi.Statut == 3 || resultatapi.Statut == 4)
                         {
                             tacheConflits.Add(new TacheConflitModel() { Statut = resultatapi.Statut, TacheName = resultatapi.Title, Idtache = resultatapi.Idtache });
@@ -1415,13 +1415,13 @@ namespace VELTAREX.ViewModels
             await ShowLoadingPopup(AppResources.msg402);
             try
             {
-                List<TacheTravauxModel> ActionsTravaux = await _iVELTAREXService.GetActionPbByUserId(currentuserid, curentcleActiv);
+                List<TacheTravauxModel> actionsTravaux = await _iVELTAREXService.GetActionPbByUserId(currentuserid, curentcleActiv);
                 var newactionsTravaux = new List<TacheTravauxModel>();
-                newactionsTravaux = ActionsTravaux;
+                newactionsTravaux = actionsTravaux;
 
                 if (newactionsTravaux != null)
                 {
-                    foreach (TacheTravauxModel action in ActionsTravaux)
+                    foreach (TacheTravauxModel action in actionsTravaux)
                     {
                         await UpdateTaches((TacheTravauxModel)action.Clone());
                     }
@@ -1953,13 +1953,13 @@ namespace VELTAREX.ViewModels
         /// true comes from a run that sent data and goes home when nothing is left pending; false
         /// comes from a run with nothing to send and shows message 202.
         /// </summary>
-        async Task UpdateTableActionsAfterSync(bool IsAfterAsyncAction)
+        async Task UpdateTableActionsAfterSync(bool isAfterAsyncAction)
         {
             await DeleteTacheAsync();
             await GetRealizedTaches();
             await GetUserByCle();
             var newactionsTravaux = await UpdateTableActions();
-            if (IsAfterAsyncAction)
+            if (isAfterAsyncAction)
             {
                 if (newactionsTravaux != null)
                 {
@@ -2042,8 +2042,8 @@ namespace VELTAREX.ViewModels
         async Task CheckAnnulAfterSync()
         {
             listActionsAnnulees = new List<AppointmentSql>();
-            List<AppointmentSql> Actions = await _iActionsRepository.Get<AppointmentSql>();
-            if (Actions != null && Actions.Count > 0)
+            List<AppointmentSql> actions = await _iActionsRepository.Get<AppointmentSql>();
+            if (actions != null && actions.Count > 0)
             {
                 try
                 {
@@ -2052,7 +2052,7 @@ namespace VELTAREX.ViewModels
                     {
                         foreach (var actionAnnulee in actionsAnnulees)
                         {
-                            foreach (var action in Actions)
+                            foreach (var action in actions)
                             {
                                 if (action.Id_tache == actionAnnulee.Id_tache)
                                 {
@@ -2116,12 +2116,12 @@ namespace VELTAREX.ViewModels
         async Task DeleteTacheAsync()
         {
             // A task synchronised 15 days ago goes; one synchronised 14 days ago stays.
-            var TachesList = (await _iActionsRepository.Get<AppointmentSql>()).Where(x => !x.IsSynchronized || x.DateSynchro < (DateTime.Today).AddDays(-14)).ToList();
-            if (TachesList != null)
+            var tachesList = (await _iActionsRepository.Get<AppointmentSql>()).Where(x => !x.IsSynchronized || x.DateSynchro < (DateTime.Today).AddDays(-14)).ToList();
+            if (tachesList != null)
             {
-                if (TachesList.Count > 0)
+                if (tachesList.Count > 0)
                 {
-                    foreach (AppointmentSql tache in TachesList)
+                    foreach (AppointmentSql tache in tachesList)
                     {
                         List<PbTacheModel> pbTachesDelete = await _iActionPbRepository.Get<PbTacheModel>(x => x.IdTache == tache.Id_tache);
                         if (pbTachesDelete != null)
@@ -2371,12 +2371,12 @@ namespace VELTAREX.ViewModels
         /// </summary>
         async Task DeleteRealizedTaches()
         {
-            var TachesList = (await _iActionsRepository.Get<AppointmentSql>(x => x.IsSynchronized == true)).ToList();
-            if (TachesList != null)
+            var tachesList = (await _iActionsRepository.Get<AppointmentSql>(x => x.IsSynchronized == true)).ToList();
+            if (tachesList != null)
             {
-                if (TachesList.Count > 0)
+                if (tachesList.Count > 0)
                 {
-                    foreach (var tache in TachesList)
+                    foreach (var tache in tachesList)
                     {
                         var pbToDelete = await _iActionPbRepository.Get<PbTacheModel>(x => x.IdTache == tache.Id_tache);
                         var pbdevicetodelete = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(x => x.IdTache == tache.Id_tache);
