@@ -852,8 +852,8 @@ namespace VELTAREX.ViewModels
                         // before it is stored in the form.
                         photouploadedname = photouploadedname.Replace("\"", "");
                         item.Nom_photo = photouploadedname;
-                        var IsTaskUploaded = await _iVELTAREXService.SaveTachePhoto(item);
-                        if (!string.IsNullOrEmpty(IsTaskUploaded))
+                        var saveResponse = await _iVELTAREXService.SaveTachePhoto(item);
+                        if (!string.IsNullOrEmpty(saveResponse))
                         {
                             await _iActionPhotoRepository.Delete(item);
                             ActionToSyncNumbers--;
@@ -957,8 +957,8 @@ namespace VELTAREX.ViewModels
                     {
                         fichieruploadedname = fichieruploadedname.Replace("\"", "");
                         item.Nom_fichier = fichieruploadedname;
-                        var IsTaskUploaded = await _iVELTAREXService.SaveTacheFile(item);
-                        if (!string.IsNullOrEmpty(IsTaskUploaded))
+                        var saveResponse = await _iVELTAREXService.SaveTacheFile(item);
+                        if (!string.IsNullOrEmpty(saveResponse))
                         {
                             await _iFichierMesureRepository.Delete(item);
                             ActionToSyncNumbers--;
@@ -1059,8 +1059,8 @@ namespace VELTAREX.ViewModels
                     {
                         photouploadedname = photouploadedname.Replace("\"", "");
                         item.Nom_photo_plan = photouploadedname;
-                        var IsTaskUploaded = await _iVELTAREXService.SaveTachePlan(item);
-                        if (!string.IsNullOrEmpty(IsTaskUploaded))
+                        var saveResponse = await _iVELTAREXService.SaveTachePlan(item);
+                        if (!string.IsNullOrEmpty(saveResponse))
                         {
                             await _iActionPlanRepository.Delete(item);
                             ActionToSyncNumbers--;
@@ -1280,18 +1280,18 @@ namespace VELTAREX.ViewModels
                 }
                 else
                 {
-                    List<ProbPhotoModel> tp = await _iProbPhotoRepository.Get<ProbPhotoModel>();
+                    List<ProbPhotoModel> probPhotos = await _iProbPhotoRepository.Get<ProbPhotoModel>();
                     // Keeps one problem per file name, the last one in repository order, so a file
                     // that failed in several runs is counted once.
-                    var photoErreurServeur = tp.Where(x => x.Type_erreur == "0103" || x.Type_erreur == "0102").GroupBy(p => p.Nom_photo)
+                    var photoErreurServeur = probPhotos.Where(x => x.Type_erreur == "0103" || x.Type_erreur == "0102").GroupBy(p => p.Nom_photo)
                               .Select(g => g.Last())
                               .ToList();
-                    var photoErreurtel = tp.Where(x => x.Type_erreur == "0101").GroupBy(p => p.Nom_photo)
+                    var photoErreurtel = probPhotos.Where(x => x.Type_erreur == "0101").GroupBy(p => p.Nom_photo)
                                  .Select(g => g.Last())
                                  .ToList();
-                    List<ProbMesureModel> tm = await _iProbMesureRepository.Get<ProbMesureModel>();
-                    var mesureErreurServeur = tm.Where(x => x.Type_erreur == "0108" || x.Type_erreur == "0109").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
-                    var mesureErreurtel = tm.Where(x => x.Type_erreur == "0110").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
+                    List<ProbMesureModel> probMesures = await _iProbMesureRepository.Get<ProbMesureModel>();
+                    var mesureErreurServeur = probMesures.Where(x => x.Type_erreur == "0108" || x.Type_erreur == "0109").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
+                    var mesureErreurtel = probMesures.Where(x => x.Type_erreur == "0110").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
                     int photoscount = photoErreurServeur.Count + photoErreurtel.Count;
                     int mesurescount = mesureErreurServeur.Count + mesureErreurtel.Count;
                     // Photo problems are reported before measurement problems. When both exist,
@@ -1335,9 +1335,9 @@ namespace VELTAREX.ViewModels
                     // The local problem rows for the task are replaced by the server's list, all
                     // marked realised, before the task is sent with that same list.
                     List<PbTacheModel> pbToDelete = await _iActionPbRepository.Get<PbTacheModel>(pb => pb.IdTache == action.Id_tache);
-                    foreach (PbTacheModel pbtp in pbToDelete)
+                    foreach (PbTacheModel pb in pbToDelete)
                     {
-                        await _iActionPbRepository.Delete(pbtp);
+                        await _iActionPbRepository.Delete(pb);
                     }
                     List<PbTacheModel> listPbs = await _iVELTAREXService.GetPbByIdTaches(action.Id_tache);
 
@@ -1541,16 +1541,16 @@ namespace VELTAREX.ViewModels
             }
             else
             {
-                List<ProbPhotoModel> tp = await _iProbPhotoRepository.Get<ProbPhotoModel>();
-                var photoErreurServeur = tp.Where(x => x.Type_erreur == "0103" || x.Type_erreur == "0102").GroupBy(p => p.Nom_photo)
+                List<ProbPhotoModel> probPhotos = await _iProbPhotoRepository.Get<ProbPhotoModel>();
+                var photoErreurServeur = probPhotos.Where(x => x.Type_erreur == "0103" || x.Type_erreur == "0102").GroupBy(p => p.Nom_photo)
                           .Select(g => g.Last())
                           .ToList();
-                var photoErreurtel = tp.Where(x => x.Type_erreur == "0101").GroupBy(p => p.Nom_photo)
+                var photoErreurtel = probPhotos.Where(x => x.Type_erreur == "0101").GroupBy(p => p.Nom_photo)
                              .Select(g => g.Last())
                              .ToList();
-                List<ProbMesureModel> tm = await _iProbMesureRepository.Get<ProbMesureModel>();
-                var mesureErreurServeur = tm.Where(x => x.Type_erreur == "0108" || x.Type_erreur == "0109").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
-                var mesureErreurtel = tm.Where(x => x.Type_erreur == "0110").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
+                List<ProbMesureModel> probMesures = await _iProbMesureRepository.Get<ProbMesureModel>();
+                var mesureErreurServeur = probMesures.Where(x => x.Type_erreur == "0108" || x.Type_erreur == "0109").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
+                var mesureErreurtel = probMesures.Where(x => x.Type_erreur == "0110").GroupBy(p => p.Nom_fichier).Select(g => g.Last()).ToList();
                 int photoscount = photoErreurServeur.Count + photoErreurtel.Count;
                 int mesurescount = mesureErreurServeur.Count + mesureErreurtel.Count;
                 if (photoscount > 0)
