@@ -1416,17 +1416,15 @@ namespace VELTAREX.ViewModels
             try
             {
                 List<TacheTravauxModel> actionsTravaux = await _iVELTAREXService.GetActionPbByUserId(currentuserid, curentcleActiv);
-                var newactionsTravaux = new List<TacheTravauxModel>();
-                newactionsTravaux = actionsTravaux;
 
-                if (newactionsTravaux != null)
+                if (actionsTravaux != null)
                 {
                     foreach (TacheTravauxModel action in actionsTravaux)
                     {
                         await UpdateTaches((TacheTravauxModel)action.Clone());
                     }
                 }
-                return newactionsTravaux;
+                return actionsTravaux;
             }
             catch (Exception e)
             {
