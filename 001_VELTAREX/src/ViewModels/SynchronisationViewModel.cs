@@ -100,7 +100,7 @@ namespace VELTAREX.ViewModels
                 await ShowLoadingPopup(string.Empty);
                 // With no network, nothing else is tried. The failure is written to the local
                 // error log, and the finally block tries to send that log as well.
-                var networkAccess = CrossConnectivity.Current.IsConnected ? "Connected" : "No Connection"; ;
+                var networkAccess = CrossConnectivity.Current.IsConnected ? "Connected" : "No Connection";
                 if (networkAccess == "No Connection")
                 {
 
@@ -2114,7 +2114,7 @@ namespace VELTAREX.ViewModels
         async Task DeleteTacheAsync()
         {
             // A task synchronised 15 days ago goes; one synchronised 14 days ago stays.
-            var tachesList = (await _iActionsRepository.Get<AppointmentSql>()).Where(x => !x.IsSynchronized || x.DateSynchro < (DateTime.Today).AddDays(-14)).ToList();
+            var tachesList = (await _iActionsRepository.Get<AppointmentSql>()).Where(x => !x.IsSynchronized || x.DateSynchro < DateTime.Today.AddDays(-14)).ToList();
             if (tachesList != null)
             {
                 if (tachesList.Count > 0)
