@@ -68,7 +68,7 @@ namespace VELTAREX.ViewModels
         /// <summary>
         /// Reads every local table again on each call. The navigation handlers test ActionNumbers
         /// and actionsAllRealised, so they see whatever this method last loaded. Before the first
-        /// run, actionsAllRealised has no value assigned in the code shown.
+        /// run, actionsAllRealised has no value assigned.
         /// </summary>
         public async Task Init()
         {
