@@ -153,7 +153,6 @@ namespace VELTAREX.ViewModels
                 listTaches.Where(item => item.IsManyDay).ToList()
                     .ForEach((item) =>
                     {
-                        var oldAppointment = item;
                         var endDateTache = item.EndDate;
                         var startDate = item.StartDate;
                         var endDate = EndOfDay(item.StartDate);
@@ -168,7 +167,7 @@ namespace VELTAREX.ViewModels
                             if (startDate < endDate)
                             {
                                 listTachesToAdd
-                                    .Add(CreateNewAppointment(oldAppointment, startDate,
+                                    .Add(CreateNewAppointment(item, startDate,
                                     MinTwoDate(endDate, endDateTache)));
                             }
 
@@ -179,7 +178,7 @@ namespace VELTAREX.ViewModels
                             resultCompare = DateTime.Compare(endDate, endDateTache);
                             if (resultCompare > 0 && startDate < endDateTache)
                             {
-                                listTachesToAdd.Add(CreateNewAppointment(oldAppointment, startDate,
+                                listTachesToAdd.Add(CreateNewAppointment(item, startDate,
                                 MinTwoDate(endDate, endDateTache)));
                             }
                         }
@@ -269,8 +268,7 @@ namespace VELTAREX.ViewModels
             // The modulus 4 must match the number of entries in colors set in Init.
             for (int i = 0; i < ActionNumbers; i++)
             {
-                int t = i % 4;
-                arrayofIndexColor.Add(t);
+                arrayofIndexColor.Add(i % 4);
             }
             return arrayofIndexColor;
         }
