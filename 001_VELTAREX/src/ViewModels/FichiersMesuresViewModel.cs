@@ -368,8 +368,7 @@ namespace VELTAREX.ViewModels
                     // a file picked for a different point or already confirmed is skipped without
                     // a message.
                     var _query = $"SELECT *  FROM fichier_mesure where Libelle_fichier = '{EscapeSql(item.Name + item.Extension)}' and Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 ";
-                    var existedfiles = await _iFichierMesureRepository.ExecuteQuery(_query);
-                    var filetosave = existedfiles.FirstOrDefault();
+                    var filetosave = (await _iFichierMesureRepository.ExecuteQuery(_query)).FirstOrDefault();
 
                     if (filetosave != null)
                     {
@@ -545,8 +544,7 @@ namespace VELTAREX.ViewModels
                 {
 
                     var _query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 AND Type_fichier = 'txt'";
-                    var existedfiles = await _iFichierMesureRepository.ExecuteQuery(_query);
-                    var existedfiletosave = existedfiles.ToList();
+                    var existedfiletosave = (await _iFichierMesureRepository.ExecuteQuery(_query)).ToList();
                     if (existedfiletosave != null && existedfiletosave.Count > 0)
                     {
 
@@ -588,8 +586,7 @@ namespace VELTAREX.ViewModels
                 if (SorNumbers > 0)
                 {
                     var _query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 AND Type_fichier = 'sor'";
-                    var existedfiles = await _iFichierMesureRepository.ExecuteQuery(_query);
-                    var existedfiletosave = existedfiles.ToList();
+                    var existedfiletosave = (await _iFichierMesureRepository.ExecuteQuery(_query)).ToList();
                     if (existedfiletosave != null && existedfiletosave.Count > 0)
                     {
 
@@ -806,8 +803,7 @@ namespace VELTAREX.ViewModels
                 // still parses.
                 var queryFiles = $"SELECT DISTINCT PB,Id_tache_trav, Libelle_fichier FROM fichier_mesure where Libelle_fichier IN ('{string.Join("','", selectedFilessor.Select(f => EscapeSql(f.Name + f.Extension)))}') AND PB ='{EscapeSql(SelectedTypePB)}'AND Id_tache_trav = {currenttache.Id_tache}";
 
-                var existedfiles = await _iFichierMesureRepository.ExecuteQuery(queryFiles);
-                IList<FichierMesureModel> existFiles = existedfiles;
+                IList<FichierMesureModel> existFiles = await _iFichierMesureRepository.ExecuteQuery(queryFiles);
                 // Both ".sor" and ".msor" count as sor files, and both are treated as sor by
                 // GetFile.
                 var notSorExtensionFiles = selectedFilessor.Where(f => f.Extension != ".sor" && f.Extension != ".msor").Select(f => f.Name + f.Extension);
@@ -830,9 +826,7 @@ namespace VELTAREX.ViewModels
                 IList<MediaFile> selectedFiles = await DependencyService.Get<IMultiMediaPickerService>().PickTxtFilesAsync();
                 var queryFiles = $"SELECT DISTINCT PB,Libelle_fichier, Id_tache_trav FROM fichier_mesure where Libelle_fichier IN ('{string.Join("','", selectedFiles.Select(f => EscapeSql(f.Name + f.Extension)))}') AND PB ='{EscapeSql(SelectedTypePB)}' AND Id_tache_trav = {currenttache.Id_tache}";
 
-                var existedfiles = await _iFichierMesureRepository.ExecuteQuery(queryFiles);
-
-                IList<FichierMesureModel> existFiles = existedfiles;
+                IList<FichierMesureModel> existFiles = await _iFichierMesureRepository.ExecuteQuery(queryFiles);
                 var notTXTExtensionFiles = selectedFiles.Where(f => f.Extension != ".txt").Select(f => f.Name + f.Extension);
                 // Concat throws if Newfilestxttosave is still null (no earlier txt save on this
                 // instance); the catch then returns null.
@@ -856,8 +850,7 @@ namespace VELTAREX.ViewModels
 
                 var queryFiles = $"SELECT DISTINCT PB,Id_tache_trav, Libelle_fichier FROM fichier_mesure where Libelle_fichier IN ('{string.Join("','", selectedFilessor.Select(f => EscapeSql(f.Name + f.Extension)))}') AND PB ='{EscapeSql(SelectedTypePB)}'AND Id_tache_trav = {currenttache.Id_tache}";
 
-                var existedfiles = await _iFichierMesureRepository.ExecuteQuery(queryFiles);
-                IList<FichierMesureModel> existFiles = existedfiles;
+                IList<FichierMesureModel> existFiles = await _iFichierMesureRepository.ExecuteQuery(queryFiles);
                 var notSorExtensionFiles = selectedFilessor.Where(f => f.Extension != ".sor" && f.Extension != ".msor").Select(f => f.Name + f.Extension);
                 List<MediaFile> List = selectedFilessor.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notSorExtensionFiles.Contains(sf.Name + sf.Extension) && (sf.Extension.Equals(".sor") || sf.Extension.Equals(".msor"))).Concat(Newfilessortosave).ToList();
 
@@ -1405,8 +1398,7 @@ namespace VELTAREX.ViewModels
         private async Task ShowPBDeviceList()
         {
             ListPBDevice = new List<PbTacheDeviceModel>();
-            var _listPBDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
-            ListPBDevice = _listPBDevice;
+            ListPBDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
             // The popup height gives 50 units per row, for example 4 points give 200.
             height = (ListPBDevice.Count) * 50;
             await ShowPopupPbDevice("Veuillez sélectionner l'ID PB que vous souhaitez supprimer totalement. Uniquement PB rajoutés depuis le mobile.", ListPBDevice, new Command(async () => await ClosePopups()));
