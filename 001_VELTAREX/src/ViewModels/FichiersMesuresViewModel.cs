@@ -336,7 +336,7 @@ namespace VELTAREX.ViewModels
 
             // The list of files to sync is rebuilt from every row with Statut 1, for all tasks, so
             // only confirmed files are sent.
-            FichierMesureToSych = (await _iFichierMesureRepository.Get<FichierMesureModel>(x => (x.Statut == 1)));
+            FichierMesureToSych = await _iFichierMesureRepository.Get<FichierMesureModel>(x => x.Statut == 1);
             MessagingCenter.Send(new ViewsLoadedMessages(), "ActionsListSavedViewLoaded");
             await ClosePopups();
             SelectedTypePB = string.Empty;
@@ -418,7 +418,7 @@ namespace VELTAREX.ViewModels
                 }
 
                 await _iFichierMesureRepository.Get();
-                FichierMesureToSych = (await _iFichierMesureRepository.Get<FichierMesureModel>(x => (x.Statut == 1)));
+                FichierMesureToSych = await _iFichierMesureRepository.Get<FichierMesureModel>(x => x.Statut == 1);
                 MessagingCenter.Send(new ViewsLoadedMessages(), "ActionsListSavedViewLoaded");
                 await ClosePopups();
                 await Application.Current.MainPage.Navigation.PopAsync();
@@ -1400,7 +1400,7 @@ namespace VELTAREX.ViewModels
             ListPBDevice = new List<PbTacheDeviceModel>();
             ListPBDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
             // The popup height gives 50 units per row, for example 4 points give 200.
-            height = (ListPBDevice.Count) * 50;
+            height = ListPBDevice.Count * 50;
             await ShowPopupPbDevice("Veuillez sélectionner l'ID PB que vous souhaitez supprimer totalement. Uniquement PB rajoutés depuis le mobile.", ListPBDevice, new Command(async () => await ClosePopups()));
 
         }
