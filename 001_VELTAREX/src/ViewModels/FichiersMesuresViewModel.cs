@@ -784,9 +784,8 @@ namespace VELTAREX.ViewModels
                 // "A.TXT" is reported as not supported.
                 return Tuple.Create<IEnumerable<MediaFile>, IEnumerable<string>>(selectedFiles.Where(sf => !notTXTExtensionFiles.Contains(sf.Name + sf.Extension) && sf.Extension.Equals(".txt")).ToList(), notTXTExtensionFiles);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 await ClosePopups();
                 return null;
             }
@@ -810,9 +809,8 @@ namespace VELTAREX.ViewModels
                 List<MediaFile> List = selectedFilessor.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notSorExtensionFiles.Contains(sf.Name + sf.Extension) && (sf.Extension.Equals(".sor") || sf.Extension.Equals(".msor"))).ToList();
                 return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, List, notSorExtensionFiles);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 await ClosePopups();
                 return null;
             }
@@ -833,9 +831,8 @@ namespace VELTAREX.ViewModels
                 List<MediaFile> List = selectedFiles.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notTXTExtensionFiles.Contains(sf.Name + sf.Extension) && sf.Extension.Equals(".txt")).Concat(Newfilestxttosave).ToList();
                 return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, List, notTXTExtensionFiles);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 await ClosePopups();
                 return null;
             }
@@ -856,9 +853,8 @@ namespace VELTAREX.ViewModels
 
                 return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, List, notSorExtensionFiles);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 await ClosePopups();
                 return null;
             }
