@@ -238,7 +238,7 @@ namespace VELTAREX.ViewModels
             AcceptedCommand = new RelayCommand(async () => await Accepted());
             AddPressedCommand = new RelayCommand(async () => await AddFichierTxt());
             AddPressedSorCommand = new RelayCommand(async () => await AddFichierSor());
-            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbDevice) => await RemovePB(PbDevice));
+            RemovePBCommand = new Command<PbTacheDeviceModel>(async (pbDevice) => await RemovePB(pbDevice));
             ShowPBDevice = new Command(async () => await ShowPBDeviceList());
             MessagingCenter.Subscribe<ViewsLoadedMessages>(this, "MesureDetailsLoaded", async (m) => await Init());
         }
@@ -367,8 +367,8 @@ namespace VELTAREX.ViewModels
                     // The pending row is found by file name, task, selected point and Statut 0, so
                     // a file picked for a different point or already confirmed is skipped without
                     // a message.
-                    var _query = $"SELECT *  FROM fichier_mesure where Libelle_fichier = '{EscapeSql(item.Name + item.Extension)}' and Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 ";
-                    var filetosave = (await _iFichierMesureRepository.ExecuteQuery(_query)).FirstOrDefault();
+                    var fileQuery = $"SELECT *  FROM fichier_mesure where Libelle_fichier = '{EscapeSql(item.Name + item.Extension)}' and Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 ";
+                    var filetosave = (await _iFichierMesureRepository.ExecuteQuery(fileQuery)).FirstOrDefault();
 
                     if (filetosave != null)
                     {
@@ -543,8 +543,8 @@ namespace VELTAREX.ViewModels
                 if (TxtNumbers > 0)
                 {
 
-                    var _query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 AND Type_fichier = 'txt'";
-                    var existedfiletosave = (await _iFichierMesureRepository.ExecuteQuery(_query)).ToList();
+                    var query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 AND Type_fichier = 'txt'";
+                    var existedfiletosave = (await _iFichierMesureRepository.ExecuteQuery(query)).ToList();
                     if (existedfiletosave != null && existedfiletosave.Count > 0)
                     {
 
@@ -585,8 +585,8 @@ namespace VELTAREX.ViewModels
             {
                 if (SorNumbers > 0)
                 {
-                    var _query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 AND Type_fichier = 'sor'";
-                    var existedfiletosave = (await _iFichierMesureRepository.ExecuteQuery(_query)).ToList();
+                    var query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 0 AND Type_fichier = 'sor'";
+                    var existedfiletosave = (await _iFichierMesureRepository.ExecuteQuery(query)).ToList();
                     if (existedfiletosave != null && existedfiletosave.Count > 0)
                     {
 
@@ -806,8 +806,8 @@ namespace VELTAREX.ViewModels
                 // Both ".sor" and ".msor" count as sor files, and both are treated as sor by
                 // GetFile.
                 var notSorExtensionFiles = selectedFilessor.Where(f => f.Extension != ".sor" && f.Extension != ".msor").Select(f => f.Name + f.Extension);
-                List<MediaFile> List = selectedFilessor.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notSorExtensionFiles.Contains(sf.Name + sf.Extension) && (sf.Extension.Equals(".sor") || sf.Extension.Equals(".msor"))).ToList();
-                return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, List, notSorExtensionFiles);
+                List<MediaFile> filesToSave = selectedFilessor.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notSorExtensionFiles.Contains(sf.Name + sf.Extension) && (sf.Extension.Equals(".sor") || sf.Extension.Equals(".msor"))).ToList();
+                return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, filesToSave, notSorExtensionFiles);
             }
             catch (Exception)
             {
@@ -828,8 +828,8 @@ namespace VELTAREX.ViewModels
                 var notTXTExtensionFiles = selectedFiles.Where(f => f.Extension != ".txt").Select(f => f.Name + f.Extension);
                 // Concat throws if Newfilestxttosave is still null (no earlier txt save on this
                 // instance); the catch then returns null.
-                List<MediaFile> List = selectedFiles.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notTXTExtensionFiles.Contains(sf.Name + sf.Extension) && sf.Extension.Equals(".txt")).Concat(Newfilestxttosave).ToList();
-                return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, List, notTXTExtensionFiles);
+                List<MediaFile> filesToSave = selectedFiles.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notTXTExtensionFiles.Contains(sf.Name + sf.Extension) && sf.Extension.Equals(".txt")).Concat(Newfilestxttosave).ToList();
+                return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, filesToSave, notTXTExtensionFiles);
             }
             catch (Exception)
             {
@@ -849,9 +849,9 @@ namespace VELTAREX.ViewModels
 
                 IList<FichierMesureModel> existFiles = await _iFichierMesureRepository.ExecuteQuery(queryFiles);
                 var notSorExtensionFiles = selectedFilessor.Where(f => f.Extension != ".sor" && f.Extension != ".msor").Select(f => f.Name + f.Extension);
-                List<MediaFile> List = selectedFilessor.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notSorExtensionFiles.Contains(sf.Name + sf.Extension) && (sf.Extension.Equals(".sor") || sf.Extension.Equals(".msor"))).Concat(Newfilessortosave).ToList();
+                List<MediaFile> filesToSave = selectedFilessor.Where(sf => !existFiles.Select(ef => ef.Libelle_fichier).Contains(sf.Name + sf.Extension) && !notSorExtensionFiles.Contains(sf.Name + sf.Extension) && (sf.Extension.Equals(".sor") || sf.Extension.Equals(".msor"))).Concat(Newfilessortosave).ToList();
 
-                return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, List, notSorExtensionFiles);
+                return Tuple.Create<IList<FichierMesureModel>, IEnumerable<MediaFile>, IEnumerable<string>>(existFiles, filesToSave, notSorExtensionFiles);
             }
             catch (Exception)
             {
@@ -972,8 +972,8 @@ namespace VELTAREX.ViewModels
                 // in these lists. Files of the previous selection already have their rows.
                 var filesWithRows = Newfilestxttosave ?? Enumerable.Empty<MediaFile>();
                 Newfilestxttosave = listoffiles;
-                var Query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 1 AND Type_fichier = 'txt'";
-                List<FichierMesureModel> listoffilesSaved = (await _iFichierMesureRepository.ExecuteQuery(Query)).ToList();
+                var query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 1 AND Type_fichier = 'txt'";
+                List<FichierMesureModel> listoffilesSaved = (await _iFichierMesureRepository.ExecuteQuery(query)).ToList();
                 if (listoffilesSaved != null && listoffilesSaved.Count > 0)
                 {
                     // The count is the new selection plus the confirmed txt rows, for example 2
@@ -1025,8 +1025,8 @@ namespace VELTAREX.ViewModels
                 Newfilessortosave = listoffiles;
                 // The confirmed rows counted here are typed 'sor' only, so confirmed '.msor' files
                 // are left out of SorNumbers, unlike GetFile.
-                var Query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 1 AND Type_fichier = 'sor'";
-                List<FichierMesureModel> listoffilesSaved = (await _iFichierMesureRepository.ExecuteQuery(Query)).ToList();
+                var query = $"SELECT *  FROM fichier_mesure where Id_tache_trav = {currenttache.Id_tache} AND PB ='{EscapeSql(SelectedTypePB)}' AND Statut = 1 AND Type_fichier = 'sor'";
+                List<FichierMesureModel> listoffilesSaved = (await _iFichierMesureRepository.ExecuteQuery(query)).ToList();
                 if (listoffilesSaved != null && listoffilesSaved.Count > 0)
                 {
                     SorNumbers = listoffiles.Count() + listoffilesSaved.Count();
@@ -1297,11 +1297,11 @@ namespace VELTAREX.ViewModels
 
         }
 
-        private async Task AcceptedPB(string PBTosave)
+        private async Task AcceptedPB(string pbToSave)
         {
             try
             {
-                if (string.IsNullOrEmpty(PBTosave))
+                if (string.IsNullOrEmpty(pbToSave))
                 {
                     PBToAdd = null;
                     return;
@@ -1309,7 +1309,7 @@ namespace VELTAREX.ViewModels
 
                 // Only the in-memory list is checked for duplicates, and the check is
                 // case-sensitive.
-                if (ListPbs.Contains(PBTosave))
+                if (ListPbs.Contains(pbToSave))
                 {
                     PBToAdd = null;
                     var e = new DeviceExceptionModel()
@@ -1329,21 +1329,21 @@ namespace VELTAREX.ViewModels
                     await ShowPopup("125 – ID PB déjà existant. Veuillez le sélectionner dans la liste déroulante.", "ID PB déjà existant", new Command(async () => await ClosePopups()));
                     return;
                 }
-                ListPbs.Add(PBTosave);
+                ListPbs.Add(pbToSave);
                 // The new point is saved with Statut 0 and stays deletable by cancel until
                 // Accepted confirms it.
-                var PbTacheDevice = new PbTacheDeviceModel()
+                var pbDevice = new PbTacheDeviceModel()
                 {
                     Statut = 0,
                     IdTache = currenttache.Id_tache,
                     Iduser = currentuserid,
-                    ID_PB = PBTosave,
+                    ID_PB = pbToSave,
                     IsSynchronized = false
                 };
-                await _iActionPbDeviceRepository.Insert(PbTacheDevice);
+                await _iActionPbDeviceRepository.Insert(pbDevice);
                 IsVisibleRemoveBtn = true;
                 // Selecting the new point at once runs GetFile for it and updates the add button.
-                SelectedTypePB = PBTosave;
+                SelectedTypePB = pbToSave;
                 await ClosePopups();
                 PBToAdd = null;
             }
@@ -1382,10 +1382,10 @@ namespace VELTAREX.ViewModels
         /// The point is removed from the list and from the table without checking for files
         /// attached to it; setting the selection to null resets the add icon.
         /// </summary>
-        private async Task RemovePB(PbTacheDeviceModel PbDevice)
+        private async Task RemovePB(PbTacheDeviceModel pbDevice)
         {
-            ListPbs.Remove(PbDevice.ID_PB);
-            await _iActionPbDeviceRepository.Delete(PbDevice);
+            ListPbs.Remove(pbDevice.ID_PB);
+            await _iActionPbDeviceRepository.Delete(pbDevice);
             SelectedTypePB = null;
             await ShowDeleteIcon();
             await ClosePopups();
