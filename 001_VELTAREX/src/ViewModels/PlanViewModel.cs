@@ -372,9 +372,7 @@ namespace VELTAREX.ViewModels
                             // The call times out after 5 seconds. A timeout or error lands in the
                             // catch, which logs code 0145 and offers the confirmation without a
                             // fresh position.
-                            var position = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromSeconds(5));
-
-                            positionuser = position;
+                            positionuser = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromSeconds(5));
                         }
 
                         catch (Exception ex)
@@ -570,9 +568,7 @@ namespace VELTAREX.ViewModels
                 var altitude = Helpers.Settings.GeneralSettingsGpsAltitude;
 
                 string query1 = string.Format(@"SELECT Libelle_photo,Type_photo,Id_tache_trav,Detail_photo,Id_Technique FROM libelle_photo where Id_tache_trav = {0}", BaseViewModel.currenttache.Id_tache);
-                var result = await _iLibellePhotoRepository.ExecuteQuery(query1);
-
-                var photoPlantoget = result.ToList();
+                var photoPlantoget = (await _iLibellePhotoRepository.ExecuteQuery(query1)).ToList();
 
                 for (int i = 0; i < photoPlantoget.Count; i++)
                 {
@@ -890,8 +886,7 @@ namespace VELTAREX.ViewModels
         {
             try
             {
-                var dependency = DependencyService.Get<IMediaService>();
-                var sizeFile = dependency.ResizeImage(photopath, 1000, 1000);
+                var sizeFile = DependencyService.Get<IMediaService>().ResizeImage(photopath, 1000, 1000);
                 var noFile = new byte[0];
                 // An empty array from the resize service means failure. Nothing is added to
                 // ResizeFile in that case.
@@ -1251,8 +1246,7 @@ namespace VELTAREX.ViewModels
             this.ListPBDevice = new List<PbTacheDeviceModel>();
 
             //get the list to show on the popup
-            var list = await this._iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == BaseViewModel.currenttache.Id_tache);
-            this.ListPBDevice = list;
+            this.ListPBDevice = await this._iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == BaseViewModel.currenttache.Id_tache);
             // The popup list height is 50 per row, e.g. 3 points give 150.
             height = this.ListPBDevice.Count * 50;
 
