@@ -1075,11 +1075,11 @@ namespace VELTAREX.ViewModels
 
                     switch (SelectedTypePlan)
                     {
-                        case ("PA"):
+                        case "PA":
                             IsVisibleIdTechnique = true;
                             Identifiant = "Identifiant PA";
                             break;
-                        case ("FOA"):
+                        case "FOA":
                             IsVisibleIdTechnique = true;
                             Identifiant = "Identifiant FOA";
                             break;
