@@ -1053,9 +1053,8 @@ namespace VELTAREX.ViewModels
                 }
                 IsValideForm();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
                 await ClosePopups();
             }
         }
@@ -1099,9 +1098,8 @@ namespace VELTAREX.ViewModels
                     Identifiant = string.Empty;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
                 await ClosePopups();
             }
         }
