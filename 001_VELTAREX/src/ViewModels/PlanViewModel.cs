@@ -290,7 +290,7 @@ namespace VELTAREX.ViewModels
 
             AddPBCommand = new Command(async () => await AddPB());
 
-            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbTacheDeviceModel PbDevice) => await RemovePB(PbDevice));
+            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbTacheDeviceModel pbDevice) => await RemovePB(pbDevice));
 
             ShowPBDevice = new Command(async () => await ShowPBDeviceList());
 
@@ -522,11 +522,11 @@ namespace VELTAREX.ViewModels
             // Id_tache formatting as a bare number.
             string query = string.Format(@"SELECT * FROM libelle_photo where Id_tache_trav = {0}", BaseViewModel.currenttache.Id_tache);
 
-            List<LibellePhotoModel> PhotoActionList = (await _iLibellePhotoRepository.ExecuteQuery(query)).ToList(); //Obtenir la liste des libéllés des photo pour supprimer ceux qui existe
+            List<LibellePhotoModel> libellePhotoList = (await _iLibellePhotoRepository.ExecuteQuery(query)).ToList(); //Obtenir la liste des libéllés des photo pour supprimer ceux qui existe
 
-            if (PhotoActionList.Count > 0)
+            if (libellePhotoList.Count > 0)
             {
-                foreach (var item in PhotoActionList)
+                foreach (var item in libellePhotoList)
                 {
                     await _iLibellePhotoRepository.Delete(item);
                 }
@@ -552,9 +552,9 @@ namespace VELTAREX.ViewModels
                     BaseViewModel.currenttache.Id_tache,
                     BaseViewModel.currentuserid);
 
-                List<PbTacheDeviceModel> var = (await _iActionPbDeviceRepository.ExecuteQuery(query)).ToList();
+                List<PbTacheDeviceModel> pbDevices = (await _iActionPbDeviceRepository.ExecuteQuery(query)).ToList();
 
-                foreach (var item in var)
+                foreach (var item in pbDevices)
                 {
                     item.Date_declaration = DateTime.Now;
                     item.Statut = 1;
@@ -567,8 +567,8 @@ namespace VELTAREX.ViewModels
                 var longitude = Helpers.Settings.GeneralSettingsGpsLongitude;
                 var altitude = Helpers.Settings.GeneralSettingsGpsAltitude;
 
-                string query1 = string.Format(@"SELECT Libelle_photo,Type_photo,Id_tache_trav,Detail_photo,Id_Technique FROM libelle_photo where Id_tache_trav = {0}", BaseViewModel.currenttache.Id_tache);
-                var photoPlantoget = (await _iLibellePhotoRepository.ExecuteQuery(query1)).ToList();
+                string queryLibelle = string.Format(@"SELECT Libelle_photo,Type_photo,Id_tache_trav,Detail_photo,Id_Technique FROM libelle_photo where Id_tache_trav = {0}", BaseViewModel.currenttache.Id_tache);
+                var photoPlantoget = (await _iLibellePhotoRepository.ExecuteQuery(queryLibelle)).ToList();
 
                 for (int i = 0; i < photoPlantoget.Count; i++)
                 {
@@ -1005,11 +1005,11 @@ namespace VELTAREX.ViewModels
 
                         // Task distribution points come first, then the device-added ones.
                         // Duplicates between the two lists are kept.
-                        var Total = pblist.Concat(pbdevicelist);
+                        var allPbs = pblist.Concat(pbdevicelist);
 
-                        this.ListPbs = new ObservableCollection<string>(Total);
+                        this.ListPbs = new ObservableCollection<string>(allPbs);
 
-                        if (Total is null)
+                        if (allPbs is null)
                             IsVisiblePickerPB = false;
 
                         IsVisibleRemoveBtn = true;
@@ -1121,11 +1121,11 @@ namespace VELTAREX.ViewModels
         /// in the picker is refused and logged as 0148. Otherwise it is added to the picker, stored
         /// as unsent (Statut 0), and selected.
         /// </summary>
-        private async Task AcceptedPB(string PBTosave)
+        private async Task AcceptedPB(string pbToSave)
         {
             try
             {
-                if (String.IsNullOrEmpty(PBTosave))
+                if (String.IsNullOrEmpty(pbToSave))
                 {
                     this.PBToAdd = null;
                     return;
@@ -1135,7 +1135,7 @@ namespace VELTAREX.ViewModels
                 {
                     // The duplicate check is exact and case-sensitive against the current picker
                     // list.
-                    if (ListPbs.Contains(PBTosave))
+                    if (ListPbs.Contains(pbToSave))
                     {
                         this.PBToAdd = null;
                         var deviceex = new DeviceExceptionModel()
@@ -1159,14 +1159,14 @@ namespace VELTAREX.ViewModels
                     }
                     else
                     {
-                        ListPbs.Add(PBTosave);
+                        ListPbs.Add(pbToSave);
 
                         PbTacheDeviceModel newpbtache = new PbTacheDeviceModel()
                         {
                             Statut = 0,
                             IdTache = BaseViewModel.currenttache.Id_tache,
                             Iduser = BaseViewModel.currentuserid,
-                            ID_PB = PBTosave,
+                            ID_PB = pbToSave,
                             IsSynchronized = false
 
                         };
@@ -1174,7 +1174,7 @@ namespace VELTAREX.ViewModels
                         await this._iActionPbDeviceRepository.Insert(newpbtache);
 
                         this.IsVisibleRemoveBtn = true;
-                        this.SelectedTypePB = PBTosave;
+                        this.SelectedTypePB = pbToSave;
 
                         await ClosePopups();
                         PBToAdd = null;
@@ -1226,12 +1226,12 @@ namespace VELTAREX.ViewModels
         /// The distribution point is removed from the picker and the local table, and the selection
         /// is cleared so a deleted id is not saved.
         /// </summary>
-        private async Task RemovePB(PbTacheDeviceModel PbDevice)
+        private async Task RemovePB(PbTacheDeviceModel pbDevice)
         {
             //Remove from the list 
-            this.ListPbs.Remove(PbDevice.ID_PB);
+            this.ListPbs.Remove(pbDevice.ID_PB);
 
-            await this._iActionPbDeviceRepository.Delete(PbDevice);
+            await this._iActionPbDeviceRepository.Delete(pbDevice);
 
 
             this.SelectedTypePB = null;
