@@ -217,9 +217,7 @@ namespace VELTAREX.ViewModels
 
                         try
                         {
-                            var position = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromSeconds(5));
-
-                            positionuser = position;
+                            positionuser = await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromSeconds(5));
                         }
                         catch (Exception)
                         {
@@ -419,9 +417,7 @@ namespace VELTAREX.ViewModels
                     await _iActionPbDeviceRepository.Update(item);
                 }
                 var querylibelle = $"SELECT * FROM libelle_photo where Id_tache_trav = {currenttache.Id_tache}";
-                var phototogetresult = await _iLibellePhotoRepository.ExecuteQuery(querylibelle);
-
-                var phototoget = phototogetresult.ToList();
+                var phototoget = (await _iLibellePhotoRepository.ExecuteQuery(querylibelle)).ToList();
 
                 string latitude = Settings.GeneralSettingsGpsLatitude;
                 string longitude = Settings.GeneralSettingsGpsLongitude;
@@ -431,11 +427,9 @@ namespace VELTAREX.ViewModels
                     // ResizeFile[i] is paired with phototoget[i] by position, so the libelle_photo
                     // rows must come back in the order the photos were taken and must not
                     // outnumber ResizeFile, or the index throws and the catch logs code 0129.
-                    var savephotos =
-                    await DependencyService.Get<IFileManager>().SaveFileAsync(ResizeFile[i], phototoget[i].Libelle_photo, longitude, latitude, altitude);
                     // A failed file save opens a confirm popup and stops the save, so no
                     // ActionPhotoModel row is inserted for this name.
-                    if (!savephotos) {
+                    if (!await DependencyService.Get<IFileManager>().SaveFileAsync(ResizeFile[i], phototoget[i].Libelle_photo, longitude, latitude, altitude)) {
                         await ShowConfirmPopup("211 - Un problème est survenu à l'enregistrement de la photo. Voulez vous prendre une nouvelle photo ?", "Echec enregistrement photo", "Confirmer", "Annuler", new Command(async () => await AcceptedSave()), new Command(async () => await ClosePopups()));
                         return;
                     }
@@ -729,9 +723,7 @@ namespace VELTAREX.ViewModels
                     // for the image source more than once.
                     PhotoImagePhoto.Source = ImageSource.FromStream(() =>
                     {
-                        var s1 = new MemoryStream(sizeFile);
-
-                        return s1;
+                        return new MemoryStream(sizeFile);
                     });
 
                     PhotoImagePhoto.VerticalOptions = LayoutOptions.FillAndExpand;
@@ -1183,8 +1175,7 @@ namespace VELTAREX.ViewModels
         private async Task ShowPBDeviceList()
         {
             ListPBDevice = new List<PbTacheDeviceModel>();
-            var result = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
-            ListPBDevice = result;
+            ListPBDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
             // The popup list height is 50 units per added PB, so 3 PBs give 150.
             height = ListPBDevice.Count * 50;
             await ShowPopupPbDevice("Veuillez sélectionner l'ID PB que vous souhaitez supprimer totalement. Uniquement PB rajoutés depuis le mobile. ", ListPBDevice, new Command(async () => await ClosePopups()));
