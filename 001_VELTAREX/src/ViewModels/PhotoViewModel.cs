@@ -541,10 +541,7 @@ namespace VELTAREX.ViewModels
                         await CrossMedia.Current.Initialize();
 
                       
-                        // The two names are built from two separate DateTime.Now reads, so they
-                        // can differ by a second; only FileName is stored.
                         FileName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_PHO.jpg";
-                        string CompletFileName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg";
 
 
                         if (!CrossMedia.Current.IsCameraAvailable || !CrossMedia.Current.IsTakePhotoSupported)
