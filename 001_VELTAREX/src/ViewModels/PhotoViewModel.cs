@@ -160,7 +160,7 @@ namespace VELTAREX.ViewModels
             CameraCommand = new RelayCommand(async () => await Camera());
             AcceptedCommand = new RelayCommand(async () => await Accepted());
             AddPBCommand = new RelayCommand( async() =>  await AddPB());
-            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbTacheDeviceModel PbDevice) => await RemovePB(PbDevice));
+            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbTacheDeviceModel pbDevice) => await RemovePB(pbDevice));
             ShowPBDevice = new Command(async () => await ShowPBDeviceList());
 
             // Each time the image-details view loads, the form is reset and the libelle rows left
@@ -379,9 +379,9 @@ namespace VELTAREX.ViewModels
 
                 if (todelete.Count > 0)
                 {
-                    foreach (LibellePhotoModel library in todelete)
+                    foreach (LibellePhotoModel libelle in todelete)
                     {
-                        await _iLibellePhotoRepository.Delete(library);
+                        await _iLibellePhotoRepository.Delete(libelle);
                     }
                 }
 
@@ -458,13 +458,13 @@ namespace VELTAREX.ViewModels
                     };
 
                     await _iActionPhotoRepository.Insert(actionphoto);
-                    var taches = $"SELECT * FROM actions where Id_tache = {actionphoto.Id_tache_trav}";
-                    var tachestoUpdate = (await _iActionsRepository.ExecuteQuery(taches)).FirstOrDefault();
+                    var queryAction = $"SELECT * FROM actions where Id_tache = {actionphoto.Id_tache_trav}";
+                    var tacheToUpdate = (await _iActionsRepository.ExecuteQuery(queryAction)).FirstOrDefault();
                     // FirstOrDefault gives null when no actions row has this Id_tache, and the
                     // increment then throws into the catch after earlier photos were already
                     // inserted.
-                    tachestoUpdate.ActionPhotoCount++;
-                    await _iActionsRepository.Update(tachestoUpdate);
+                    tacheToUpdate.ActionPhotoCount++;
+                    await _iActionsRepository.Update(tacheToUpdate);
                     actionsToSyncPhoto = await _iActionPhotoRepository.Get<ActionPhotoModel>();
                     ActionToSyncNumbers++;
                 }
@@ -1076,18 +1076,18 @@ namespace VELTAREX.ViewModels
         {
             await ShowPopupPB(string.Empty, "Saisir PB", "Confirmer", "Annuler", new Command(async () => await AcceptedPB(PBToAdd)), new Command(async () => await CancelAddPb()));
         }
-        private async Task AcceptedPB(string PBTosave)
+        private async Task AcceptedPB(string pbToSave)
         {
             try
             {
-                if (string.IsNullOrEmpty(PBTosave))
+                if (string.IsNullOrEmpty(pbToSave))
                 {
                     PBToAdd = null;
                     return;
                 }
                 // A PB already in the picker is refused and logged, so the device list never holds
                 // the same identifier twice through this path.
-                if (ListPbs.Contains(PBTosave))
+                if (ListPbs.Contains(pbToSave))
                 {
                     PBToAdd = null;
                     var exception = new DeviceExceptionModel
@@ -1109,7 +1109,7 @@ namespace VELTAREX.ViewModels
                     await ShowPopup("125 – ID PB déjà existant. Veuillez le sélectionner dans la liste déroulante.", "ID PB déjà existant", new Command(async () => await ClosePopups()));
                     return;
                 }
-                ListPbs.Add(PBTosave);
+                ListPbs.Add(pbToSave);
                 // Statut 0 marks a PB added but not yet declared; Accepted sets it to 1 when the
                 // photo is confirmed.
                 var pbDevice = new PbTacheDeviceModel
@@ -1117,12 +1117,12 @@ namespace VELTAREX.ViewModels
                     Statut = 0,
                     IdTache = currenttache.Id_tache,
                     Iduser = currentuserid,
-                    ID_PB = PBTosave,
+                    ID_PB = pbToSave,
                     IsSynchronized = false
                 };
                 await _iActionPbDeviceRepository.Insert(pbDevice);
                 IsVisibleRemoveBtn = true;
-                SelectedTypePB = PBTosave;
+                SelectedTypePB = pbToSave;
                 await ClosePopups();
                 PBToAdd = null;
             }
@@ -1157,12 +1157,12 @@ namespace VELTAREX.ViewModels
             IsVisibleRemoveBtn = false;
 
         }
-        private async Task RemovePB(Models.PbTacheDeviceModel PbDevice)
+        private async Task RemovePB(Models.PbTacheDeviceModel pbDevice)
         {
             // The PB is removed from the picker by identifier, and its device row is deleted by
             // the model instance passed in.
-            ListPbs.Remove(PbDevice.ID_PB);
-            await _iActionPbDeviceRepository.Delete(PbDevice);
+            ListPbs.Remove(pbDevice.ID_PB);
+            await _iActionPbDeviceRepository.Delete(pbDevice);
             SelectedTypePB = null;
             await ShowDeleteIcon();
             await ClosePopups();
