@@ -65,10 +65,7 @@ namespace VELTAREX.Services
 
                 // A body of "null" gives a null user, and a body that is not JSON makes
                 // JsonConvert throw, which reaches the caller through the catch below.
-                UserModel user = JsonConvert.DeserializeObject<UserModel>(responseString);
-
-
-                return user;
+                return JsonConvert.DeserializeObject<UserModel>(responseString);
 
             }
             catch (Exception e)
@@ -91,10 +88,7 @@ namespace VELTAREX.Services
 
 
 
-                UserModel user = JsonConvert.DeserializeObject<UserModel>(responseString);
-
-
-                return user;
+                return JsonConvert.DeserializeObject<UserModel>(responseString);
 
             }
             catch (Exception e)
@@ -117,10 +111,7 @@ namespace VELTAREX.Services
 
                 string responseString = await response.Content.ReadAsStringAsync();
 
-                var versions = JsonConvert.DeserializeObject<VersionModel>(responseString);
-
-                
-                return versions;
+                return JsonConvert.DeserializeObject<VersionModel>(responseString);
 
             }
             catch (Exception e)
@@ -148,9 +139,7 @@ namespace VELTAREX.Services
 
                 // An empty JSON array gives an empty list, and a body of "null" gives null, so
                 // callers must handle both.
-                var taches = JsonConvert.DeserializeObject<List<TacheTravauxModel>>(responseString);
-
-                return taches;
+                return JsonConvert.DeserializeObject<List<TacheTravauxModel>>(responseString);
 
             }
             catch (Exception e)
@@ -170,9 +159,7 @@ namespace VELTAREX.Services
 
                 string responseString = await response.Content.ReadAsStringAsync();
 
-                var taches = JsonConvert.DeserializeObject<List<PbTacheModel>>(responseString);
-
-                return taches;
+                return JsonConvert.DeserializeObject<List<PbTacheModel>>(responseString);
 
             }
             catch (Exception e)
@@ -192,9 +179,7 @@ namespace VELTAREX.Services
 
                 string responseString = await response.Content.ReadAsStringAsync();
 
-                var taches = JsonConvert.DeserializeObject<List<TacheTravauxModel>>(responseString);
-
-                return taches;
+                return JsonConvert.DeserializeObject<List<TacheTravauxModel>>(responseString);
 
             }
             catch (Exception e)
@@ -230,13 +215,11 @@ namespace VELTAREX.Services
                     var responseString = await response.Content.ReadAsStringAsync();
                     var obj = JsonConvert.DeserializeObject<PostActionResponse>(responseString);
 
-                    var responseService = new ResponseServiceApi()
+                    return new ResponseServiceApi()
                     {
                         StatusCode = System.Net.HttpStatusCode.OK,
                         Data = obj
                     };
-
-                    return responseService;
 
                 }
                 else
@@ -268,9 +251,7 @@ namespace VELTAREX.Services
                 // JSON deserializer.
                 string responseString = await response.Content.ReadAsStringAsync();
 
-                var taches = JsonConvert.DeserializeObject<List<AppointmentSql>>(responseString);
-
-                return taches;
+                return JsonConvert.DeserializeObject<List<AppointmentSql>>(responseString);
 
             }
             catch (Exception e)
@@ -297,13 +278,11 @@ namespace VELTAREX.Services
                     var responseString = await response.Content.ReadAsStringAsync();
                     var obj = JsonConvert.DeserializeObject<PostActionResponse>(responseString);
 
-                    var responseService = new ResponseServiceApi()
+                    return new ResponseServiceApi()
                     {
                         StatusCode = System.Net.HttpStatusCode.OK,
                         Data = obj
                     };
-
-                    return responseService;
 
                 }
                 else
@@ -396,9 +375,7 @@ namespace VELTAREX.Services
                 // UploadPhotoException.
                 response.EnsureSuccessStatusCode();
 
-                var responseString = await response.Content.ReadAsStringAsync();
-
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
 
             }
             catch (HttpRequestException)
@@ -426,9 +403,7 @@ namespace VELTAREX.Services
 
                 string responseString = await response.Content.ReadAsStringAsync();
 
-                var taches = JsonConvert.DeserializeObject<List<ActionPhotoModel>>(responseString);
-
-                return taches;
+                return JsonConvert.DeserializeObject<List<ActionPhotoModel>>(responseString);
 
             }
             catch (Exception e)
@@ -499,9 +474,7 @@ namespace VELTAREX.Services
 
                 response.EnsureSuccessStatusCode();
 
-                var responseString = await response.Content.ReadAsStringAsync();
-
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
 
             }
             catch (HttpRequestException)
@@ -652,9 +625,7 @@ namespace VELTAREX.Services
 
                 response.EnsureSuccessStatusCode();
 
-                var responseString = await response.Content.ReadAsStringAsync();
-
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
 
             }
             catch (HttpRequestException)
@@ -682,9 +653,7 @@ namespace VELTAREX.Services
 
                 string responseString = await response.Content.ReadAsStringAsync();
 
-                var taches = JsonConvert.DeserializeObject<List<ActionPlanModel>>(responseString);
-
-                return taches;
+                return JsonConvert.DeserializeObject<List<ActionPlanModel>>(responseString);
 
             }
             catch (Exception e)
@@ -810,9 +779,7 @@ namespace VELTAREX.Services
                 { 
                     var responseString = await response.Content.ReadAsStringAsync();
 
-                    var documents = JsonConvert.DeserializeObject<List<DocumentModel>>(responseString);
-
-                    return documents;
+                    return JsonConvert.DeserializeObject<List<DocumentModel>>(responseString);
 
                 }
                 else
