@@ -348,9 +348,8 @@ namespace VELTAREX.ViewModels
                         {
                             try
                             {
-                                var position =
+                                positionuser =
                                     await CrossGeolocator.Current.GetPositionAsync(TimeSpan.FromSeconds(5));
-                                positionuser = position;
                             }
                             catch (Exception)
                             {
@@ -881,9 +880,7 @@ namespace VELTAREX.ViewModels
         {
             ListPBDevice = new List<PbTacheDeviceModel>();
 
-            var listpbdevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
-
-            ListPBDevice = listpbdevice;
+            ListPBDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
 
             // Each row gets 50 units of height, e.g. 3 added PBs give a popup list 150 high.
             height = ListPBDevice.Count * 50;

@@ -878,10 +878,9 @@ namespace VELTAREX.ViewModels
 
         async Task ShowPBDeviceList()
         {
-            // This empty list is replaced two lines down by the query result.
+            // This empty list is replaced on the next line by the query result.
             ListPBDevice = new List<PbTacheDeviceModel>();
-            List<PbTacheDeviceModel> pbdeviceadded = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
-            ListPBDevice = pbdeviceadded;
+            ListPBDevice = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
             height = ListPBDevice.Count * 50;
             await ShowPopupPbDevice("Veuillez sélectionner l'ID PB que vous souhaitez supprimer totalement. Uniquement PB rajoutés depuis le mobile.", ListPBDevice, new Command(async () => await ClosePopups()));
         }
