@@ -367,9 +367,9 @@ namespace VELTAREX.Services
 
                 // A new client is created for every upload instead of reusing _httpClient, and it
                 // is never disposed.
-                var httpClient2 = new HttpClient();
+                var httpClient = new HttpClient();
 
-                var response = await httpClient2.PostAsync(url, multiContent);
+                var response = await httpClient.PostAsync(url, multiContent);
 
                 // Any non-2xx status throws HttpRequestException, which the first catch turns into
                 // UploadPhotoException.
@@ -468,9 +468,9 @@ namespace VELTAREX.Services
                 var url = Config.Instance.PostFileTacheURL+"?fileName="+EscapeQueryValue(filename)+ "&CurentcleActiv="+ EscapeQueryValue(curentcleActiv)+"&TypeFile="+EscapeQueryValue(typefile);
 
 
-                var httpClient2 = new HttpClient();
+                var httpClient = new HttpClient();
 
-                var response = await httpClient2.PostAsync(url, multiContent);
+                var response = await httpClient.PostAsync(url, multiContent);
 
                 response.EnsureSuccessStatusCode();
 
@@ -619,9 +619,9 @@ namespace VELTAREX.Services
 
                 var url = Config.Instance.PostPhotoPlanTacheURL + "?fileName=" + EscapeQueryValue(filename) + "&CurentcleActiv=" + EscapeQueryValue(curentcleActiv);
 
-                var httpClient2 = new HttpClient();
+                var httpClient = new HttpClient();
 
-                var response = await httpClient2.PostAsync(url, multiContent);
+                var response = await httpClient.PostAsync(url, multiContent);
 
                 response.EnsureSuccessStatusCode();
 
