@@ -537,13 +537,13 @@ namespace VELTAREX.ViewModels
                 };
                 await _iActionCommentRepository.Insert(ActionComment);
 
-                var ActionTravauxModel = (await _iActionsRepository.Get<AppointmentSql>(action =>
+                var actionToUpdate = (await _iActionsRepository.Get<AppointmentSql>(action =>
                     action.Id_tache == ActionComment.Id_tache_trav)).FirstOrDefault();
                 // The task's comment counter is kept in step with the number of comments stored
                 // for it.
-                ActionTravauxModel.ActionCommentaireCount++;
+                actionToUpdate.ActionCommentaireCount++;
 
-                await _iActionsRepository.Update(ActionTravauxModel);
+                await _iActionsRepository.Update(actionToUpdate);
                 // The whole comment table is reloaded, and the counter shown is bumped by one
                 // rather than recomputed.
                 actionsToSyncComment = await _iActionCommentRepository.Get<ActionCommentModel>();
@@ -644,15 +644,15 @@ namespace VELTAREX.ViewModels
 
                     if (pbdeviceadded.Count > 0)
                     {
-                        var autotpbs = await _iActionPbRepository.Get<PbTacheModel>(pb => pb.IdTache == currenttache.Id_tache);
-                        var map = autotpbs.Select(pb => pb.IPON_PT).ToList();
-                        var task1 = pbdeviceadded.Select(pb => pb.ID_PB).ToList();
+                        var pbTache = await _iActionPbRepository.Get<PbTacheModel>(pb => pb.IdTache == currenttache.Id_tache);
+                        var pbTacheIds = pbTache.Select(pb => pb.IPON_PT).ToList();
+                        var pbDeviceIds = pbdeviceadded.Select(pb => pb.ID_PB).ToList();
 
                         // Concat keeps duplicates, so a value present in both sources appears
                         // twice in the picker.
-                        var Reglistpb = map.Concat(task1);
+                        var listresult = pbTacheIds.Concat(pbDeviceIds);
 
-                        ListPbs = new ObservableCollection<string>(Reglistpb);
+                        ListPbs = new ObservableCollection<string>(listresult);
 
 
                         if (ListPbs == null)
@@ -664,9 +664,9 @@ namespace VELTAREX.ViewModels
                     }
                     else
                     {
-                        var task = (await _iActionPbRepository.Get<PbTacheModel>(pb =>
+                        var listresult = (await _iActionPbRepository.Get<PbTacheModel>(pb =>
                             pb.IdTache == currenttache.Id_tache)).Select(pb => pb.IPON_PT).ToList();
-                        ListPbs = new ObservableCollection<string>(task);
+                        ListPbs = new ObservableCollection<string>(listresult);
 
                         if (ListPbs == null)
                         {

@@ -576,11 +576,11 @@ namespace VELTAREX.ViewModels
                 };
                 await _iActionEscaladeRepository.Insert(actionescalade);
 
-                string current_action = string.Format("SELECT * FROM actions where Id_tache = {0}", actionescalade.Id_tache_trav);
+                string actionQuery = string.Format("SELECT * FROM actions where Id_tache = {0}", actionescalade.Id_tache_trav);
                 // FirstOrDefault returns null when no action row matches this task. The increment
                 // below then throws, and the catch logs code 0127 after the escalation has already
                 // been inserted.
-                AppointmentSql action_to_update = (await _iActionsRepository.ExecuteQuery(current_action)).FirstOrDefault();
+                AppointmentSql action_to_update = (await _iActionsRepository.ExecuteQuery(actionQuery)).FirstOrDefault();
                 action_to_update.ActionEscaladeCount += 1;
                 await _iActionsRepository.Update(action_to_update);
 
@@ -731,7 +731,7 @@ namespace VELTAREX.ViewModels
         /// Every non-empty type reaching this method shows the identifier field; only the label
         /// differs. The parameter is ignored, and the property is read instead.
         /// </summary>
-        async Task FillIdentifiant(string selectedTypeComment)
+        async Task FillIdentifiant(string selectedTypeEscalade)
         {
             try
             {
@@ -853,8 +853,8 @@ namespace VELTAREX.ViewModels
         /// </summary>
         async Task ShowDeleteIcon()
         {
-            List<PbTacheDeviceModel> currentpbMesure = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
-            if (currentpbMesure.Count>0)
+            List<PbTacheDeviceModel> pbdeviceadded = await _iActionPbDeviceRepository.Get<PbTacheDeviceModel>(pb => pb.IdTache == currenttache.Id_tache);
+            if (pbdeviceadded.Count>0)
             {
                 IsVisibleRemoveBtn = true;
             }

@@ -474,7 +474,7 @@ namespace VELTAREX.ViewModels
                     // The loading popup is shown only after the permission check passes, so the
                     // denied branch never has to close it.
                     await ShowLoadingPopup(string.Empty);
-                    List<PhotoPlanModel> response = new List<PhotoPlanModel>();
+                    List<PhotoPlanModel> photosPlans = new List<PhotoPlanModel>();
                     PhotoPlanModel pphoto;
                     PhotoPlanModel _pplan;
                     var listPhotos = await _iActionPhotoRepository.Get<ActionPhotoModel>(x =>
@@ -511,7 +511,7 @@ namespace VELTAREX.ViewModels
                                     imageSource =
                                         DependencyService.Get<IFileManager>().ReadFilePath(ph.Nom_photo)
                                 };
-                                response.Add(pphoto);
+                                photosPlans.Add(pphoto);
                             }
                         }
 
@@ -528,13 +528,13 @@ namespace VELTAREX.ViewModels
                                     imageSource =
                                         DependencyService.Get<IFileManager>().ReadFilePath(plan.Nom_photo_plan)
                                 };
-                                response.Add(_pplan);
+                                photosPlans.Add(_pplan);
                             }
                         }
 
                         // As in GetDocsAsync, the page is pushed before the loading popup is
                         // closed.
-                        await _iNavigationService.NavigateTo(new PhotosListView(response));
+                        await _iNavigationService.NavigateTo(new PhotosListView(photosPlans));
                         await ClosePopups();
                     }
                 }
