@@ -236,12 +236,12 @@ namespace VELTAREX.ViewModels
                 // Replacing the contents of Actions therefore leaves AllItems whole, but a colour
                 // set on a task shows up in both.
                 Actions = new ObservableRangeCollection<AppointmentSql>(actionsToValidate);
-                foreach (var Action in Actions)
+                foreach (var action in Actions)
                 {
                     // Rows alternate in colour by their position. Index 0 is white, 1 is blue, 2
                     // is white again. The position comes from IndexOf, which returns the first
                     // equal item.
-                    Action.Color = Actions.IndexOf(Action) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
+                    action.Color = Actions.IndexOf(action) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
                 }
 
                 AllItems = new ObservableRangeCollection<AppointmentSql>(actionsToValidate);
@@ -514,9 +514,9 @@ namespace VELTAREX.ViewModels
                 }
                 // The colours are recomputed after every change, so the alternation follows the
                 // new row positions and not the old ones.
-                foreach (var Action in Actions)
+                foreach (var action in Actions)
                 {
-                    Action.Color = Actions.IndexOf(Action) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
+                    action.Color = Actions.IndexOf(action) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
                 }
             }
             catch (Exception) { }
@@ -564,9 +564,9 @@ namespace VELTAREX.ViewModels
                         }
                     }
                 }
-                foreach (var Action in Actions)
+                foreach (var action in Actions)
                 {
-                    Action.Color = Actions.IndexOf(Action) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
+                    action.Color = Actions.IndexOf(action) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
                 }
             }
             catch (Exception) { }

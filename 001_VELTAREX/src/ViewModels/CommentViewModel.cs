@@ -301,7 +301,7 @@ namespace VELTAREX.ViewModels
             AcceptedCommand = new Command(async () => await Accepted());
 
             AddPBCommand = new Command(async () => await AddPB());
-            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbTacheDeviceModel PbDevice) => await RemovePB(PbDevice));
+            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbTacheDeviceModel pbDevice) => await RemovePB(pbDevice));
 
             ShowPBDevice = new Command(async () => await ShowPBDeviceList());
 
@@ -521,7 +521,7 @@ namespace VELTAREX.ViewModels
                     await _iActionPbDeviceRepository.Update(pbTacheDevice);
                 }
 
-                var ActionComment = new ActionCommentModel
+                var actionComment = new ActionCommentModel
                 {
                     Statut = 1,
                     Date_comment = DateTime.Now,
@@ -535,10 +535,10 @@ namespace VELTAREX.ViewModels
                     id_Technique = idTechnique
 
                 };
-                await _iActionCommentRepository.Insert(ActionComment);
+                await _iActionCommentRepository.Insert(actionComment);
 
                 var actionToUpdate = (await _iActionsRepository.Get<AppointmentSql>(action =>
-                    action.Id_tache == ActionComment.Id_tache_trav)).FirstOrDefault();
+                    action.Id_tache == actionComment.Id_tache_trav)).FirstOrDefault();
                 // The task's comment counter is kept in step with the number of comments stored
                 // for it.
                 actionToUpdate.ActionCommentaireCount++;
@@ -758,17 +758,17 @@ namespace VELTAREX.ViewModels
         /// Empty input is ignored silently. A value already in the picker is refused and logged as
         /// code 0148. The match is an exact, case-sensitive string comparison.
         /// </summary>
-        private async Task AcceptedPB(string PBTosave)
+        private async Task AcceptedPB(string pbToSave)
         {
             try
             {
-                if (string.IsNullOrEmpty(PBTosave))
+                if (string.IsNullOrEmpty(pbToSave))
                 {
                     PBToAdd = null;
                     return;
                 }
 
-                if (ListPbs.Contains(PBTosave))
+                if (ListPbs.Contains(pbToSave))
                 {
                     PBToAdd = null;
 
@@ -792,7 +792,7 @@ namespace VELTAREX.ViewModels
                 }
                 else
                 {
-                    ListPbs.Add(PBTosave);
+                    ListPbs.Add(pbToSave);
 
                     // Stored with Statut 0 and not synchronized. Accepted later sets it to 1 when
                     // the comment is saved.
@@ -801,7 +801,7 @@ namespace VELTAREX.ViewModels
                         Statut = 0,
                         IdTache = currenttache.Id_tache,
                         Iduser = currentuserid,
-                        ID_PB = PBTosave,
+                        ID_PB = pbToSave,
                         IsSynchronized = false
                     };
                     await _iActionPbDeviceRepository.Insert(actionpbdevice);
@@ -809,7 +809,7 @@ namespace VELTAREX.ViewModels
 
                     // Selecting the new PB goes through the setter, so the form is validated again
                     // right away.
-                    SelectedTypePB = PBTosave;
+                    SelectedTypePB = pbToSave;
 
                     IsVisibleRemoveBtn = true;
                     await ClosePopups();
@@ -860,11 +860,11 @@ namespace VELTAREX.ViewModels
         /// Removes the PB from both the picker and the table. The selection is cleared because it
         /// may point to the deleted value.
         /// </summary>
-        private async Task RemovePB(PbTacheDeviceModel PbDevice)
+        private async Task RemovePB(PbTacheDeviceModel pbDevice)
         {
 
-            ListPbs.Remove(PbDevice.ID_PB);
-            await _iActionPbDeviceRepository.Delete(PbDevice);
+            ListPbs.Remove(pbDevice.ID_PB);
+            await _iActionPbDeviceRepository.Delete(pbDevice);
             SelectedTypePB = null;
             await ShowDeleteIcon();
 

@@ -316,7 +316,7 @@ namespace VELTAREX.ViewModels
             CancelCommand = new Command(Cancel);
             AcceptedCommand = new Command(async () => await Accepted());
             AddPBCommand = new Command(async () => await AddPB());
-            RemovePBCommand = new Command<PbTacheDeviceModel>(async (PbDevice) => await RemovePB(PbDevice));
+            RemovePBCommand = new Command<PbTacheDeviceModel>(async (pbDevice) => await RemovePB(pbDevice));
             ShowPBDevice = new Command(async () => await ShowPBDeviceList());
 
             // The subscriptions use this instance as subscriber and are never unsubscribed in this
@@ -552,13 +552,13 @@ namespace VELTAREX.ViewModels
                 string pbtachedeviceQuery = string.Format("SELECT *  FROM pbTacheDevice where IdTache =  {0} and Iduser = {1}",
                                                 currenttache.Id_tache,currentuserid);
                 List<PbTacheDeviceModel> listpbDevice = (await _iActionPbDeviceRepository.ExecuteQuery(pbtachedeviceQuery)).ToList();
-                foreach (var PbDevice in listpbDevice)
+                foreach (var pbDevice in listpbDevice)
                 {
-                    PbDevice.Date_declaration = DateTime.Now;
+                    pbDevice.Date_declaration = DateTime.Now;
                     // Status 1 marks a PB as declared with this escalation; AcceptedPB inserts PBs
                     // with status 0.
-                    PbDevice.Statut = 1;
-                    await _iActionPbDeviceRepository.Update(PbDevice);
+                    pbDevice.Statut = 1;
+                    await _iActionPbDeviceRepository.Update(pbDevice);
                 }
 
                 ActionEscaladeModel actionescalade = new ActionEscaladeModel()
@@ -780,15 +780,15 @@ namespace VELTAREX.ViewModels
                           new Command(async () => await CancelAddPb()));
         }
 
-        async Task AcceptedPB(string PBTosave)
+        async Task AcceptedPB(string pbToSave)
         {
             try
             {
                 // An empty entry is dropped without a message.
-                if (string.IsNullOrEmpty(PBTosave)) {
+                if (string.IsNullOrEmpty(pbToSave)) {
                     PBToAdd = null;
                 }
-                else if(ListPbs.Contains(PBTosave))
+                else if(ListPbs.Contains(pbToSave))
                 {
                     PBToAdd = null;
                     DeviceExceptionModel deviceexception = new DeviceExceptionModel()
@@ -811,20 +811,20 @@ namespace VELTAREX.ViewModels
                 {
                     // The PB is added to the picker list before the database insert. If the insert
                     // throws, the picker still shows a PB that was never stored.
-                    ListPbs.Add(PBTosave);
+                    ListPbs.Add(pbToSave);
                     PbTacheDeviceModel pbtacheDevice = new PbTacheDeviceModel()
                     {
                         Statut = 0,
                         IdTache = currenttache.Id_tache,
                         Iduser = currentuserid,
-                        ID_PB = PBTosave,
+                        ID_PB = pbToSave,
                         IsSynchronized = false
                     };
                     await _iActionPbDeviceRepository.Insert(pbtacheDevice);
                     IsVisibleRemoveBtn = true;
                     // The new PB is selected straight away, which also triggers validation through
                     // the setter.
-                    SelectedTypePB = PBTosave;
+                    SelectedTypePB = pbToSave;
                     await ClosePopups();
                     PBToAdd = null;
                 }               
@@ -864,12 +864,12 @@ namespace VELTAREX.ViewModels
             }
         }
 
-        async Task RemovePB(PbTacheDeviceModel PbDevice)
+        async Task RemovePB(PbTacheDeviceModel pbDevice)
         {
             // The PB is removed from the picker by its ID string, which removes only the first
             // match.
-            ListPbs.Remove(PbDevice.ID_PB);
-            await _iActionPbDeviceRepository.Delete(PbDevice);
+            ListPbs.Remove(pbDevice.ID_PB);
+            await _iActionPbDeviceRepository.Delete(pbDevice);
             // Clears the selection, since the deleted PB may have been the one selected.
             SelectedTypePB = null;
             await ShowDeleteIcon();

@@ -476,7 +476,7 @@ namespace VELTAREX.ViewModels
                     await ShowLoadingPopup(string.Empty);
                     List<PhotoPlanModel> photosPlans = new List<PhotoPlanModel>();
                     PhotoPlanModel pphoto;
-                    PhotoPlanModel _pplan;
+                    PhotoPlanModel pplan;
                     var listPhotos = await _iActionPhotoRepository.Get<ActionPhotoModel>(x =>
                         x.Id_tache_trav == currenttache.Id_tache);
                     var listPlans = await _iActionPlanRepository.Get<ActionPlanModel>(x =>
@@ -519,7 +519,7 @@ namespace VELTAREX.ViewModels
                         {
                             foreach (var plan in listPlans)
                             {
-                                _pplan = new PhotoPlanModel {
+                                pplan = new PhotoPlanModel {
                                     id = plan.Id_plan,
                                     NomPhoto = plan.Nom_photo_plan,
                                     IdentifiantTechnique = plan.PB + plan.Id_technique,
@@ -528,7 +528,7 @@ namespace VELTAREX.ViewModels
                                     imageSource =
                                         DependencyService.Get<IFileManager>().ReadFilePath(plan.Nom_photo_plan)
                                 };
-                                photosPlans.Add(_pplan);
+                                photosPlans.Add(pplan);
                             }
                         }
 
