@@ -587,11 +587,12 @@ namespace VELTAREX.ViewModels
         }
 
         /// <summary>
-        /// Enables saving in one of three cases:
+        /// Enables saving in one of three cases: (1) the PB picker is visible and type, detail and
+        /// PB are set; (2) the ID field is visible and type, ID and detail are set; (3) neither is
+        /// visible and type and detail are set.
         /// </summary>
         private bool IsValideForm()
         {
-            // (2) the ID field is visible and type, ID and detail are set;
             if (IsVisiblePickerPB
                 && !string.IsNullOrEmpty(SelectedTypeComment)
                 && !string.IsNullOrEmpty(DetailComment)
