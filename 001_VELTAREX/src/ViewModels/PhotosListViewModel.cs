@@ -140,16 +140,16 @@ namespace VELTAREX.ViewModels
                 // because Listphoto is sorted by TypePhoto, then IdentifiantTechnique, then Unit,
                 // group indices follow display order, so even groups get a white row and odd
                 // groups a blue row, and the icon colour is the inverse.
-                var testcolor = Listphoto.Select(i => new { i.TypePhoto, i.IdentifiantTechnique, i.Unit }).Distinct().ToList();
+                var groups = Listphoto.Select(i => new { i.TypePhoto, i.IdentifiantTechnique, i.Unit }).Distinct().ToList();
                 foreach (var photo in Listphoto)
                 {
                     // Every group is scanned for every photo, so the cost is photos times groups;
                     // only the matching group's colours are copied onto the photo, while ColorRow
                     // and Coloricon end up holding the last group's colours.
-                    foreach (var p in testcolor)
+                    foreach (var p in groups)
                     {
-                        ColorRow = (testcolor.IndexOf(p) % 2) == 0 ? "#FFFFFF" : "#BBD2E1";
-                        Coloricon = (testcolor.IndexOf(p) % 2) == 0 ? "#BBD2E1" : "#FFFFFF";
+                        ColorRow = (groups.IndexOf(p) % 2) == 0 ? "#FFFFFF" : "#BBD2E1";
+                        Coloricon = (groups.IndexOf(p) % 2) == 0 ? "#BBD2E1" : "#FFFFFF";
                         if ((p.IdentifiantTechnique == photo.IdentifiantTechnique) && (p.TypePhoto == photo.TypePhoto) && (p.Unit == photo.Unit))
                         {
                             photo.Color = ColorRow;
@@ -164,11 +164,11 @@ namespace VELTAREX.ViewModels
         {
             List<PhotoPlanModel> itemsToDelete = new List<PhotoPlanModel>();
 
-            foreach (var itemchecked in Listphoto)
+            foreach (var item in Listphoto)
             {
-                if (itemchecked.IsChecked)
+                if (item.IsChecked)
                 {
-                    itemsToDelete.Add(itemchecked);
+                    itemsToDelete.Add(item);
                 }
             }
             await DeleteListPhotosAsync(itemsToDelete);
@@ -191,35 +191,35 @@ namespace VELTAREX.ViewModels
                     // ActionPlanCount.
                     if (item.Unit.Equals("Photos"))
                     {
-                        var Photostodelete = await _iActionPhotoRepository.Get(x => x.Id_photo == item.id);
+                        var photoToDelete = await _iActionPhotoRepository.Get(x => x.Id_photo == item.id);
                         // The item is removed from the bound list before the stored row and file
                         // are deleted, so the screen updates even while the deletion is still in
                         // progress.
                         Listphoto.Remove(item);
-                        await _iActionPhotoRepository.Delete(Photostodelete);
+                        await _iActionPhotoRepository.Delete(photoToDelete);
                         ActionToSyncNumbers--;
 
-                        DependencyService.Get<IFileManager>().DeleteFilename(Photostodelete.Nom_photo);
+                        DependencyService.Get<IFileManager>().DeleteFilename(photoToDelete.Nom_photo);
                         // The parent action row is looked up by the deleted record's task id so
                         // its photo counter stays equal to the number of stored photos.
-                        string recherche = string.Format("SELECT * FROM actions where Id_tache = {0}", Photostodelete.Id_tache_trav);
-                        var test = (await _iActionsRepository.ExecuteQuery(recherche)).FirstOrDefault();
-                        test.ActionPhotoCount--;
-                        await _iActionsRepository.Update(test);
+                        string recherche = string.Format("SELECT * FROM actions where Id_tache = {0}", photoToDelete.Id_tache_trav);
+                        var action = (await _iActionsRepository.ExecuteQuery(recherche)).FirstOrDefault();
+                        action.ActionPhotoCount--;
+                        await _iActionsRepository.Update(action);
                     }
                     else if (item.Unit.Equals("Plans"))
                     {
-                        var Planstodelete = await _iActionPlanRepository.Get(x => x.Id_plan == item.id);
+                        var planToDelete = await _iActionPlanRepository.Get(x => x.Id_plan == item.id);
                         Listphoto.Remove(item);
-                        await _iActionPlanRepository.Delete(Planstodelete);
+                        await _iActionPlanRepository.Delete(planToDelete);
                         ActionToSyncNumbers--;
 
-                        DependencyService.Get<IFileManager>().DeleteFilename(Planstodelete.Nom_photo_plan);
+                        DependencyService.Get<IFileManager>().DeleteFilename(planToDelete.Nom_photo_plan);
                         // The same lookup as for photos, but here the plan counter is decremented.
-                        string recherche = string.Format("SELECT * FROM actions where Id_tache = {0}", Planstodelete.Id_tache_trav);
-                        var test = (await _iActionsRepository.ExecuteQuery(recherche)).FirstOrDefault();
-                        test.ActionPlanCount--;
-                        await _iActionsRepository.Update(test);
+                        string recherche = string.Format("SELECT * FROM actions where Id_tache = {0}", planToDelete.Id_tache_trav);
+                        var action = (await _iActionsRepository.ExecuteQuery(recherche)).FirstOrDefault();
+                        action.ActionPlanCount--;
+                        await _iActionsRepository.Update(action);
                     }
                 }
 
@@ -258,14 +258,14 @@ namespace VELTAREX.ViewModels
         private void IsCheckedPhotoChangedEvent(string value)
         {
             bool resbool;
-            bool result = bool.TryParse(value, out resbool);
-            var resultcheckedphoto = Listphoto.Where(x => x.IsChecked == true).ToList();
+            bool isBoolean = bool.TryParse(value, out resbool);
+            var checkedPhotos = Listphoto.Where(x => x.IsChecked == true).ToList();
             // A message that is not "True" or "False" leaves the button colours unchanged; the
             // selection is recounted from Listphoto rather than trusted from the message value.
-            if (!result)
+            if (!isBoolean)
                 return;
 
-            if(resultcheckedphoto.Count() > 0 )
+            if(checkedPhotos.Count() > 0 )
             {
                 BtnSuppColor = "#58ACFA";
                 BtnAnnuleColor = "#f0ad4e";
@@ -322,11 +322,11 @@ namespace VELTAREX.ViewModels
         /// </summary>
         async Task AnnuleDeletePhotos()
         {
-            foreach (var itemchecked in Listphoto)
+            foreach (var item in Listphoto)
             {
-                if (itemchecked.IsChecked)
+                if (item.IsChecked)
                 {
-                    itemchecked.IsChecked = false;
+                    item.IsChecked = false;
                 }
             }
             await ClosePopups();
