@@ -29,12 +29,12 @@ namespace VELTAREX.ViewModels
 			}
 		}
 
-		ObservableCollection<DocumentModel> dataFile;
+		ObservableCollection<DocumentModel> dataFiles;
 		public ObservableCollection<DocumentModel> DataFiles
 		{
-			get => dataFile; set
+			get => dataFiles; set
 			{
-				dataFile = value;
+				dataFiles = value;
 				OnPropertyChanged("DataFiles");
 			}
 		}
@@ -59,11 +59,11 @@ namespace VELTAREX.ViewModels
 
 		public void Init(object data)
 		{
-			var response = data is ListDocumentsModel;
+			var isDocumentList = data is ListDocumentsModel;
 			// The list is reset before the type check, so a payload that is not a
 			// ListDocumentsModel leaves the view empty.
 			DataFiles = new ObservableCollection<DocumentModel>();
-			if (response)
+			if (isDocumentList)
 			{
 				TitleInfo = currenttache.Title;
 				var listDocumentsProjets = ((ListDocumentsModel)data).ListDocumentsProjets;
@@ -82,17 +82,17 @@ namespace VELTAREX.ViewModels
 					// The collection holds the same instances that the loop below edits, so colour
 					// and flags set afterwards still reach the rows.
 					DataFiles = new ObservableCollection<DocumentModel>(orderlist);
-					foreach (var data1 in orderlist)
+					foreach (var document in orderlist)
 					{
 						// IndexOf matches by equality, so a repeated entry takes the colour of its
 						// first occurrence. Rows alternate white and blue starting at white, e.g.
 						// indexes 0, 1, 2 give white, blue, white.
-						data1.Color = (orderlist.IndexOf(data1) % 2) == 0 ? "#FFFFFF" : "#BBD2E1";
-						data1.IsDocDevice = false;
-						data1.IsDocProjet = true;
+						document.Color = (orderlist.IndexOf(document) % 2) == 0 ? "#FFFFFF" : "#BBD2E1";
+						document.IsDocDevice = false;
+						document.IsDocProjet = true;
 						// Every project document carries the total project document count, not its
 						// own position.
-						data1.QuantiteDocProjet = orderlist.Count;
+						document.QuantiteDocProjet = orderlist.Count;
 					}
 				}
 
@@ -104,7 +104,7 @@ namespace VELTAREX.ViewModels
 						// photo name. The name must be at least 19 characters long, or this throws
 						// ArgumentOutOfRangeException. For example, a 19-character name keeps
 						// characters 0–5, 10–14 and 19 onward, which gives 11 characters.
-						DocumentModel data1 = new DocumentModel
+						DocumentModel photoDocument = new DocumentModel
 						{
 							DocDeviceType = photo.Type_photo,
 							DocDeviceIdTechnique = photo.id_Technique + photo.PB,
@@ -119,7 +119,7 @@ namespace VELTAREX.ViewModels
 						};
 						// Photo colours restart at white independently of the project list, and
 						// each photo's device count is photos plus plans.
-						DataFiles.Add(data1);
+						DataFiles.Add(photoDocument);
 					}
 				}
 				if (listPlans != null)
@@ -129,7 +129,7 @@ namespace VELTAREX.ViewModels
 						// Plan names follow the same rule as photo names: at least 19 characters,
 						// with two 4-character blocks removed at offsets 6 and 10 of the original
 						// name.
-						DocumentModel data1 = new DocumentModel
+						DocumentModel planDocument = new DocumentModel
 						{
 							DocDeviceType = plan.Type_plan,
 							DocDeviceIdTechnique = plan.Id_technique + plan.PB,
@@ -144,14 +144,14 @@ namespace VELTAREX.ViewModels
 						};
 						// Plan colours also restart at index 0. Their device count is the same
 						// photos-plus-plans total given to photos.
-						DataFiles.Add(data1);
+						DataFiles.Add(planDocument);
 					}
 				}
 			}
 		}
 
 		[Obsolete]
-		async void DownloadCommandAsync(DocumentModel obj)
+		async void DownloadCommandAsync(DocumentModel document)
 		{
 			//If has persmission show confirm popup to ask download confirmation
 			if (await PermissionsUtils.CheckPermissions(Permission.Storage))
@@ -159,7 +159,7 @@ namespace VELTAREX.ViewModels
 				// DownloadAsync is async void, so the command returns at once. Its errors are
 				// handled inside it, not here.
 				await ShowConfirmPopup(AppResources.msg304, "Téléchargement", "Confirmer", "Annuler",
-					new Command(() => { DownloadAsync(obj); }),
+					new Command(() => { DownloadAsync(document); }),
 					new Command(async () => { await ClosePopups(); }));
 			}
 			//If not has persmission save exception and show popup
@@ -272,7 +272,7 @@ namespace VELTAREX.ViewModels
 				await ClosePopups();
 				if (!DependencyService.Get<VELTAREX.Services.IDownloader>().ShowFile(filepath, extension))
 				{
-					DeviceExceptionModel show_file = new DeviceExceptionModel
+					DeviceExceptionModel showFileException = new DeviceExceptionModel
 					{
 						Date_exception = DateTime.Now,
 						Marque = DeviceInfo.Name,
@@ -284,13 +284,13 @@ namespace VELTAREX.ViewModels
 						Interface = "Liste des documents",
 						Code_ER = "0115"
 					};
-					await _iDeviceExceptionRepository.Insert(show_file);
+					await _iDeviceExceptionRepository.Insert(showFileException);
 					await ShowPopup("310 – Un problème est survenu lors d’ouverture du fichier. Réessayez ou contactez votre référent.", "Ouverture fichier ", new Command(async () => { await ClosePopups(); }));
 				}
 			}
 			catch (Exception e)
 			{
-				DeviceExceptionModel show_file = new DeviceExceptionModel
+				DeviceExceptionModel showFileException = new DeviceExceptionModel
 				{
 					Date_exception = DateTime.Now,
 					Marque = DeviceInfo.Name,
@@ -302,7 +302,7 @@ namespace VELTAREX.ViewModels
 					Interface = "Liste des documents",
 					Code_ER = "0115"
 				};
-				await _iDeviceExceptionRepository.Insert(show_file);
+				await _iDeviceExceptionRepository.Insert(showFileException);
 				await ShowPopup("310 – Un problème est survenu lors d’ouverture du fichier. Réessayez ou contactez votre référent.", "Ouverture fichier ", new Command(async () => { await ClosePopups(); }));
 			}
 		}
