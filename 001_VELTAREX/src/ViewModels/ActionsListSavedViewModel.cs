@@ -100,18 +100,18 @@ namespace VELTAREX.ViewModels
                 ActionToSyncNumbers = actionsToSync.Count + actionsToSyncPhoto.Count + actionsToSyncPlan.Count + actionsToSyncEscalade.Count + actionsToSyncComment.Count + FichierMesureToSych.Count;
                 // Statut_tache == 1 marks completed tasks. A task with no DateRealisation sorts by
                 // DateSynchro, and if both are null it sorts last.
-                List<AppointmentSql> actionSaved = (await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1, null))
+                List<AppointmentSql> actionsSaved = (await _iActionsRepository.Get<AppointmentSql>(x => x.Statut_tache == 1, null))
                             .OrderByDescending(x => x.DateRealisation ?? x.DateSynchro).ToList();
-                foreach (var item in actionSaved)
+                foreach (var item in actionsSaved)
                 {
                     // Alternating row colours: index 0 is white, 1 is blue, 2 is white again.
                     // IndexOf returns the first equal item, so a repeated entry gets the colour of
                     // its first occurrence, and each lookup scans the list.
-                    item.Color = actionSaved.IndexOf(item) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
+                    item.Color = actionsSaved.IndexOf(item) % 2 == 0 ? "#FFFFFF" : "#BBD2E1";
                 }
                 // A new collection replaces the old one, so the bound list refreshes through a
                 // single property change.
-                ActionsToDisplay = new ObservableCollection<AppointmentSql>(actionSaved);
+                ActionsToDisplay = new ObservableCollection<AppointmentSql>(actionsSaved);
             }
             catch (Exception ex)
             {
