@@ -12,7 +12,7 @@ namespace VELTAREX.Utils
         {
             try
             {
-                bool _IsAllowed = false;
+                bool isAllowed = false;
                 var status = await CrossPermissions.Current.CheckPermissionStatusAsync(permission);
                 if (status != PermissionStatus.Granted)
                 {
@@ -23,13 +23,13 @@ namespace VELTAREX.Utils
 
                 if (status == PermissionStatus.Granted)
                 {
-                    _IsAllowed = true;
+                    isAllowed = true;
                 }
                 else if (status != PermissionStatus.Unknown)
                 {
-                    _IsAllowed = false;
+                    isAllowed = false;
                 }
-                return _IsAllowed;
+                return isAllowed;
             }
             catch (Exception)
             {
