@@ -133,7 +133,7 @@ namespace VELTAREX.ViewModels
 
                 // The sort keys must match the grouping triple used below, otherwise equal groups
                 // would not be adjacent and the alternating colours would not form bands.
-                var listphoto = (((List<PhotoPlanModel>)data).OrderBy(x => x.TypePhoto).ThenBy(x => x.IdentifiantTechnique).ThenBy(x => x.Unit)).ToList();
+                var listphoto = ((List<PhotoPlanModel>)data).OrderBy(x => x.TypePhoto).ThenBy(x => x.IdentifiantTechnique).ThenBy(x => x.Unit).ToList();
                 Listphoto = new ObservableCollection<PhotoPlanModel>(listphoto);
 
                 // Each distinct (TypePhoto, IdentifiantTechnique, Unit) triple forms one group;
@@ -251,14 +251,12 @@ namespace VELTAREX.ViewModels
 
         async Task DisplayPhotoAsync(PhotoPlanModel photoPlanModel)
         {
-            var source = photoPlanModel.imageSource;
-            await ShowImagePopup(source);
+            await ShowImagePopup(photoPlanModel.imageSource);
         }
 
         private void IsCheckedPhotoChangedEvent(string value)
         {
-            bool resbool;
-            bool isBoolean = bool.TryParse(value, out resbool);
+            bool isBoolean = bool.TryParse(value, out _);
             var checkedPhotos = Listphoto.Where(x => x.IsChecked == true).ToList();
             // A message that is not "True" or "False" leaves the button colours unchanged; the
             // selection is recounted from Listphoto rather than trusted from the message value.
