@@ -194,7 +194,7 @@ namespace VELTAREX.ViewModels
                 TacheTravauxModel tacheTravauxModel = new TacheTravauxModel()
                 {
                     Tache = currenttache,
-                    PbTaches = (pbTachesList as IEnumerable<PbTacheModel>).ToList(),
+                    PbTaches = pbTachesList.ToList(),
                 };
 
                 // Always true, because the model is created just above.
