@@ -36,9 +36,9 @@ namespace VELTAREX.Models
                 }
             }
         }
-        private void OnPropertyChanged(string v)
+        private void OnPropertyChanged(string propertyName)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(v));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
