@@ -13,10 +13,10 @@ namespace VELTAREX.Services
         /// </summary>
         public async Task NavigateTo(Page page)
         {
-            // An empty stack gives c = 0, and the index c - 1 then throws.
-            var c = Application.Current.MainPage.Navigation.NavigationStack.Count;
+            // An empty stack gives count = 0, and the index count - 1 then throws.
+            var count = Application.Current.MainPage.Navigation.NavigationStack.Count;
 
-            if (Application.Current.MainPage.Navigation.NavigationStack[c - 1].GetType() != page.GetType())
+            if (Application.Current.MainPage.Navigation.NavigationStack[count - 1].GetType() != page.GetType())
             {
                 await Application.Current.MainPage.Navigation.PushAsync(page);
             }
