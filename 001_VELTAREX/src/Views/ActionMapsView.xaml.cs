@@ -16,7 +16,7 @@ namespace VELTAREX.Views
 		{
 			InitializeComponent ();
 
-            MessagingCenter.Subscribe<ViewsLoadedMessages>(this, "MapDataLoaded", (m) =>
+            MessagingCenter.Subscribe<ViewsLoadedMessages>(this, MessagesNames.MapDataLoaded, (m) =>
             {
                 SetMapView(m.Data);
             });
@@ -37,14 +37,14 @@ namespace VELTAREX.Views
             base.OnAppearing();
             // Tells the app the map is ready, so it can reply with "MapDataLoaded" carrying the
             // position to centre on.
-            MessagingCenter.Send(new ViewsLoadedMessages(), "MapViewLoaded");
+            MessagingCenter.Send(new ViewsLoadedMessages(), MessagesNames.MapViewLoaded);
         }
 
         void Pin_Clicked(object sender, EventArgs e)
         {
             Pin pin = sender as Pin;
             // The pin is sent as is; if the sender is not a Pin, Data is null.
-            MessagingCenter.Send(new ViewsLoadedMessages() { Data = pin }, "PinClicked");
+            MessagingCenter.Send(new ViewsLoadedMessages() { Data = pin }, MessagesNames.PinClicked);
         }
 
     }
