@@ -11,13 +11,13 @@ namespace VELTAREX.Views
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class FicheInfoView : ContentPage
 	{
-		bool _IsDisappearing;
-		List<PbTacheModel> PbTaches = new List<PbTacheModel>();
+		bool _hasDisappeared;
+		List<PbTacheModel> _pbTaches = new List<PbTacheModel>();
 		public FicheInfoView (TacheTravauxModel tacheTravaux)
 		{
 			InitializeComponent ();
 			NavigationPage.SetHasNavigationBar (this, false);
-			this.PbTaches = tacheTravaux.PbTaches;
+			this._pbTaches = tacheTravaux.PbTaches;
 		}
 
 		protected override void OnAppearing ()
@@ -26,15 +26,15 @@ namespace VELTAREX.Views
 			// The flag is set on first disappearance and never cleared, so rows are built only on
 			// the first appearance; returning to the page must not append a second copy of every
 			// connection point to the flex layout.
-			if (!this._IsDisappearing) {
-			this.AddPbToFicheInfo(this.PbTaches);
+			if (!this._hasDisappeared) {
+			this.AddPbToFicheInfo(this._pbTaches);
 			}
 			MessagingCenter.Send(new ViewsLoadedMessages(), "FicheInfoViewLoaded");
 		}
 		protected override void OnDisappearing ()
 		{
 			base.OnDisappearing ();
-			this._IsDisappearing = true;
+			this._hasDisappeared = true;
 		}
 
 		async private void AddPbToFicheInfo(List<PbTacheModel> items)
@@ -46,7 +46,7 @@ namespace VELTAREX.Views
 				foreach (var item in items) {
 					// ID PB IPON
 					// pour 3 colonnes
-					var PbIpon = new Label
+					var pbIpon = new Label
 					{
 						Text = "ID PB IPON :",
 						TextColor = Color.Black,
@@ -54,13 +54,13 @@ namespace VELTAREX.Views
 					};
 					// These three caption labels are built but never added to any layout; the
 					// column headings come from the fixed grid in the XAML.
-					var PbpPT = new Label
+					var pbPt = new Label
 					{
 						Text = "ID PB PT :",
 						TextColor = Color.Black,
 						FontAttributes = FontAttributes.Bold
 					};
-					var PbTerrain = new Label
+					var pbTerrain = new Label
 					{
 						Text = "ID PB Terrain :",
 						TextColor = Color.Black,
