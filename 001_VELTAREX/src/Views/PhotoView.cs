@@ -58,26 +58,26 @@ namespace VELTAREX.Views
         {
             try
             {
-                var childCount = 0;
+                var childIndex = 0;
                 var limit = ImageGridContainer.Children.Count;
 
                 //Do not remove type button / id technique
                 for (int i = 0; i < limit; i++)
                 {
-                    // Indexes by childCount, not i: after a RemoveAt the next child shifts into
+                    // Indexes by childIndex, not i: after a RemoveAt the next child shifts into
                     // the same slot, so only non-image children advance the index. The loop runs
                     // once per original child, which covers every slot.
-                    var result = ImageGridContainer.Children[childCount] as Image;
+                    var imageToRemove = ImageGridContainer.Children[childIndex] as Image;
 
-                    if (result != null)
+                    if (imageToRemove != null)
                     {
-                        ImageGridContainer.Children.RemoveAt(childCount);
-                        result.ScaleTo(-1, 250, Easing.SpringOut);
+                        ImageGridContainer.Children.RemoveAt(childIndex);
+                        imageToRemove.ScaleTo(-1, 250, Easing.SpringOut);
                         _currentColumn = 0;
                         _currentRow = 0;
                     }
                     else
-                        childCount++;
+                        childIndex++;
                 }
 
                 detailPhoto.Text = string.Empty;
@@ -93,23 +93,23 @@ namespace VELTAREX.Views
         {
             try
             {
-                var childCount = 0;
+                var childIndex = 0;
                 var limit = ImageGridContainer.Children.Count;
 
                 //Do not remove type button / id technique
                 for (int i = 0; i < limit; i++)
                 {
-                    var result = ImageGridContainer.Children[childCount] as Image;
+                    var imageToRemove = ImageGridContainer.Children[childIndex] as Image;
 
-                    if (result != null)
+                    if (imageToRemove != null)
                     {
-                        ImageGridContainer.Children.RemoveAt(childCount);
-                        result.ScaleTo(-1, 250, Easing.SpringOut);
+                        ImageGridContainer.Children.RemoveAt(childIndex);
+                        imageToRemove.ScaleTo(-1, 250, Easing.SpringOut);
                         _currentColumn = 0;
                         _currentRow = 0;
                     }
                     else
-                        childCount++;
+                        childIndex++;
                 }
             }
             catch (Exception)

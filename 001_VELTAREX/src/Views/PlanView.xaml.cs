@@ -64,18 +64,18 @@ namespace VELTAREX.Views
         {
             try
             {
-                int i = 0;
+                int childIndex = 0;
 
-                // The count is taken once before the loop, so it runs exactly once per child; i
-                // advances only past non-images, so after a removal the next child slides into
-                // index i and is checked next.
-                for (int j = ImageGridContainer.Children.Count, k = 0; k < j; k++)
+                // The count is taken once before the loop, so it runs exactly once per child;
+                // childIndex advances only past non-images, so after a removal the next child
+                // slides into that index and is checked next.
+                for (int limit = ImageGridContainer.Children.Count, i = 0; i < limit; i++)
                 {
-                    var imageToRemove = ImageGridContainer.Children[i] as Image;
+                    var imageToRemove = ImageGridContainer.Children[childIndex] as Image;
 
                     if (imageToRemove != null)
                     {
-                        ImageGridContainer.Children.RemoveAt(i);
+                        ImageGridContainer.Children.RemoveAt(childIndex);
                         imageToRemove.ScaleTo(-1, 250, Easing.SpringOut);
 
                         //Reset decal
@@ -84,7 +84,7 @@ namespace VELTAREX.Views
                     }
                     else
                     {
-                        i = i + 1;
+                        childIndex = childIndex + 1;
                     }
                 }
             }
@@ -99,15 +99,15 @@ namespace VELTAREX.Views
         {
             try
             {
-                int i = 0;
+                int childIndex = 0;
 
-                for (int j = ImageGridContainer.Children.Count, k = 0; k < j; k++)
+                for (int limit = ImageGridContainer.Children.Count, i = 0; i < limit; i++)
                 {
-                    var imageToRemove = ImageGridContainer.Children[i] as Image;
+                    var imageToRemove = ImageGridContainer.Children[childIndex] as Image;
 
                     if (imageToRemove != null)
                     {
-                        ImageGridContainer.Children.RemoveAt(i);
+                        ImageGridContainer.Children.RemoveAt(childIndex);
                         imageToRemove.ScaleTo(-1, 250, Easing.SpringOut);
 
                         //Reset decal
@@ -116,7 +116,7 @@ namespace VELTAREX.Views
                     }
                     else
                     {
-                        i = i + 1;
+                        childIndex = childIndex + 1;
                     }
                 }
                 detailPlan.Text = string.Empty;
