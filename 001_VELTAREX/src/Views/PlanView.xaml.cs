@@ -152,7 +152,7 @@ namespace VELTAREX.Views
 
                 // Throws when data is not an Image; the empty catch then drops that photo
                 // silently.
-                ImageGridContainer.Children.Add(((Image)data), _currentColumn, _currentRow);
+                ImageGridContainer.Children.Add((Image)data, _currentColumn, _currentRow);
 
                 await ((Image)data).ScaleTo(1, 250, Easing.SpringOut);
 
