@@ -332,7 +332,7 @@ namespace VELTAREX.ViewModels
         #endregion
 
         /// <summary>
-        /// Returns the flag the caller stores as its CanExecute and refreshes the command's state.
+        /// Returns the flag the caller stores as its canExecute and refreshes the command's state.
         /// </summary>
         public bool CanInitiateExecute(bool canExecute, ICommand command)
         {

@@ -127,7 +127,7 @@ namespace VELTAREX.ViewModels
 					foreach (var plan in listPlans)
 					{
 						// Plan names follow the same rule as photo names: at least 19 characters,
-						// with two 4-character blocks removed at offsets 6 and 10 of the original
+						// with two 4-character blocks removed at offsets 6 and 15 of the original
 						// name.
 						DocumentModel planDocument = new DocumentModel
 						{
